@@ -1,0 +1,11 @@
+using System.Reflection;
+
+[assembly: System.CLSCompliant(true)]
+[assembly: AssemblyTitle("MelleTix//Ralnedex.Image")]
+
+namespace Ralnedex.Common
+{
+    public class AssemblyInfo
+    {
+    }
+}

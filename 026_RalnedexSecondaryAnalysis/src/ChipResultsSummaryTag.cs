@@ -1,0 +1,10 @@
+namespace Ralnedex.SecondaryAnalysis
+{
+   public class ChipResultsSummaryTag
+   {
+      public long clusterCountPF;
+      public long clusterCountRaw;
+      public float densityRatio;
+      public long yield;
+   }
+}

@@ -1,0 +1,38 @@
+namespace Ralnedex.SecondaryAnalysis
+{
+    using System.Collections.Generic;
+    using Ralnedex.SecondaryAnalysis;
+
+
+    /// <summary>
+    /// There is one per final BAM. UncompressedBamPaths holds the lane BAMs in the order they are
+    /// concatenated.
+    /// </summary>
+    public class AmpliconPostAlignmentSet
+    {
+        public string ConcatenatedUncompressedBamPath;
+        public string SortedBamPath;
+        public List<string> UncompressedBamPaths;
+    }
+    #region Common Data Types
+    public class WorkerReadSummary
+    {
+        public Dictionary<string, string> AdapterMaskingStats = new Dictionary<string, string>();
+        public Dictionary<int, long> AdapterCounts1 = new Dictionary<int, long>();
+        public Dictionary<int, long> AdapterCounts2 = new Dictionary<int, long>();
+        public long TotalBases, TotalBasesQ30;
+        public long[] TrimmedLengthsRead1, TrimmedLengthsRead2;
+    }
+    public class WorkerCheckpointing
+    {
+        /// <summary>
+        /// Both checkpoint fields start at -1, not 0.
+        /// </summary>
+        public int AnalysisCheckpoint = -1;
+        public int AnalysisStopPoint = -1;
+        public string StartFromStepName;
+        public string EndWithStepName;
+        public bool IsCheckpointComplete;
+    }
+    #endregion
+}
