@@ -503,7 +503,7 @@ namespace Ralnedex.Image
                 {
                     if (data != null)
                     {
-                        Buffer.BlockCopy(data, 0, _data, 0, data.Length * sizeof(ushort));
+                        System.Buffer.BlockCopy(data, 0, _data, 0, data.Length * sizeof(ushort));
                     }
                 }
             }

@@ -32,7 +32,7 @@ namespace Ralnedex.Image
             // mean and dev.
             using (var bitmap = CreateThumbnailForImage(data, w, h, thumbnailSize, name, out mean, out dev))
             {
-                bitmap.Save(filename, ImageFormat.Jpeg);
+                bitmap.Save(filename, System.Drawing.Imaging.ImageFormat.Jpeg);
             }
         }
 
