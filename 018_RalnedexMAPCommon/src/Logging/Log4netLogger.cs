@@ -163,10 +163,9 @@ namespace Ralnedex.MAP.Common.Logging
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Event(Guid referenceId, LoggingEventType type, string message, TimeSpan timeSpan)
         {
-            // TimeSpan.Milliseconds is only the millisecond component, in the range 0 to 999, not
-            // the total. For example, 2.5 seconds logs as "time(ms): 500".
+            // The total milliseconds are logged. For example, 2.5 seconds logs as "time(ms): 2500".
             this.logger.Info("reference: " + referenceId + " type: " + type + " message: " + message + " time(ms): "
-                             + timeSpan.Milliseconds);
+                             + timeSpan.TotalMilliseconds);
         }
 
         /// <summary>
@@ -181,7 +180,7 @@ namespace Ralnedex.MAP.Common.Logging
         public void Event(Guid referenceId, LoggingEventType type, string message, string detail, TimeSpan timeSpan)
         {
             this.logger.Info("reference: " + referenceId + " type: " + type + " message: " + message + " time(ms): "
-                             + timeSpan.Milliseconds + " detail: " + detail);
+                             + timeSpan.TotalMilliseconds + " detail: " + detail);
         }
 
         /// <summary>
@@ -198,7 +197,7 @@ namespace Ralnedex.MAP.Common.Logging
             // The message delegate is invoked exactly once while the text is built; the detail
             // label here has no space after the colon.
             this.logger.Info("reference: " + referenceId + " type: " + type + " message: " + message() + " time(ms): "
-                             + timeSpan.Milliseconds + " detail:" + detail);
+                             + timeSpan.TotalMilliseconds + " detail:" + detail);
         }
 
         /// <summary>
@@ -211,7 +210,7 @@ namespace Ralnedex.MAP.Common.Logging
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Event(LoggingEventType type, Func<string> message, string detail, TimeSpan timeSpan)
         {
-            this.logger.Info("type: " + type + " message: " + message() + " time(ms): " + timeSpan.Milliseconds + " detail: "
+            this.logger.Info("type: " + type + " message: " + message() + " time(ms): " + timeSpan.TotalMilliseconds + " detail: "
                              + detail);
         }
 

@@ -59,8 +59,8 @@ namespace Ralnedex.MAP.Common.Module
 
         /// <summary>
         /// Calling this again replaces _serviceClient without disposing the previous client. The
-        /// retry path in QueueRunFilesForCopy calls it with the default URL and service name, not
-        /// the values used earlier.
+        /// retry path in QueueRunFilesForCopy calls it again with the URL and service name used
+        /// earlier.
         /// </summary>
         public void Connect(string ucsApiUrl = "http://localhost:29644", string ucsServiceName = "UniversalCopyService")
         {
@@ -179,7 +179,7 @@ namespace Ralnedex.MAP.Common.Module
                 // once. An exception on the retry reaches the caller.
                 Log.Exception(xe);
                 //reconnect to the ucs in case it appears alive but is not.
-                this.Connect();
+                this.Connect(_baseUri, _serviceName);
                 status = CheckOutputChannels(new CheckOutputChannels { OutputChannelContracts = uploadDescriptor.OutputChannelContracts }, cancellationToken);
             }
 

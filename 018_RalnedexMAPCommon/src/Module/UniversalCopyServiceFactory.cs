@@ -38,7 +38,7 @@ namespace Ralnedex.MAP.Common.Module
 
             // The instance is built from this assembly's file path inside the given AppDomain, so
             // the returned reference is a proxy to that domain.
-            var ucs = (UniversalCopyService)appDomain.CreateInstanceFromAndUnwrap(type.Assembly.Location, type.FullName);
+            var ucs = _ucs = (UniversalCopyService)appDomain.CreateInstanceFromAndUnwrap(type.Assembly.Location, type.FullName);
 
             _sponsor = new ClientSponsor();
             // Registering with a ClientSponsor renews the remote lease, so the proxy is not

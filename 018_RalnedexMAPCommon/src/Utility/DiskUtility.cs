@@ -84,10 +84,10 @@ namespace Ralnedex.MAP.Common.Utility
             // means there is enough space.
             if (driveInfo.AvailableFreeSpace <= bytesRequired)
             {
-                // The threshold is in bytes, so any requirement above 1003 bytes is reported in
-                // whole, truncated GB. For example, 500,000,000 bytes reads "Need 0 GB" and
-                // 2,500,000,000 bytes reads "Need 2 GB".
-                if (bytesRequired > 1003L)
+                // Requirements above 1003 MB are reported in whole, truncated GB, the rest in MB.
+                // For example, 500,000,000 bytes reads "Need 500 MB" and 2,500,000,000 bytes reads
+                // "Need 2 GB".
+                if (ConvertBytesToDiskUnits(bytesRequired, DiskSizeUnits.Mb) > 1003L)
                 {
                     message = string.Format(
                        "Not enough disk space on drive {0} for analysis. Need {1} GB to complete.",
@@ -96,7 +96,6 @@ namespace Ralnedex.MAP.Common.Utility
                 }
                 else
                 {
-                    // Requirements of 1003 bytes or less always convert to 0 MB.
                     message = string.Format(
                        "Not enough disk space on drive {0} for analysis. Need {1} MB to complete.",
                         driveInfo.Name,

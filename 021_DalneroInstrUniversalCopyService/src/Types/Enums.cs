@@ -32,7 +32,9 @@ namespace Dalnero.Instr.UniversalCopyService.Contracts.Types
         [EnumMember]
         BaseSpace,
         [EnumMember]
-        FileCopy
+        FileCopy,
+        [EnumMember]
+        LocalLan
     }
 
     [DataContract]
@@ -45,7 +47,9 @@ namespace Dalnero.Instr.UniversalCopyService.Contracts.Types
         [EnumMember]
         Done,
         [EnumMember]
-        Deleting
+        Deleting,
+        [EnumMember]
+        Completed
     }
 
     /// <summary>

@@ -19,7 +19,11 @@ namespace Dalnero.Instr.UniversalCopyService.Contracts.Types
         [EnumMember]
         Signalled,
         [EnumMember]
-        OnChange
+        OnChange,
+        [EnumMember]
+        AlwaysCopy,
+        [EnumMember]
+        CopyIfNewer
     }
 
     /// <summary>
