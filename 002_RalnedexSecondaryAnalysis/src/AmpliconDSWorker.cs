@@ -12,7 +12,7 @@ using Isis.Shared.SecondaryAnalysisWorkflow;
 using ProtoBuf;
 using RunWorkflow;
 using SequencingFiles;
-using SequencingFiles.SampleSheet;
+using static SequencingFiles.SampleSheet;
 
 namespace Ralnedex.SecondaryAnalysis
 {

@@ -6,7 +6,7 @@ using Ralnedex.Common.FileSystem;
 using Ralnedex.Common.Utility;
 using Isis.Shared;
 using SequencingFiles;
-using SequencingFiles.SampleSheet;
+using static SequencingFiles.SampleSheet;
 using Path = System.IO.Path;
 
 namespace Ralnedex.SecondaryAnalysis

@@ -4,7 +4,7 @@ using System.IO;
 using Isis.Shared;
 using System.Security.Cryptography;
 using SequencingFiles;
-using SampleSheet;
+using static SequencingFiles.SampleSheet;
 
 namespace Ralnedex.SecondaryAnalysis
 {

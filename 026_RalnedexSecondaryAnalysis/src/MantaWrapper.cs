@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.IO;
 using SequencingFiles;
-using SampleSheet;
+using static SequencingFiles.SampleSheet;
 using Isis.Shared;
 
 namespace Ralnedex.SecondaryAnalysis

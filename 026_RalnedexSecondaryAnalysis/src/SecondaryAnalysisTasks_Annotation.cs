@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Isis.Shared;
 using SequencingFiles;
-using SampleSheet;
+using static SequencingFiles.SampleSheet;
 
 namespace Ralnedex.SecondaryAnalysis
 {

@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Isis.Shared;
 using SequencingFiles;
-using SequencingFiles.SampleSheet;
+using static SequencingFiles.SampleSheet;
 
 namespace Ralnedex.SecondaryAnalysis
 {

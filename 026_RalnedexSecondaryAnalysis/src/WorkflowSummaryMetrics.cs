@@ -7,7 +7,7 @@ using System.Linq;
 using System.IO;
 using System;
 using System.Reflection;
-using SequencingFiles.SampleSheet;
+using static SequencingFiles.SampleSheet;
 
 namespace Ralnedex.SecondaryAnalysis
 {
