@@ -38,10 +38,8 @@ namespace System.ServiceProcess
                 {
                     using (var client = new TcpClient())
                     {
-                        var connect = client.ConnectAsync("localhost", CopyServicePort);
-                        return connect.Wait(TimeSpan.FromSeconds(1)) && client.Connected
-                            ? ServiceControllerStatus.Running
-                            : ServiceControllerStatus.Stopped;
+                        client.Connect("localhost", CopyServicePort);
+                        return client.Connected ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
                     }
                 }
                 catch (Exception)

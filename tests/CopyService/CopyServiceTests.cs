@@ -106,7 +106,7 @@ namespace SecondaryAnalysis.Tests.CopyService
             }
             finally
             {
-                Directory.Delete(temp, true);
+                if (Directory.Exists(temp)) Directory.Delete(temp, true);
             }
         }
 
@@ -134,7 +134,7 @@ namespace SecondaryAnalysis.Tests.CopyService
             }
             finally
             {
-                Directory.Delete(temp, true);
+                if (Directory.Exists(temp)) Directory.Delete(temp, true);
             }
         }
     }
