@@ -2,9 +2,10 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using Isis.Shared;
+using Ralnedex.SecondaryAnalysis;
 using Xunit;
 
-namespace SecondaryAnalysis.Tests.IsisShared
+namespace SecondaryAnalysis.Tests.Plotting
 {
     public class PlotTests
     {

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Linq;
 
-namespace Isis.Shared
+namespace Ralnedex.SecondaryAnalysis
 {
     /// <summary>
     /// An x/y chart drawn with GDI+: a title, two labelled axes with ticks, optional grid lines,
