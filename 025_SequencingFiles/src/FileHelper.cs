@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Security.Cryptography;
 
 namespace SequencingFiles
@@ -41,22 +40,13 @@ namespace SequencingFiles
         }
 
         /// <summary>
-        /// A gzipped base calls file: one gzip member (a tile's .bcl.gz), or BGZF members (a lane
-        /// file), told apart by the extra field that BGZF members carry. clusterCount as for
-        /// LoadCallsAndScores.
+        /// A gzipped base calls file: one gzip member (a tile's .bcl.gz) or BGZF members (a lane
+        /// file). clusterCount as for LoadCallsAndScores.
         /// </summary>
         public static byte[][] LoadCompressedCallsAndScores(string path, int clusterCount)
         {
-            var header = new byte[4];
-            using (var stream = File.OpenRead(path))
-                stream.Read(header, 0, 4);
-            if ((header[3] & 4) != 0)
-            {
-                using (var reader = new BgzipReader(path))
-                    return ReadCalls(reader.Read, clusterCount, path);
-            }
-            using (var gzip = new GZipStream(File.OpenRead(path), CompressionMode.Decompress))
-                return ReadCalls(gzip.Read, clusterCount, path);
+            using (var reader = new BgzipReader(path))
+                return ReadCalls(reader.Read, clusterCount, path);
         }
 
         /// <summary>
