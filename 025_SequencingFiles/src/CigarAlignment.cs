@@ -96,6 +96,20 @@ namespace SequencingFiles
         }
 
         /// <summary>
+        /// Number of read bases the alignment covers, soft clips included.
+        /// </summary>
+        public uint GetReadSpan()
+        {
+            uint span = 0;
+            foreach (CigarOp op in this)
+            {
+                if (op.IsReadSpan())
+                    span += op.Length;
+            }
+            return span;
+        }
+
+        /// <summary>
         /// Soft-clipped bases at the start of the read (hard clips before them are passed over).
         /// </summary>
         public uint GetPrefixClip()

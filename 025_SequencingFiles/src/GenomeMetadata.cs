@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Serialization;
+using ProtoBuf;
 
 namespace SequencingFiles
 {
@@ -38,17 +39,18 @@ namespace SequencingFiles
         /// One FASTA record. FastaPath is the file that holds it; the bases start at GetFileOffset,
         /// broken into lines.
         /// </summary>
+        [ProtoContract]
         public class SequenceMetadata
         {
-            [XmlAttribute("contigName")]
+            [XmlAttribute("contigName"), ProtoMember(1)]
             public string Name;
-            [XmlAttribute("totalBases")]
+            [XmlAttribute("totalBases"), ProtoMember(2)]
             public long Length;
-            [XmlAttribute("md5")]
+            [XmlAttribute("md5"), ProtoMember(3)]
             public string Checksum;
-            [XmlAttribute("knownBases")]
+            [XmlAttribute("knownBases"), ProtoMember(4)]
             public long KnownBases;
-            [XmlAttribute("isCircular")]
+            [XmlAttribute("isCircular"), ProtoMember(5)]
             public bool IsCircular;
             [XmlAttribute("fileName")]
             public string FileName
@@ -56,12 +58,12 @@ namespace SequencingFiles
                 get { return Path.GetFileName(FastaPath); }
                 set { FastaPath = value; }
             }
-            [XmlIgnore]
+            [XmlIgnore, ProtoMember(6)]
             public string FastaPath;
             /// <summary>Assembly and species, from the genome folder's place (Species/Provider/Build/Sequence/...).</summary>
-            [XmlIgnore]
+            [XmlIgnore, ProtoMember(7)]
             public string Build;
-            [XmlIgnore]
+            [XmlIgnore, ProtoMember(8)]
             public string Species;
 
             private long _fileOffset = -1;

@@ -14,14 +14,6 @@ namespace Ralnedex.SecondaryAnalysis
     using SequencingFiles;
     using SequencingFiles.VariantCall;
 
-    internal class TargetedRnaSeqData
-    {
-        public string GeneName;
-        public string LeftExon;
-        public string RightExon;
-        public string TranscriptID;
-    }
-
     public class AmpliconWorkflow
     {
         /// <summary>

@@ -15,7 +15,7 @@ namespace Ralnedex.SecondaryAnalysis
         {
             foreach (CigarOp cop in al)
             {
-                if (!SequencingFiles.Utilities.ArrayContains(AllowedManifestCigarOps, cop.Type))
+                if (!Utilities.ArrayContains(AllowedManifestCigarOps, cop.Type))
                     throw new Exception(String.Format("ERROR: manifest target alignments do not allow cigar operation '{0}' in alignment '{1}'", cop.Type, al));
             }
         }

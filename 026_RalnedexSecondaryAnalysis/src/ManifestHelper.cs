@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Ralnedex.SecondaryAnalysis.Alignment;
 using SequencingFiles;
 using System.IO;
 using Isis.Shared;
 using System.Xml.Serialization;
-using Ralnedex.SecondaryAnalysis.Plotting;
 
 namespace Ralnedex.SecondaryAnalysis
 {

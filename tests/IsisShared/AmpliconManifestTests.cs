@@ -2,80 +2,75 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Isis.Shared;
+using System.Text;
 using ProtoBuf;
-using SequencingFiles;
+using Ralnedex.SecondaryAnalysis;
+using static global::SequencingFiles.GenomeMetadata;
 using Xunit;
 
 namespace SecondaryAnalysis.Tests.IsisShared
 {
     public class AmpliconManifestTests
     {
-        /// <summary>The part of the AlignAmplicons arguments that carries the manifest.</summary>
-        [ProtoContract]
-        public class ManifestArguments
-        {
-            [ProtoMember(2)]
-            public AmpliconManifest Manifest;
-        }
+        private const string Probes = "[Probes]\nTarget ID\tChromosome\tULSO Sequence\tDLSO Sequence\n" +
+                                      "P1\tchr1\tACGTAC\tTGCCAA\nP2\tchr1\tggatcc\tTGCATG\n";
+        private const string TargetHeader = "[Targets]\nTargetA\tTargetB\tTarget Number\tChromosome\tStart Position\tEnd Position\tProbe Strand\tSequence\tTargetAlignment\n";
 
-        private static ProbeSet Probe(string id, string ulso, string dlsoReverseComplement)
+        private static AmpliconManifest Load(string text)
         {
-            return new ProbeSet { LocusID = id, Read2Tag = ulso, Read1Tag = dlsoReverseComplement, Chromosome = "chr1" };
-        }
-
-        private static ProbeSetTarget Target(AmpliconManifest manifest, string name, ProbeSet a, ProbeSet b, int start, string sequence)
-        {
-            var target = new ProbeSetTarget
-            {
-                Name = name, Index = 1, Manifest = manifest, ProbeA = a, ProbeB = b, Chromosome = "chr1",
-                StartPosition = start, EndPosition = start + sequence.Length - 1, Sequence = sequence,
-                FullAmpliconSequence = b.Read1Tag + sequence + "GGCC",
-            };
-            a.Targets.Add(target);
-            if (a != b) b.Targets.Add(target);
-            return target;
+            return ManifestHelper.LoadTruSeqAmpliconManifest("small.txt", new MemoryStream(Encoding.ASCII.GetBytes(text)));
         }
 
         [Fact]
-        public void ManifestKeepsProbesAndTargetsLinkedInTheAlignerProcess()
+        public void TruSeqManifestLoadsLinkedAndReachesTheAlignerProcess()
         {
-            // A manifest as the TruSeq loader fills it: targets point at their probes, probes list
-            // their targets (a self-paired target once), each target points at the manifest.
-            var manifest = new AmpliconManifest { Name = "small.txt" };
-            manifest.HeaderSection.Manifest = "small";
-            ProbeSet p1 = Probe("P1", "ACGTAC", "TTGGCA"), p2 = Probe("P2", "GGATCC", "CATGCA");
-            var targets = new[]
-            {
-                Target(manifest, "P1", p1, p1, 100, "AAAAACCCCC"),
-                Target(manifest, "P1.P2.1", p1, p2, 200, "GGGGGTTTTT"),
-                Target(manifest, "P2.2", p2, p2, 300, "ACACACACAC"),
-            };
-            targets[1].ReferenceAlignment = new CigarAlignment("5M2D5M");
-            manifest.Probes = new[] { p1, p2 };
-            manifest.Targets = targets;
-            manifest.Intervals = new Dictionary<string, List<GenomicInterval>> { { "chr1", new List<GenomicInterval> { new GenomicInterval(100, 400) } } };
-            manifest.PositionMapping = new Dictionary<string, int> { { "chr1:100", 50 }, { "chr1:101", 51 } };
-            manifest.PseudogenomeLength = 300;
+            AmpliconManifest loaded = Load("[Header]\nManifest\tsmall\n" + Probes + TargetHeader +
+                "P1\tP1\t\tchr1\t100\t121\t+\tAAAAACCCCC\n" +
+                "P1\tP2\t1\tchr1\t200\t223\t-\tGGGGGTTTTT\t5M2D5M\n" +
+                "[Intervals]\nChromosome\tTarget Start\tTarget Stop\nchr1\t100\t150\nchr1\t120\t130\nchr1\t140\t200\n");
+
+            Assert.Equal("small", loaded.HeaderSection.Manifest);
+            Assert.Equal(new[] { "100-150", "151-200" }, loaded.Intervals["chr1"].Select(i => i.Start + "-" + i.End));
 
             var stream = new MemoryStream();
-            Serializer.Serialize(stream, new ManifestArguments { Manifest = manifest });
+            var chr1 = new SequenceMetadata { Name = "chr1", Length = 5000, FastaPath = "/genome/chr1.fa" };
+            Serializer.Serialize(stream, new AlignAmpliconsArguments { Manifest = loaded, Sequences = new List<SequenceMetadata> { chr1 } });
             stream.Position = 0;
-            AmpliconManifest copy = Serializer.Deserialize<ManifestArguments>(stream).Manifest;
+            var arguments = Serializer.Deserialize<AlignAmpliconsArguments>(stream);
+            AmpliconManifest copy = arguments.Manifest;
 
-            Assert.Equal("small.txt", copy.Name);
-            Assert.Equal(new[] { "P1", "P1.P2.1", "P2.2" }, copy.Targets.Select(t => t.Name));
-            Assert.Same(copy.Probes[0], copy.Targets[1].ProbeA);
-            Assert.Same(copy.Probes[1], copy.Targets[1].ProbeB);
+            Assert.Equal(new[] { "chr1", "5000", "/genome/chr1.fa" }, arguments.Sequences.SelectMany(q => new[] { q.Name, q.Length.ToString(), q.FastaPath }));
+
+            Assert.Equal(new[] { "P1", "P1.P2.1" }, copy.Targets.Select(t => t.Name));
+            ProbeSetTarget pair = copy.Targets[1];
+            Assert.Same(copy.Probes[0], pair.ProbeA);
+            Assert.Same(copy.Probes[1], pair.ProbeB);
             Assert.Equal(new[] { "P1", "P1.P2.1" }, copy.Probes[0].Targets.Select(t => t.Name));
-            Assert.Equal(new[] { "P1.P2.1", "P2.2" }, copy.Probes[1].Targets.Select(t => t.Name));
+            Assert.Same(pair, copy.Probes[1].Targets.Single());
             Assert.All(copy.Targets, t => Assert.Same(copy, t.Manifest));
-            Assert.Equal("TTGGCA", copy.Probes[0].Read1Tag);
-            Assert.Equal("5M2D5M", copy.Targets[1].ReferenceAlignment.ToString());
-            Assert.Equal(12, (int)copy.Targets[1].ReferenceAlignment.GetReferenceSpan());
+            Assert.Equal(new[] { "TTGGCA", "GGATCC" }, new[] { copy.Probes[0].Read1Tag, copy.Probes[1].Read2Tag });
+            Assert.Equal("CATGCA" + "GGGGGTTTTT" + "GTACGT", pair.FullAmpliconSequence);
+            Assert.Equal("AAAAACCCCC", pair.ReverseSequence);
+            Assert.Equal("5M2D5M", pair.ReferenceAlignment.ToString());
+            Assert.True(pair.ReverseStrand);
             Assert.Null(copy.Targets[0].ReferenceAlignment);
-            Assert.Equal(51, copy.PositionMapping["chr1:101"]);
-            Assert.Equal(300, copy.PseudogenomeLength);
-            Assert.Null(copy.Intervals);
+        }
+
+        [Fact]
+        public void TruSeqManifestRejectsInconsistentTargets()
+        {
+            string Fails(string rows)
+            {
+                return Assert.ThrowsAny<System.Exception>(() => Load(Probes + TargetHeader + rows)).Message;
+            }
+
+            Assert.Contains("target length of 9", Fails("P1\tP2\t1\tchr1\t200\t222\t+\tGGGGGTTTTT\t5M2D4M\n"));
+            Assert.Contains("don't match sequence length", Fails("P1\tP1\t\tchr1\t100\t125\t+\tAAAAACCCCC\n"));
+            Assert.Contains("cigar operation 'I'", Fails("P1\tP1\t\tchr1\t100\t121\t+\tAAAAACCCCC\t5M1I4M\n"));
+            Assert.Contains("P3 present in [Targets]", Fails("P1\tP3\t1\tchr1\t100\t121\t+\tAAAAACCCCC\n"));
+            Assert.Contains("is duplicated", Fails("P2\tP2\t2\tchr1\t1\t22\t+\tAAAAACCCCC\nP2\tP2\t2\tchr1\t1\t22\t+\tAAAAACCCCC\n"));
+            Assert.Contains("Missing column header DLSO Sequence",
+                Assert.ThrowsAny<System.Exception>(() => Load("[Probes]\nTarget ID\tULSO Sequence\nP1\tACGT\n")).Message);
         }
 
         [Fact]
@@ -87,7 +82,7 @@ namespace SecondaryAnalysis.Tests.IsisShared
                           "r3\tchr3\tfive\t600\t0\t0\tcore\n" +
                           "r4\tchr4\t10\t90\t\t\tcore\n";
             var errors = new List<string>();
-            var manifest = new NexteraManifest(new MemoryStream(System.Text.Encoding.ASCII.GetBytes(text)), "enrich.txt",
+            var manifest = new NexteraManifest(new MemoryStream(Encoding.ASCII.GetBytes(text)), "enrich.txt",
                 new HashSet<string> { "backbone" }, errors.Add);
 
             Assert.Equal(new[] { "chr1", "chr4" }, manifest.Regions.Select(r => r.Chromosome));
@@ -99,7 +94,7 @@ namespace SecondaryAnalysis.Tests.IsisShared
 
             string noEnd = "[Regions]\nChromosome\tStart\n";
             Assert.Throws<System.ApplicationException>(() => new NexteraManifest(
-                new MemoryStream(System.Text.Encoding.ASCII.GetBytes(noEnd)), "bad.txt", null, null));
+                new MemoryStream(Encoding.ASCII.GetBytes(noEnd)), "bad.txt", null, null));
         }
     }
 }
