@@ -86,13 +86,7 @@ namespace SequencingFiles
         /// </summary>
         public uint GetReferenceSpan()
         {
-            uint span = 0;
-            foreach (CigarOp op in this)
-            {
-                if (op.IsReferenceSpan())
-                    span += op.Length;
-            }
-            return span;
+            return GetSpan(true);
         }
 
         /// <summary>
@@ -100,10 +94,15 @@ namespace SequencingFiles
         /// </summary>
         public uint GetReadSpan()
         {
+            return GetSpan(false);
+        }
+
+        private uint GetSpan(bool onReference)
+        {
             uint span = 0;
             foreach (CigarOp op in this)
             {
-                if (op.IsReadSpan())
+                if (onReference ? op.IsReferenceSpan() : op.IsReadSpan())
                     span += op.Length;
             }
             return span;
