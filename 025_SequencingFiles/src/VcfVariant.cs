@@ -10,8 +10,8 @@ namespace SequencingFiles
     /// Kinds of variant. For one allele against the reference (VcfVariant.GetVariantType, VarType1,
     /// VarType2): NORef (the reference itself or no allele), SNP, MNV, Insertion, Deletion and
     /// Complex (symbolic alleles such as &lt;DEL&gt;). For a whole record (VcfVariant.VarType):
-    /// none (no allele called), NORef (reference call), SNV, MNV or Indel. The lower-case names
-    /// are compared against by VCFPostProcessor but never assigned by VcfVariant.
+    /// none (no allele called), NORef (reference call), SNV, MNV or Indel. VcfVariant assigns none
+    /// of the lower-case names.
     /// </summary>
     public enum VariantType
     {
@@ -58,6 +58,7 @@ namespace SequencingFiles
         public double Quality
         {
             get { return _quality; }
+            set { _quality = value; }
         }
 
         /// <summary>

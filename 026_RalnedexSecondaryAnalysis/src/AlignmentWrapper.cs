@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Ralnedex.Common;
-using Ralnedex.SecondaryAnalysis.ReadMapping;
 using Isis.Shared;
 using SequencingFiles;
 

@@ -7,12 +7,9 @@ namespace Ralnedex.SecondaryAnalysis
     using System.Text;
     using System.Text.RegularExpressions;
     using Ralnedex.Common;
-    using Ralnedex.Common.FileSystem;
-    using Ralnedex.SecondaryAnalysis.MessagePassing;
     using Isis.Shared;
     using ProtoBuf;
     using SequencingFiles;
-    using SequencingFiles.VariantCall;
 
     public class AmpliconWorkflow
     {

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Ralnedex.Common.FileSystem;
-using Ralnedex.Common.Utility;
 using Isis.Shared;
 using SequencingFiles;
 using static SequencingFiles.SampleSheet;

@@ -10,19 +10,13 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
-using Ralnedex.SecondaryAnalysis.ReadMapping;
-using Ralnedex.SecondaryAnalysis.Statistics;
 using Ralnedex.SecondaryAnalysis.VariantCalling;
 using Isis.Shared;
-using Isis.SecondaryAnalysis.DemultiplexFastqGeneration;
-using Ralnedex.SecondaryAnalysis.VariantCalling.GeneticVariantAnnotation.UnifiedModelVariantAnnotation;
-using Ralnedex.SecondaryAnalysis.VariantCalling.GeneticVariantAnnotation;
 using Newtonsoft.Json;
 using RunWorkflow;
 using SequencingFiles;
 using ProtoBuf;
 using AnnotateVariants;
-using Ralnedex.SecondaryAnalysis.VariantCalling.VariantCallerPostProcessing;
 
 
 
@@ -69,8 +63,6 @@ namespace Ralnedex.SecondaryAnalysis
             public static readonly string Reporting = "Report generation";
             public static readonly string Variants = "Variant analysis";
         }
-
-        public delegate void HandleThreadExceptionDelegate(Exception e);
 
         private class DemuxJobInfo
         {

@@ -44,7 +44,7 @@ namespace Ralnedex.SecondaryAnalysis
             if (!Directory.Exists(_LogFolder))
                 Directory.CreateDirectory(_LogFolder);
 
-            Utilities.GetAssemblyFolder(typeof (BwaAlnWrapper));
+            Utilities.GetAssemblyFolder(typeof(BwaAlnWrapperLowMemory));
             _bwaExecutable = Utilities.GetExecutablePath("bwa-0.6.1", customPaths);
             _markDuplicatesExecutable = Utilities.GetExecutablePath("MarkDuplicates", customPaths);
             _samtoolsExecutable = Utilities.GetExecutablePath("samtools", customPaths);

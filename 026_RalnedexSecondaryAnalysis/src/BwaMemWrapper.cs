@@ -5,9 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using Ralnedex.Apps;
 using Ralnedex.Common;
-using Ralnedex.Common.FileSystem;
 using Ralnedex.SecondaryAnalysis.VariantCalling;
 using Isis.Shared;
 

@@ -5,8 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Ralnedex.Common;
-using Ralnedex.Common.FileSystem;
-using Ralnedex.SecondaryAnalysis.RunFiles;
 using SequencingFiles;
 
 namespace Ralnedex.SecondaryAnalysis

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using Ralnedex.Common;
-using Ralnedex.SecondaryAnalysis.OutputQC;
 
 using Isis.Shared;
 using ProtoBuf;

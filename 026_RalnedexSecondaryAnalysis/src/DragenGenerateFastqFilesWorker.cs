@@ -1,5 +1,4 @@
 using Ralnedex.Common;
-using Illuminus.Base.FormatConversion;
 using Isis.Shared;
 using SequencingFiles;
 using System;

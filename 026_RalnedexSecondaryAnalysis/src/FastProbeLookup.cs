@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Ralnedex.Common;
-using Ralnedex.Common.FileSystem;
 using Isis.Shared;
 using SequencingFiles;
 

@@ -5,6 +5,7 @@ using System.IO;
 using Ralnedex.Common;
 using ProtoBuf;
 using SequencingFiles;
+using Isis.Shared;
 using BamAlignment = SequencingFiles.BamAlignment;
 
 namespace Ralnedex.SecondaryAnalysis

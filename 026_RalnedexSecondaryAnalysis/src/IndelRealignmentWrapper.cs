@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using Ralnedex.Common.FileSystem;
-using RalnedexBeadArrayFiles;
 using Isis.Shared;
 using SequencingFiles;
 

@@ -46,7 +46,7 @@ namespace Ralnedex.SecondaryAnalysis
                 try
                 {
                     // Build up the annotation executable path and make sure it's getting found.
-                    string workerPath = Utilities.GetAssemblyFolder(typeof(BwaAlnWrapper));
+                    string workerPath = Utilities.GetAssemblyFolder(typeof(BwaAlnWrapperLowMemory));
                     string annotationPath = Path.Combine(workerPath, "Annotate.exe");
                     if (!File.Exists(annotationPath))
                         throw new Exception(String.Format("Unable to annotate - annotation client not found at {0}", annotationPath));

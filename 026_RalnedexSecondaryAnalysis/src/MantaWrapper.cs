@@ -206,7 +206,7 @@ namespace Ralnedex.SecondaryAnalysis
         {
             List<UnitOfWork> jobs = new List<UnitOfWork>();
 
-            string executableFolder = Utilities.GetAssemblyFolder(typeof(BwaAlnWrapper));
+            string executableFolder = Utilities.GetAssemblyFolder(typeof(BwaAlnWrapperLowMemory));
             string root = Path.Combine(executableFolder, "Manta");
             string inputPath = IsisFilePaths.GetBamPathFromSampleNumber(sampleIndex + 1, AnalysisInfo.AlignmentFolder);
             // With no BAM for this sample, setup is skipped, so the run step reports the missing

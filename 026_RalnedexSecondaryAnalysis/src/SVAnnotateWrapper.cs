@@ -1,5 +1,4 @@
-using Ralnedex.SecondaryAnalysis.ErrorHandling;
-using SVAnnotate;
+using SequencingFiles;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -33,7 +32,7 @@ namespace Ralnedex.SecondaryAnalysis
             log(">>>SVAnnotateWrapper start...");
             try
             {
-                string assemblyFolder = Utilities.GetAssemblyFolder(typeof(BwaAlnWrapper));
+                string assemblyFolder = Utilities.GetAssemblyFolder(typeof(BwaAlnWrapperLowMemory));
                 string SVAnnotateExecutable = Path.Combine(assemblyFolder, "SVAnnotate.exe");
                 if (!File.Exists(SVAnnotateExecutable)) throw new Exception(string.Format("Unable to annotate - SVAnnotate.exe not found at {0}", SVAnnotateExecutable));
                 // An empty source defaults to refseq here. GetGenesPath also maps null to refseq.

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Ralnedex.Common;
-using Ralnedex.SecondaryAnalysis.Variants;
 using Isis.Shared;
 using ProtoBuf;
 using SequencingFiles;

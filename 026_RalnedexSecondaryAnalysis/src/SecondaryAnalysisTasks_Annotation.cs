@@ -89,7 +89,7 @@ namespace Ralnedex.SecondaryAnalysis
                 try
                 {
                     // Build up the IAS client executable path and make sure it's getting found.
-                    string workerPath = Utilities.GetAssemblyFolder(typeof (BwaAlnWrapper));
+                    string workerPath = Utilities.GetAssemblyFolder(typeof(BwaAlnWrapperLowMemory));
                     string IASPath = Path.Combine(workerPath, "AnnotateVCF.exe");
                     if (!File.Exists(IASPath))
                         throw new Exception(String.Format("Unable to annotate - annotation client not found at {0}", IASPath));

@@ -10,8 +10,6 @@ using System.Xml;
 using System.Xml.Xsl;
 using System.Security.Permissions;
 using Ralnedex.Common;
-using SecondaryAnalysis;
-using SecondaryAnalysis.Flowcell;
 using InterOp.Model;
 using InterOp.Model.Metrics;
 using AnnotateVariants;

@@ -409,7 +409,7 @@ namespace Ralnedex.SecondaryAnalysis
             // IndelRepeatLength is not written in that case.
             if (CurrentChromosomeReferenceBases == null)
                 return 0;
-            if (!(Variant.VarType == VariantType.deletion || Variant.VarType == VariantType.insertion || Variant.VarType == VariantType.deletion_block))
+            if (Variant.VarType != VariantType.Indel)
                 return 0;
 
             // ReferencePosition is 1-based. The upstream window covers up to 50 bases before the
@@ -477,7 +477,7 @@ namespace Ralnedex.SecondaryAnalysis
             int currentPos = upstreamFlankingBases.Length;
             string impliedRepeatUnit = variantAllele;
             //for insertions, the repeat unit is the inserted bases
-            if (Variant.VarType == VariantType.insertion)
+            if (VcfVariant.GetVariantType(Variant.ReferenceAllele, variantAllele) == VariantType.Insertion)
             {
                 // The leading anchor base is dropped: inserting "ACAC" after "A" gives the unit
                 // "CAC".
@@ -485,7 +485,7 @@ namespace Ralnedex.SecondaryAnalysis
                 currentPos++;
             }
             //for deletions, the repeat unit is similar to the repeat segment deleted
-            if (Variant.VarType == VariantType.deletion)
+            if (VcfVariant.GetVariantType(Variant.ReferenceAllele, variantAllele) == VariantType.Deletion)
             {
                 impliedRepeatUnit = Variant.ReferenceAllele.Substring(1);
                 currentPos++;

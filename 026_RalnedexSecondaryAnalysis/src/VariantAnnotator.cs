@@ -233,9 +233,9 @@ namespace Ralnedex.SecondaryAnalysis
       string dbSNPPath = sources.DbSnpAnnotationsPath;
       string dbSnpIndexPath = string.Format("{0}.idx", dbSNPPath);
 
-      if(!File.Exists(dbSnpIndexPath)) DbSnpIndex.CreateIndex(dbSNPPath, dbSnpIndexPath);
+      if(!File.Exists(dbSnpIndexPath)) DbSNPIndex.CreateIndex(dbSNPPath, dbSnpIndexPath);
 
-      DbSnpIndex dbSnpIndex = new DbSnpIndex(dbSnpIndexPath);
+      DbSNPIndex dbSnpIndex = new DbSNPIndex(dbSnpIndexPath);
       // A chromosome absent from the index leaves the dbSNP trees empty, so its variants get no
       // rsIDs.
       if (!dbSnpIndex.GetOffset(chromosome, ref offset)) return;

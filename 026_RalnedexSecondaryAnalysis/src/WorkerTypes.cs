@@ -14,6 +14,18 @@ namespace Ralnedex.SecondaryAnalysis
         public string SortedBamPath;
         public List<string> UncompressedBamPaths;
     }
+    /// <summary>
+    /// There is one per final BAM of the BWA and Isaac aligners: the sorted BAMs that are merged
+    /// into MergedBamPath, which becomes FinalBamPath, aligned against ReferencePath.
+    /// </summary>
+    public class PostAlignmentSet
+    {
+        public List<string> SortedBamPaths = new List<string>();
+        public string MergedBamPath;
+        public string FinalBamPath;
+        public string ReferencePath;
+        public bool IsPairedEnd;
+    }
     #region Common Data Types
     public class WorkerReadSummary
     {

@@ -105,7 +105,7 @@ namespace Ralnedex.SecondaryAnalysis.CustomAmpliconCFTRMode
         /// A trailing ".1" version suffix on either name is ignored, so "X.1" matches "X". When
         /// both names carry the suffix, they must match exactly.
         /// </summary>
-        public static bool IsTargetNameMatch(string a, string b)
+        public static bool IsTargetNameMatch(this string a, string b)
         {
             // Handle .1 version numbers for NG non-custom amplicons
             if (a.EndsWith(".1"))

@@ -1,5 +1,4 @@
 using Ralnedex.SecondaryAnalysis.VariantCalling;
-using Ralnedex.SecondaryAnalysis.ReportOutput;
 using SequencingFiles;
 using SequencingFiles.VCFUtil;
 using System;
@@ -80,7 +79,7 @@ namespace Ralnedex.SecondaryAnalysis.CustomAmpliconCFTRMode
                     var targetName = TagUtils.GetStringTag(al.TagData, "XN");
 
 					// Get PolyTG+PolyT information from appropriate amplicon only
-                    if (targetName.IsTargetNameMatch(CFTRPolyTGPolyTTest.AmpliconPolyTG)) 
+                    if (targetName.IsTargetNameMatch(CFTRData.PolyTGTestTargetName)) 
 						pgt.ProcessRead(al);
 
 					// Process reads that could support deletions.

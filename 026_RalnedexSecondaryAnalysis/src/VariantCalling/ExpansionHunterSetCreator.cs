@@ -4,7 +4,7 @@ using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using Isis.Shared;
-using Isis.Shared.SecondaryAnalysisWorkflow;
+using static Isis.Shared.SecondaryAnalysisWorkflow;
 using SequencingFiles;
 
 namespace Ralnedex.SecondaryAnalysis.VariantCalling

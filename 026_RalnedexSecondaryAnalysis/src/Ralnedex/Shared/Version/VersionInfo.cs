@@ -1,5 +1,4 @@
 using System;
-using Ralnedex.Common.FileSystem;
 using Newtonsoft.Json;
 
 namespace Ralnedex.Shared.Version

@@ -1,0 +1,39 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Isis.Shared;
+using Ralnedex.SecondaryAnalysis;
+using SequencingFiles;
+using Xunit;
+
+namespace SecondaryAnalysis.Tests.Analysis
+{
+    public class VcfPostProcessingTests
+    {
+        [Fact]
+        public void IndelsInLongHomopolymersGetTheRepeatFilterAndOthersPass()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "postprocess-" + Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            // chr1: ACGTC, twelve A (6-17), then no repeat longer than two.
+            File.WriteAllText(Path.Combine(folder, "genome.fa"), ">chr1\nACGTC" + new string('A', 12) + "GCTAGCATCGGATCCTGACTGCATG\n");
+            var genome = SequenceUtilities.GetGenomeMetadata(new[] { folder }, null, false, false, false)[0];
+            var input = Path.Combine(folder, "S1.raw.vcf");
+            File.WriteAllLines(input, new[]
+            {
+                "##fileformat=VCFv4.1",
+                "#CHROM\tPOS\tID\tREF\tALT\tQUAL\tFILTER\tINFO\tFORMAT\tS1",
+                "chr1\t5\t.\tCA\tC\t60\tPASS\tDP=40\tGT:GQ\t0/1:60",
+                "chr1\t19\t.\tC\tCTT\t60\tPASS\tDP=40\tGT:GQ\t0/1:60",
+                "chr1\t22\t.\tG\tT\t60\tPASS\tDP=40\tGT:GQ\t0/1:60"
+            });
+            var output = Path.Combine(folder, "S1.vcf");
+            var filters = new VariantCallingFilterSettings { IndelRepeatFilterCutoff = 8 };
+
+            VCFPostProcessor.PostProcessVCFFiles(new List<string> { input }, new List<string> { output }, genome, filters);
+
+            var records = File.ReadAllLines(output).Where(l => !l.StartsWith("#")).Select(l => l.Split('\t')).ToList();
+            Assert.Equal(new[] { "R8", "PASS", "PASS" }, records.Select(r => r[6]));
+        }
+    }
+}
