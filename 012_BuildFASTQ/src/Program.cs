@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Ralnedex.SecondaryAnalysis;
-using Ralnedex.SecondaryAnalysis.ReadWriters;
 using ProtoBuf;
 using SequencingFiles;
 

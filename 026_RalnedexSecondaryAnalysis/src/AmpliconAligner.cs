@@ -1002,12 +1002,11 @@ namespace Ralnedex.SecondaryAnalysis
                     }
 
                     alignments.Add(res);
-                    // Keeps at most MaximumReportedAlignments entries by sorting and trimming once
-                    // the list grows one past the cap. The order of the kept entries depends on
-                    // the BamAmpliconAlignment sort order.
+                    // Keeps the MaximumReportedAlignments best-scoring entries by sorting from the
+                    // highest score down and trimming once the list grows one past the cap.
                     if (alignments.Count > MaximumReportedAlignments)
                     {
-                        alignments.Sort();
+                        alignments.Sort((x, y) => y.CompareTo(x));
                         alignments.RemoveRange(MaximumReportedAlignments, alignments.Count - MaximumReportedAlignments);
                     }
                 }

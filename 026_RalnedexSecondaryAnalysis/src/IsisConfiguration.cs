@@ -51,8 +51,8 @@ namespace Ralnedex.SecondaryAnalysis
         public int MinimumAlignReadLength = 32;
 
         // Aligners
-        public int AmpliconAlignerMaxDistance = 0;
-        public int AmpliconAlignerMaxShortReadDistance = 0;
+        public double AmpliconAlignerMaxDistance = 0.04;
+        public double AmpliconAlignerMaxShortReadDistance = 0.1;
         public int MaximumMegabasesIsaacIndex = 4000;
         public int IsaacMemoryLimitFudgeFactor = 4;
         public int GATKDownsampleDepth = 0;
