@@ -874,9 +874,8 @@ namespace Annotate
                     case "RefSeq":
                     case "Ensembl":
                         // Only the group matching the configured transcript source is used; the
-                        // compare is case-sensitive, so a source given as "refseq" matches neither
-                        // "RefSeq" nor "Ensembl".
-                        if( group.Key != Parameters.TranscriptSource ) break;
+                        // source is given in any case ("refseq" by default).
+                        if( !group.Key.Equals( Parameters.TranscriptSource, StringComparison.OrdinalIgnoreCase ) ) break;
                         ProcessTranscriptGroup(group.Value, tags, annotation, GeneIDs, ref annotationCounterT, out sortedGroup);
                         break;
 
