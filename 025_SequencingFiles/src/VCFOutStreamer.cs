@@ -6,7 +6,7 @@ using System.Linq;
 namespace SequencingFiles.VCFUtil
 {
     /// <summary>
-    /// One VCF record to write: position (1-based), reference, ALT alleles, FILTER values, INFO
+    /// One VCF record to write: position (1-based), reference, QUAL, ALT alleles, FILTER values, INFO
     /// fields and FORMAT values for one sample, each kept in the order added.
     /// </summary>
     public class VCFLocus : IComparable<VCFLocus>
@@ -14,6 +14,7 @@ namespace SequencingFiles.VCFUtil
         public string ChromName;
         public uint Pos;
         public string Ref;
+        public string Qual = ".";
         public List<string> Alt = new List<string>();
         public List<string> Filter = new List<string>();
         internal readonly List<KeyValuePair<string, string>> Info = new List<KeyValuePair<string, string>>();
@@ -43,7 +44,7 @@ namespace SequencingFiles.VCFUtil
         public override string ToString()
         {
             string info = Info.Count == 0 ? "." : string.Join(";", Info.Select(kv => kv.Value == null ? kv.Key : kv.Key + "=" + kv.Value));
-            return string.Join("\t", ChromName, Pos, ".", Ref, Alt.Count == 0 ? "." : string.Join(",", Alt), ".",
+            return string.Join("\t", ChromName, Pos, ".", Ref, Alt.Count == 0 ? "." : string.Join(",", Alt), Qual,
                 Filter.Count == 0 ? "PASS" : string.Join(";", Filter), info,
                 string.Join(":", SampleValues.Select(kv => kv.Key)), string.Join(":", SampleValues.Select(kv => kv.Value)));
         }
