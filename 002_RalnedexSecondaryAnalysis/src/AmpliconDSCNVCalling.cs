@@ -5,9 +5,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using StatisticsAnalysis;
+using static Ralnedex.SecondaryAnalysis.StatisticsAnalysis;
 using Ralnedex.NumericalAnalysis;
-using Isis.Shared.SecondaryAnalysisWorkflow;
+using static Isis.Shared.SecondaryAnalysisWorkflow;
 using Ralnedex.Common;
 
 namespace Ralnedex.SecondaryAnalysis

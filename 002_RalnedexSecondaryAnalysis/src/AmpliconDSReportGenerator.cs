@@ -1,6 +1,4 @@
-using Ralnedex.SecondaryAnalysis.kernel;
-using static Ralnedex.SecondaryAnalysis.kernel.AmpliconDSSummaryMetrics;
-using Isis.Shared.ReportGenerator;
+using static Ralnedex.SecondaryAnalysis.AmpliconDSSummaryMetrics;
 using SequencingFiles;
 using System;
 using System.Collections.Generic;

@@ -8,7 +8,7 @@ using System.Reflection;
 using System.Text;
 using CallSomaticVariants;
 using Isis.Shared;
-using Isis.Shared.SecondaryAnalysisWorkflow;
+using static Isis.Shared.SecondaryAnalysisWorkflow;
 using ProtoBuf;
 using RunWorkflow;
 using SequencingFiles;
@@ -207,7 +207,7 @@ namespace Ralnedex.SecondaryAnalysis
         protected override void PerformAnalysis(string alignmentFolder)
         {
             SecondaryAnalysisWorkflow workflow = RunJob.Workflow;
-            var manifests = LoadAmpliconManifests(warnBAMA: false);
+            var manifests = LoadAmpliconManifests(useRiddlerManifest: false);
 
             var manifestsBySample = ManifestHelper.GetAmpliconManifestsBySample(manifests, Sheet);
 
@@ -276,7 +276,7 @@ namespace Ralnedex.SecondaryAnalysis
                 };
                 align.StitchReads = RunJob.Workflow.AmpliconSettings.StitchReads;
                 // Duplicate marking is turned off for amplicon reads.
-                align.Align(dupMark: false);
+                align.Align(storeTargetHits: false);
 
                 // Send BAMs back to BSSH (for CNV analysis)
                 QueueBAMFilesForCopy(AnalysisInfo.AlignmentFolder, RunJob.CopyQueueFolder);
@@ -313,8 +313,8 @@ namespace Ralnedex.SecondaryAnalysis
                     {
                         // Annotation runs twice over the combined results, once without and once
                         // with complex deletions.
-                        AnnotateSampleVCFFiles(usingCombinedResults: true, includingComplexDeletions: false);
-                        AnnotateSampleVCFFiles(usingCombinedResults: true, includingComplexDeletions: true);
+                        AnnotateSampleVCFFiles(UsePairedSamples: true, isGenomeVCF: false);
+                        AnnotateSampleVCFFiles(UsePairedSamples: true, isGenomeVCF: true);
                     }
                     catch (Exception e)
                     {
@@ -508,9 +508,9 @@ namespace Ralnedex.SecondaryAnalysis
             var settings = RunJob.Workflow.WorkflowSettings.VarCallerSettings;
 
             // TST-851
-            if (!File.Exists(VcfPathA) && UserSuppliedCheckPoint == (int)Checkpointing.AnalysisCheckpointEnum.VariantAnalysis)
+            if (!File.Exists(VcfPathA) && UserSuppliedCheckPoint == (int)WorkerCheckpointing.AnalysisCheckpointEnum.VariantAnalysis)
                 File.Copy(VcfPathALogSrc, VcfPathA, overwrite: true);
-            if (!File.Exists(VcfPathB) && UserSuppliedCheckPoint == (int)Checkpointing.AnalysisCheckpointEnum.VariantAnalysis)
+            if (!File.Exists(VcfPathB) && UserSuppliedCheckPoint == (int)WorkerCheckpointing.AnalysisCheckpointEnum.VariantAnalysis)
                 File.Copy(VcfPathBLogSrc, VcfPathB, overwrite: true);
 
             CombineVCF.CombineProbePoolVcfFiles(SampleName, CombinedVcfPath, VcfPathA, VcfPathB, settings, DefaultCSVParams, OnError, OnLog);
@@ -569,7 +569,7 @@ namespace Ralnedex.SecondaryAnalysis
             {
                 throw new ApplicationException(
                     string.Format("ERROR: Variant caller {0} not supported with the {1} workflow.",
-                                  RunJob.Workflow.WorkflowSettings.VariantCaller, StatisticsSomaWorker.WorkflowName));
+                                  RunJob.Workflow.WorkflowSettings.VariantCaller, GetWorkflowName()));
             }
         }
 

@@ -463,8 +463,8 @@ namespace Ralnedex.SecondaryAnalysis
                 stats.Samples[i].SampleCoverageByRead[0] = coverage[i][1].GetCoverageStats();
 
                 string filename = string.Format("s_G1.{0}.Manifest.R1", i + 1);
-                coverage[i][1].GenerateCoveragePlot(filename, TheAnalysisInfo.AlignmentFolder, ref stats.Samples[i].CoveragePlotPath[0]);
-                coverage[i][1].GenerateErrorCoveragePlot(filename, TheAnalysisInfo.AlignmentFolder, ref stats.Samples[i].ErrorCoveragePlotPath[0]);
+                coverage[i][1].GenerateCoveragePlot(filename, TheAnalysisInfo.AlignmentFolder, out stats.Samples[i].CoveragePlotPath[0]);
+                coverage[i][1].GenerateErrorCoveragePlot(filename, TheAnalysisInfo.AlignmentFolder, out stats.Samples[i].ErrorCoveragePlotPath[0]);
 
                 // Read 2 coverage and plots are produced only when two reads are reported.
                 if (TheAnalysisInfo.ReportAlignReadNumbers.Count > 1)
@@ -472,8 +472,8 @@ namespace Ralnedex.SecondaryAnalysis
                     stats.Samples[i].SampleCoverageByRead[1] = coverage[i][2].GetCoverageStats();
 
                     filename = string.Format("s_G1.{0}.Manifest.R2", i + 1);
-                    coverage[i][2].GenerateCoveragePlot(filename, TheAnalysisInfo.AlignmentFolder, ref stats.Samples[i].CoveragePlotPath[1]);
-                    coverage[i][2].GenerateErrorCoveragePlot(filename, TheAnalysisInfo.AlignmentFolder, ref stats.Samples[i].ErrorCoveragePlotPath[1]);
+                    coverage[i][2].GenerateCoveragePlot(filename, TheAnalysisInfo.AlignmentFolder, out stats.Samples[i].CoveragePlotPath[1]);
+                    coverage[i][2].GenerateErrorCoveragePlot(filename, TheAnalysisInfo.AlignmentFolder, out stats.Samples[i].ErrorCoveragePlotPath[1]);
                 }
             }
 

@@ -251,15 +251,15 @@ namespace Ralnedex.SecondaryAnalysis
                 }
                 // sort job
                 string sortedBamPath = postAlignmentSet.SortedBamPath;
-                // This sort form takes an output prefix rather than a file name, so the extension
-                // is stripped.
+                // samtools sort writes the sorted BAM named by -o; the path without its extension
+                // is the prefix of its temporary files (-T).
                 string sortPrefix = FileCommon.GetPathWithoutExtension(sortedBamPath);
                 var sortJob = new UnitOfWork
                 {
                     ExecutablePath = _samtoolsExecutable,
                     LoggingFolder = _logFolder,
                     LoggingStub = Path.GetFileName(sortedBamPath),
-                    CommandLine = string.Format("sort -@ {0} \"{1}\" \"{2}\"", _numProcessorCores, postAlignmentSet.ConcatenatedUncompressedBamPath, sortPrefix)
+                    CommandLine = string.Format("sort -@ {0} -T \"{2}\" -o \"{3}\" \"{1}\"", _numProcessorCores, postAlignmentSet.ConcatenatedUncompressedBamPath, sortPrefix, sortedBamPath)
                 };
                 _sortBamJobs.Add(sortJob);
 

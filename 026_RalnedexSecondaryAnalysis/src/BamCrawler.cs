@@ -300,6 +300,7 @@ namespace Ralnedex.SecondaryAnalysis
                         tileKey = string.Format("{0} {1} {2}", barcodeIndex, nameParts[1], nameParts[2]);
                     }
                     break;
+                case SupportedAligners.Isaac:
                 case SupportedAligners.CONTRAIL:
                 case SupportedAligners.HYBRID:
                     if (nameParts.Length > 4)

@@ -33,7 +33,7 @@ namespace Ralnedex.SecondaryAnalysis
         public float ClusterGigabytesPerSlot = 4.0f;
         public int ClusterMinNumCoresOnNode = 1;
         public float MaximumGigabytesPerProcess = 16.0f;
-        public int FastqProcessCount = -1;
+        public int FastqProcessCount = 0;
         public int BamSummaryThreads = 0;
         public string BamSummaryMethod = null;
         public bool EnableBamStatsByProcess = true;

@@ -87,7 +87,8 @@ namespace Ralnedex.SecondaryAnalysis
                 case "bwa": GetVersionBwa(); break;
                 case "isaac": GetVersionIsaac(); break;
                 case "gatk": GetVersionGatk(); break;
-                case "somatic": GetVersionSomaticVariantCaller(); break;
+                case "somatic":
+                case "somaticvariantcaller": GetVersionSomaticVariantCaller(); break;
                 case "starling": GetVersionStarling(); break;
                 case "samtools": GetVersionSamtools(); break;
                 case "markduplicates": GetVersionMarkDuplicates(); break;

@@ -316,6 +316,17 @@ namespace Ralnedex.SecondaryAnalysis
         }
 
         /// <summary>
+        /// The bases of the first sequence of a FASTA file.
+        /// </summary>
+        public static string LoadFASTA(string path)
+        {
+            var bases = new StringBuilder();
+            foreach (var line in File.ReadLines(path).SkipWhile(l => l.StartsWith(">")).TakeWhile(l => !l.StartsWith(">")))
+                bases.Append(line.Trim());
+            return bases.ToString();
+        }
+
+        /// <summary>
         /// Reads a tile's _pos.txt: one cluster a line, its X and Y separated by white space.
         /// </summary>
         public static FloatPoint[] LoadPosFile(string path)

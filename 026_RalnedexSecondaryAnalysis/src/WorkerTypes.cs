@@ -45,6 +45,18 @@ namespace Ralnedex.SecondaryAnalysis
         public string StartFromStepName;
         public string EndWithStepName;
         public bool IsCheckpointComplete;
+
+        /// <summary>
+        /// Checkpoints (the number of steps completed) after the first steps of the amplicon
+        /// workflow: demultiplexing, FASTQ generation, alignment and per-sample variant calling.
+        /// </summary>
+        public enum AnalysisCheckpointEnum
+        {
+            Demultiplexing = 1,
+            FASTQ,
+            Alignment,
+            VariantAnalysis
+        }
     }
     #endregion
 }

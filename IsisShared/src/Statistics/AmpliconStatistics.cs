@@ -67,6 +67,7 @@ namespace Isis.Shared
             ErrorCount = new long[reads];
             ErrorRate = new float[reads];
             NoCallRate = new float[reads];
+            VariantInfo = new VariantsForSequence();
         }
 
         /// <summary>
