@@ -8,11 +8,8 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
 
-using Ralnedex.MAP.Api.Client.Extensions;
 using Ralnedex.MAP.Api.Client.Interfaces;
 using Ralnedex.MAP.Api.Client.RequestResponse;
-using Ralnedex.MAP.Api.Client.Services;
-using Ralnedex.MAP.Api.Client.Utilities;
 using Ralnedex.MAP.Api.Model;
 using Ralnedex.MAP.Api.Model.Model;
 using Ralnedex.MAP.Interfaces;
@@ -27,6 +24,7 @@ using ModuleCommon.Extensions;
 using SequencingFiles;
 
 using HashedResourceManifest = MAP.HashedResourceManifestParser.Types.HashedResourceManifest;
+using File = System.IO.File;
 
 /**
  * A base class that contains common methods shared across multiple analysis workflows
@@ -337,7 +335,7 @@ namespace BaseAnalysisWorkflow
             try
             {
                 Logger.Debug("Start reporting");
-                Connection.ReportStatus(Analysis.Id, AnalysisState.InProgress, "Reporting");
+                Connection.ReportStatus(Analysis.Id, AnalysisState.Running, "Reporting");
             }
             catch (Exception exception)
             {
@@ -350,7 +348,7 @@ namespace BaseAnalysisWorkflow
             try
             {
                 Logger.Debug("Start Copying");
-                Connection.ReportStatus(Analysis.Id, AnalysisState.InProgress, "Copying");
+                Connection.ReportStatus(Analysis.Id, AnalysisState.Running, "Copying");
             }
             catch (Exception exception)
             {
@@ -641,7 +639,7 @@ namespace BaseAnalysisWorkflow
             DirectoryInfo runFolderInfo = new DirectoryInfo(Run.RunFolder);
             // Relative to the run folder, e.g. C:\Runs\R1\Alignment_2\x gives Alignment_2\x; this
             // assumes AnalysisFolder starts with the full run folder path.
-            string relativeDataFolder = AnalysisFolder.Replace(runFolderInfo.FullName + "\\", "");
+            string relativeDataFolder = AnalysisFolder.Replace(runFolderInfo.FullName + Path.DirectorySeparatorChar, "");
             //Folder containing the analysis files
             folderContracts.Add(new FolderContract()
             {
@@ -689,9 +687,9 @@ namespace BaseAnalysisWorkflow
             retContract.RunCompletionSignals = new string[] { CompleteSignal };
             retContract.Signals = new Signal[] { new Signal() { Name = CompleteSignal } };
             retContract.UploadCompletionSignalFiles = new string[] { Path.Combine(Run.RunFolder, "CopyComplete.txt") };
-            // Validated for Windows paths before being returned, so a malformed contract fails
-            // here rather than in the copy service.
-            retContract.Validate(Dalnero.Instr.UniversalCopyService.Contracts.Utils.OperatingSystem.Windows);
+            // Validated for the paths of this system before being returned, so a malformed
+            // contract fails here rather than in the copy service.
+            retContract.Validate(Path.DirectorySeparatorChar == '\\' ? Dalnero.Instr.UniversalCopyService.Contracts.Utils.OperatingSystem.Windows : Dalnero.Instr.UniversalCopyService.Contracts.Utils.OperatingSystem.Linux);
             return retContract;
         }
         #endregion events

@@ -38,7 +38,7 @@ namespace IsisWorkflow
                 if (curStatus != status)
                 {
                     curStatus = status;
-                    Connection.ReportStatus(Analysis.Id, AnalysisState.RUNNING, $"{status}");
+                    Connection.ReportStatus(Analysis.Id, AnalysisState.Running, $"{status}");
                     Logger.Debug("Isis status: " + status);
                 }
                 System.Threading.Thread.Sleep(1000);

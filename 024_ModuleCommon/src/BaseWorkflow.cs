@@ -19,6 +19,9 @@ using System.Linq;
 using System.Threading;
 using System.Web.Script.Serialization;
 using ModuleCommon.SampleSheetHelper;
+using SampleSheetImportResult = Ralnedex.MAP.Interfaces.Infrastructure.SampleSheetImportResult;
+using ModuleFileResult = Ralnedex.MAP.Interfaces.Infrastructure.ModuleFileResult;
+using File = System.IO.File;
 
 namespace ModuleCommon
 {
@@ -247,7 +250,7 @@ namespace ModuleCommon
 
         private string LookupSampleID(string name)
         {
-            var sample = Connection.GetSample(name, throwIfNotFound: false);
+            var sample = Connection.GetSample(name, throwNotFoundExc: false);
 
             // Samples that are not found on the server get the id "0" instead of an exception.
             return sample?.Id.ToString() ?? "0";
@@ -335,7 +338,7 @@ namespace ModuleCommon
 
             var headerDictionary = sampleSheet.GetData<Dictionary<string, string>>(Sections.Header);
             var headerValidator = new HeaderValidator(Connection, kitsInfo);
-            var hvr = headerValidator.Validate(headerDictionary);
+            var hvr = headerValidator.Validate<Dictionary<string, string>>(headerDictionary);
             if (hvr.HasError)
             {
                 warnings.AddRange(hvr.ErrorList);
@@ -349,7 +352,7 @@ namespace ModuleCommon
 
             var readsData = sampleSheet.GetData<List<int>>(Sections.Reads);
             var readsValidator = new ReadsValidator(Connection, headerValidator.KitName, headerValidator.IsCustomKit);
-            var rdr = readsValidator.Validate(readsData);
+            var rdr = readsValidator.Validate<List<int>>(readsData);
             if (rdr.HasError)
             {
                 warnings.AddRange(rdr.ErrorList);
@@ -358,7 +361,7 @@ namespace ModuleCommon
 
             var settingsData = sampleSheet.GetData<Dictionary<string, string>>(Sections.Settings);
             var settingsValidator = GetSettingsValidator(Connection);
-            var svr = settingsValidator.Validate(settingsData);
+            var svr = settingsValidator.Validate<Dictionary<string, string>>(settingsData);
             if (svr.HasError)
             {
                 warnings.AddRange(svr.ErrorList);
@@ -369,7 +372,7 @@ namespace ModuleCommon
             if (manifestsValidator != null)
             {
                 manifestResult = sampleSheet.GetData<Dictionary<string, string>>(Sections.Manifests);
-                var mvr = manifestsValidator.Validate(manifestResult);
+                var mvr = manifestsValidator.Validate<Dictionary<string, string>>(manifestResult);
                 if (mvr.HasError)
                 {
                     warnings.AddRange(mvr.ErrorList);
@@ -390,7 +393,7 @@ namespace ModuleCommon
                 warnings.Add(warning);
                 return ErrorResult(warnings); 
             }
-            var dvr = dataValidator.Validate(dataTable);
+            var dvr = dataValidator.Validate<DataTable>(dataTable);
             if (dvr.HasError)
             {
                 warnings.AddRange(dvr.ErrorList);
@@ -821,7 +824,7 @@ namespace ModuleCommon
         private string GetGenomeInstallDirectory()
         {
             var globalAdminSettings = new GlobalAdminSettings();
-            IoHelper.DeSerializeObjectFromJsonString(Connection.GetSystemSetting("GlobalAdmin").Value, out globalAdminSettings);
+            Serialization.DeSerializeObjectFromJsonString(Connection.GetSystemSetting("GlobalAdmin").Value, ref globalAdminSettings);
 
             return globalAdminSettings.GenomeInstallDirectory;
         }

@@ -15,7 +15,7 @@ namespace ModuleCommon.Extensions
         public static List<ResourceCompact> GetAllResources(this IMapConnection connection, ModuleCompact workflow, int fetchLimit = 25)
         {
             return GetAll(
-                (limit, offset) => connection.ListModuleResources(workflow.Name, workflow.VersionName, offset),
+                (limit, offset) => connection.ListModuleResources(workflow.Name, workflow.VersionName, limit, offset),
                 fetchLimit);
         }
 
@@ -44,8 +44,7 @@ namespace ModuleCommon.Extensions
 
             do
             {
-                // Offsets go up by fetchLimit: with 25 they run 0, 25, 50. The resources lambda
-                // passes no page size to the service.
+                // Offsets go up by fetchLimit: with 25 they run 0, 25, 50.
                 var libs = fetchAction(fetchLimit, fetchOffset);
 
                 results.AddRange(libs.Items);

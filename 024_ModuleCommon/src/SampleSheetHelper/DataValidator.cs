@@ -9,6 +9,7 @@ using Ralnedex.MAP.Api.Client.Interfaces;
 using Ralnedex.MAP.Api.Model.Model;
 using Ralnedex.MAP.Interfaces.Infrastructure;
 using log4net;
+using File = System.IO.File;
 
 namespace ModuleCommon.SampleSheetHelper
 {

@@ -1,4 +1,3 @@
-using Ralnedex.SecondaryAnalysis.ModuleService;
 
 namespace ModuleCommon.SampleSheetHelper
 {

@@ -1,4 +1,3 @@
-using Ralnedex.SecondaryAnalysis.ModuleService;
 using System.Collections.Concurrent;
 
 namespace ModuleCommon.SampleSheetHelper

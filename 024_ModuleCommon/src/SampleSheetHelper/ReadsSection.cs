@@ -1,4 +1,3 @@
-using Ralnedex.SecondaryAnalysis.ModuleService;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,3 @@
-using Ralnedex.SecondaryAnalysis.ModuleService;
 using System.Collections.Generic;
 
 namespace ModuleCommon.SampleSheetHelper
