@@ -7,14 +7,14 @@ namespace MapServer
     public static class Program
     {
         /// <summary>
-        /// MapServer.exe PORT [--user NAME:PASSWORD]... [--setting NAME=VALUE]... [--authsecret KEY]
+        /// MapServer.exe PORT [--user NAME:PASSWORD]... [--setting NAME=VALUE]... [--authsecret KEY] [--module NAME:VERSION]... [--instrument MODEL]
         /// </summary>
         public static int Main(string[] args)
         {
             int port;
             if (args.Length == 0 || !int.TryParse(args[0], out port))
             {
-                Console.Error.WriteLine("Usage: MapServer.exe PORT [--user NAME:PASSWORD]... [--setting NAME=VALUE]... [--authsecret KEY]");
+                Console.Error.WriteLine("Usage: MapServer.exe PORT [--user NAME:PASSWORD]... [--setting NAME=VALUE]... [--authsecret KEY] [--module NAME:VERSION]... [--instrument MODEL]");
                 return 1;
             }
 
@@ -34,6 +34,13 @@ namespace MapServer
                         break;
                     case "--authsecret":
                         server.AuthSecret = value;
+                        break;
+                    case "--module":
+                        var colonAt = value.LastIndexOf(':');
+                        server.AddModule(value.Substring(0, colonAt), value.Substring(colonAt + 1));
+                        break;
+                    case "--instrument":
+                        server.Instrument = value;
                         break;
                     default:
                         Console.Error.WriteLine("Unknown option " + args[i]);

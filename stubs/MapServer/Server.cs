@@ -21,7 +21,8 @@ using ServiceStack.Common.ServiceClient.Web;
 namespace MapServer
 {
     /// <summary>
-    /// Runs, analyses, samples, libraries, modules and their resources, users and system settings.
+    /// Runs, analyses, samples, libraries, modules with their resources and files, users and system
+    /// settings; the instrument it names and the genomes under the GlobalAdmin setting's genome folder.
     /// Sign-in is by challenge: the client hashes the password with the user's salt and a fresh
     /// challenge number (Hasher), and gets a session cookie back. Other routes need that session
     /// or ?authsecret= with the key the server was started with. Unknown routes answer 404.
@@ -43,6 +44,7 @@ namespace MapServer
         private readonly Dictionary<long, Library> _libraries = new Dictionary<long, Library>();
         private readonly Dictionary<long, Module> _modules = new Dictionary<long, Module>();
         private readonly Dictionary<long, Resource> _resources = new Dictionary<long, Resource>();
+        private readonly Dictionary<long, FileCompact> _files = new Dictionary<long, FileCompact>();
 
         public Server()
         {
@@ -51,10 +53,17 @@ namespace MapServer
             On("POST", "auth", SignIn, true);
             On("GET", "users/self", (m, c) => Ok(c.User?.Model ?? throw new HttpError(404, "No user is signed in")));
             On("GET", "systemsettings/([^/]+)", (m, c) => Ok(Find(_settings, Arg(m, 1), "System setting")));
+            On("GET", "systeminfo", (m, c) => Ok(new SystemInfo { Version = typeof(Server).Assembly.GetName().Version.ToString(), InstrumentName = Instrument }), true);
+            On("GET", "instrument", (m, c) => Ok(new InstrumentType { Name = Instrument }));
+            On("GET", "genomes", Genomes);
+            // The stand-in holds no kits, so every sample sheet is checked as one of a custom kit.
+            On("GET", "kits", (m, c) => Page(new List<KitCompact>(), c));
 
             On("POST", "runs", CreateRun);
             On("GET", @"runs/(\d+)", (m, c) => Ok(Find(_runs, Id(m), "Run")));
             On("PUT", @"runs/(\d+)/state", UpdateRunState);
+            On("POST", "runs/fullsetup", RunSetup);
+            On("PUT", @"runs/(\d+)/start", StartRun);
 
             On("POST", "samples", CreateSample);
             On("GET", @"samples/(\d+)", (m, c) => Ok(Find(_samples, Id(m), "Sample")));
@@ -74,6 +83,8 @@ namespace MapServer
             On("POST", "modules/([^/]+)/([^/]+)/resources", CreateResource);
             On("GET", "modules/([^/]+)/([^/]+)/resources", (m, c) => Page(_resources.Values.Where(r => r.HrefModule == Href(FindModule(Arg(m, 1), Arg(m, 2)))), c));
             On("GET", @"resources/(\d+)", (m, c) => Ok(Find(_resources, Id(m), "Resource")));
+            On("POST", "modules/([^/]+)/([^/]+)/files", CreateFile);
+            On("GET", @"files/(\d+)", ReadFile);
         }
 
         /// <summary>
@@ -82,6 +93,24 @@ namespace MapServer
         public string AuthSecret { get; set; }
 
         public string BaseUrl { get; private set; }
+
+        /// <summary>
+        /// The instrument's model name, as the instrument route and the system information give it.
+        /// </summary>
+        public string Instrument { get; set; } = "MiSeq";
+
+        /// <summary>
+        /// Where module files are kept; Start makes a folder under the temporary folder unless one is set.
+        /// </summary>
+        public string FilesFolder { get; set; }
+
+        /// <summary>
+        /// A module version installed on the server, active, shown under its own name.
+        /// </summary>
+        public Module AddModule(string name, string version)
+        {
+            return Add(_modules, new Module { Name = name, DisplayName = name, VersionName = version, IsActive = true, VersionsList = new List<string> { version } });
+        }
 
         public void AddUser(string userName, string password)
         {
@@ -103,6 +132,7 @@ namespace MapServer
         public void Start(int port)
         {
             BaseUrl = "http://127.0.0.1:" + port + "/";
+            FilesFolder = FilesFolder ?? Path.Combine(Path.GetTempPath(), "MapServer-" + port, "files");
             _listener.Prefixes.Add(BaseUrl);
             _listener.Start();
             new Thread(Listen) { IsBackground = true }.Start();
@@ -271,21 +301,25 @@ namespace MapServer
         private object CreateAnalysis(Match m, Call c)
         {
             var r = Read<CreateAnalysisRequest>(c);
-            var run = Find(_runs, r.RunId, "Run");
+            return Ok(AddAnalysis(Find(_runs, r.RunId, "Run"), r.VersionName, c));
+        }
+
+        private Analysis AddAnalysis(Run run, string version, Call c)
+        {
             var analyses = (List<AnalysisCompact>)run.Analyses;
             var analysis = Add(_analyses, new Analysis
             {
                 AnalysisVersion = analyses.Count + 1,
                 State = "New",
                 HrefRun = Href(run),
-                Module = ModuleFor(run.Module?.Name, r.VersionName),
+                Module = ModuleFor(run.Module?.Name, version),
                 CreatedByUser = c.User?.Model,
                 Libraries = new List<Library>(),
                 Parameters = new List<AnalysisParameter>()
             });
             analyses.Add(analysis);
             run.LastAnalysis = analysis;
-            return Ok(analysis);
+            return analysis;
         }
 
         private object UpdateAnalysisState(Match m, Call c)
@@ -308,9 +342,13 @@ namespace MapServer
 
         private object CreateLibraries(Match m, Call c)
         {
-            var analysis = Find(_analyses, Id(m), "Analysis");
+            return Ok(AddLibraries(Find(_analyses, Id(m), "Analysis"), Read<CreateLibrariesRequest>(c).Libraries));
+        }
+
+        private List<Library> AddLibraries(Analysis analysis, IEnumerable<LibraryDto> libraries)
+        {
             var created = new List<Library>();
-            foreach (var dto in Read<CreateLibrariesRequest>(c).Libraries ?? new List<LibraryDto>())
+            foreach (var dto in libraries ?? new List<LibraryDto>())
             {
                 long sampleId;
                 var sample = long.TryParse(dto.SampleId, out sampleId) && _samples.ContainsKey(sampleId)
@@ -325,7 +363,141 @@ namespace MapServer
                 }
                 created.Add(library);
             }
-            return Ok(created);
+            return created;
+        }
+
+        /// <summary>
+        /// A run with its analysis, samples, libraries and parameters, as a validated sample sheet
+        /// describes them: a sample whose SampleId names a known sample is that sample, any other is
+        /// new; a parameter belongs to the library of its LibraryName.
+        /// </summary>
+        private object RunSetup(Match m, Call c)
+        {
+            var r = Read<RunSetupRequest>(c);
+            var run = Add(_runs, new Run
+            {
+                ExperimentName = r.ExperimentName,
+                Module = ModuleFor(r.Module, r.ModuleVersion),
+                State = "New",
+                Read1Cycles = r.Read1Cycles,
+                Read2Cycles = r.Read2Cycles,
+                Index1Cycles = r.Index1Cycles,
+                Index2Cycles = r.Index2Cycles,
+                ChemistryType = r.ChemistryType,
+                CreatedByUser = c.User?.Model,
+                Analyses = new List<AnalysisCompact>()
+            });
+            var analysis = AddAnalysis(run, r.ModuleVersion, c);
+            foreach (var dto in r.Samples ?? new List<SampleDto>())
+            {
+                long sampleId;
+                if (!long.TryParse(dto.SampleId, out sampleId) || !_samples.ContainsKey(sampleId))
+                    Add(_samples, new Sample { Name = dto.Name, Description = dto.Description, CreatedByUser = c.User?.Model, Libraries = new List<Library>() });
+            }
+            var libraries = AddLibraries(analysis, r.Libraries);
+            var parameters = (List<AnalysisParameter>)analysis.Parameters;
+            foreach (var dto in r.Parameters ?? new List<AnalysisParameterDto>())
+            {
+                parameters.Add(new AnalysisParameter
+                {
+                    Id = parameters.Count + 1,
+                    Name = dto.Name,
+                    Type = dto.Type,
+                    Format = dto.Format,
+                    Value = dto.Value,
+                    Library = dto.LibraryName == null ? null : libraries.FirstOrDefault(l => l.Name == dto.LibraryName),
+                    ModifiedOn = DateTime.UtcNow
+                });
+            }
+            return Ok(run);
+        }
+
+        /// <summary>
+        /// The instrument's start of the run: its folder, name and output folder.
+        /// </summary>
+        private object StartRun(Match m, Call c)
+        {
+            var run = Find(_runs, Id(m), "Run");
+            var r = Read<StartRunRequest>(c);
+            run.Name = r.Name;
+            run.RunFolder = r.RunFolder;
+            run.OutputLocation = r.OutputFolder;
+            run.InstrumentName = r.InstrumentName;
+            run.MaxClustersPerTile = r.MaxClustersPerTile;
+            run.NumberOfTiles = r.NumberOfTiles;
+            run.State = "Running";
+            run.SequencingStartedOn = run.ModifiedOn = DateTime.UtcNow;
+            return Ok(null);
+        }
+
+        /// <summary>
+        /// The genomes installed under the GlobalAdmin setting's GenomeInstallDirectory: each folder
+        /// there that holds a genome.fa, its path relative to that directory written with
+        /// backslashes (Species\Source\Version\...).
+        /// </summary>
+        private object Genomes(Match m, Call c)
+        {
+            SystemSetting admin;
+            var root = _settings.TryGetValue("GlobalAdmin", out admin)
+                ? JsonConvert.DeserializeObject<GlobalAdminSettings>(admin.Value).GenomeInstallDirectory
+                : null;
+            var genomes = new List<GenomeCompact>();
+            if (string.IsNullOrEmpty(root) || !Directory.Exists(root))
+                return Ok(genomes);
+            root = Path.GetFullPath(root).TrimEnd('/');
+            foreach (var fasta in Directory.GetFiles(root, "genome.fa", SearchOption.AllDirectories).OrderBy(f => f))
+            {
+                var folder = Path.GetDirectoryName(fasta);
+                var parts = folder.Substring(root.Length).Trim('/').Split('/');
+                genomes.Add(new GenomeCompact
+                {
+                    Species = parts[0],
+                    Source = parts.Length > 1 ? parts[1] : null,
+                    Version = parts.Length > 2 ? parts[2] : null,
+                    FullPath = folder,
+                    RelativePath = string.Join("\\", parts)
+                });
+            }
+            return Ok(genomes);
+        }
+
+        /// <summary>
+        /// A module file, kept under FilesFolder/relativePath/name: a new file, a replacement when
+        /// ForceOverwrite is set, or more content for it when AppendToExistingFile is set.
+        /// </summary>
+        private object CreateFile(Match m, Call c)
+        {
+            var module = FindModule(Arg(m, 1), Arg(m, 2));
+            var r = Read<CreateFileRequest>(c);
+            var path = Path.Combine(FilesFolder, (r.RelativePath ?? "").Replace('\\', '/'), r.Name);
+            var file = _files.Values.FirstOrDefault(f => f.FullPath == path);
+            if (file != null && !r.AppendToExistingFile && !r.ForceOverwrite)
+                throw new HttpError(409, "File " + r.Name + " already exists");
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            if (file != null && r.AppendToExistingFile)
+                System.IO.File.AppendAllText(path, r.Content ?? "");
+            else
+                System.IO.File.WriteAllText(path, r.Content ?? "");
+            file = file ?? Add(_files, new FileCompact { Name = r.Name, FullPath = path });
+            file.HrefModule = Href(module);
+            file.Type = r.Type;
+            file.ModifiedOn = DateTime.UtcNow;
+            return Ok(file);
+        }
+
+        private object ReadFile(Match m, Call c)
+        {
+            var file = Find(_files, Id(m), "File");
+            return Ok(new Ralnedex.MAP.Api.Model.Model.File
+            {
+                Id = file.Id,
+                Name = file.Name,
+                FullPath = file.FullPath,
+                HrefModule = file.HrefModule,
+                Type = file.Type,
+                ModifiedOn = file.ModifiedOn,
+                Content = System.IO.File.ReadAllText(file.FullPath)
+            });
         }
 
         private object UpdateParameters(Match m, Call c)
