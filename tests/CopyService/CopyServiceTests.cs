@@ -10,9 +10,17 @@ using Xunit;
 
 namespace SecondaryAnalysis.Tests.CopyService
 {
+    /// <summary>The test classes that use the copy service stand-in, which share its port.</summary>
+    [CollectionDefinition(CopyServiceStandIn.Collection)]
+    public class CopyServiceCollection : ICollectionFixture<CopyServiceStandIn>
+    {
+    }
+
     /// <summary>Runs the copy service stand-in (UniversalCopyService.exe beside the tests) on localhost:29644.</summary>
     public sealed class CopyServiceStandIn : IDisposable
     {
+        public const string Collection = "Copy service";
+
         private readonly Process process;
 
         public CopyServiceStandIn()
@@ -40,7 +48,8 @@ namespace SecondaryAnalysis.Tests.CopyService
         }
     }
 
-    public class CopyServiceTests : IClassFixture<CopyServiceStandIn>
+    [Collection(CopyServiceStandIn.Collection)]
+    public class CopyServiceTests
     {
         private static UploadContract Contract(string runFolder, string outputRoot)
         {
