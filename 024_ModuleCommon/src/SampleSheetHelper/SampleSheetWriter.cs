@@ -156,7 +156,7 @@ namespace ModuleCommon.SampleSheetHelper
                         file.WriteKeyValue(parameter.Key, parameter.Value);
                     }
 
-                    var isisSettingsOverride = analysis.GetParameter("isissettingsoverride", "json");
+                    var isisSettingsOverride = analysis.GetParameter("isissettingsoverride", "json", false);
 
                     if (isisSettingsOverride != null)
                     {
