@@ -9,6 +9,9 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using Ralnedex.SecondaryAnalysis;
 using EldeNo.ServiceClient;
+using SequencingFiles;
+using TranscriptSource = EldeNo.Model.TranscriptSource;
+using Variant = EldeNo.Model.Variant;
 
 namespace EldeNo
 {

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using Variant = EldeNo.Model.Variant;
 
 namespace EldeNo
 {

@@ -316,7 +316,7 @@ namespace EldeNo
 
                 // The new header records the checksum of the merged VCF, so the VCF must be
                 // written before this call.
-                string MD5Checksum = FileHelper.GetMD5Checksum(VcfPath);
+                byte[] MD5Checksum = FileHelper.GetMD5Checksum(VcfPath);
 
                 // Header: the "ANT" characters, format number, collection ID, checksum, then 16
                 // zero bytes.

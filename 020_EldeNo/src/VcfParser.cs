@@ -1,6 +1,7 @@
 using EldeNo.ServiceClient;
 using System;
 using System.Collections.Generic;
+using Variant = EldeNo.Model.Variant;
 
 namespace EldeNo
 {
