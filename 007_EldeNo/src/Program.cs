@@ -127,6 +127,11 @@ namespace EldeNo
 					                "Enable HGMD annotation",
 					                v => parameters.HGMD = v != null
 				                },
+				                {
+					                "structural",
+					                "Annotate a vcf of structural calls (gene ids only)",
+					                v => parameters.Structural = v != null
+				                },
                                 {
                                     "reference=",
                                     "{PATH} to reference genome folder (default: get from .vcf header, or if missing, assume hg19)",

@@ -759,6 +759,9 @@ namespace EldeNo
                                 csqFields.Canonical = value.Value;
                                 break;
                             }
+                        case "gene": csqFields.Gene = value.Value; break;
+                        case "featuretype": csqFields.FeatureType = value.Value; break;
+                        case "cdspos": csqFields.CDSPosition = value.Value; break;
                     }
                 }
                 if (csqFields.Canonical == null || csqFields.Canonical.ToLowerInvariant() != "true") continue;
