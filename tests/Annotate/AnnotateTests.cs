@@ -9,6 +9,7 @@ using EldeNo.Model;
 using EldeNo.Model.Mappers;
 using Ralnedex.Annotator.Model;
 using Ralnedex.SecondaryAnalysis;
+using SecondaryAnalysis.Tests.Helpers;
 using SequencingFiles;
 using Xunit;
 
@@ -22,7 +23,6 @@ namespace SecondaryAnalysis.Tests.Annotate
     /// </summary>
     public class AnnotateTests
     {
-        private static readonly string[] GroupNames = { "Allelic", "ClinVar", "Cosmic", "Ensembl", "Hgmd", "Positional", "RefSeq", "Regulatory" };
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "annotate-" + Path.GetRandomFileName());
         private readonly string _database;
         private readonly string _input;
@@ -84,51 +84,6 @@ namespace SecondaryAnalysis.Tests.Annotate
                 return md5.ComputeHash(File.ReadAllBytes(path));
         }
 
-        /// <summary>
-        /// The .ant header's two checksums, and per chunk its variants, each with its group names.
-        /// </summary>
-        private static List<string> ReadAnt(string path, out byte[] vcfChecksum, out byte[] gvcfChecksum)
-        {
-            var chunks = new List<string>();
-            using (var reader = new BinaryReader(File.OpenRead(path)))
-            {
-                Assert.Equal("ANT", new string(reader.ReadChars(3)));
-                Assert.Equal(3, reader.ReadByte());
-                Assert.Equal(0, reader.ReadInt32());
-                vcfChecksum = reader.ReadBytes(16);
-                gvcfChecksum = reader.ReadBytes(16);
-                while (reader.BaseStream.Position < reader.BaseStream.Length)
-                {
-                    var chunk = new BinaryReader(new MemoryStream(reader.ReadBytes(reader.ReadInt32())));
-                    var results = new List<string>();
-                    for (int count = chunk.ReadInt32(); count > 0; count--)
-                    {
-                        var variant = string.Format("{0}:{1} {2}>{3}", chunk.ReadString(), chunk.ReadInt32(), chunk.ReadString(), chunk.ReadString());
-                        var groups = new List<string>();
-                        for (int groupCount = chunk.ReadUInt16(); groupCount > 0; groupCount--)
-                        {
-                            var group = GroupNames[chunk.ReadUInt16()];
-                            var entries = new List<string>();
-                            for (int entryCount = chunk.ReadUInt16(); entryCount > 0; entryCount--)
-                            {
-                                entries.Add(chunk.ReadString());
-                                for (int fieldCount = chunk.ReadUInt16(); fieldCount > 0; fieldCount--)
-                                {
-                                    chunk.ReadString();
-                                    chunk.ReadString();
-                                }
-                            }
-                            groups.Add(group + "(" + string.Join(",", entries) + ")");
-                        }
-                        results.Add(variant + " " + string.Join(" ", groups));
-                    }
-                    Assert.Equal(chunk.BaseStream.Length, chunk.BaseStream.Position);
-                    chunks.Add(string.Join("; ", results));
-                }
-            }
-            return chunks;
-        }
-
         [Fact]
         public void LocalIasWrapperAnnotatesTheVcfFromTheDatabaseAndWritesTheAntFile()
         {
@@ -153,16 +108,16 @@ namespace SecondaryAnalysis.Tests.Annotate
                 "chr2\t50\t.\tT\tG\t50\tPASS\tDP=20\tGT\t1/1"
             }, Records(lines));
 
-            byte[] vcfChecksum, gvcfChecksum;
-            var chunks = ReadAnt(output + ".ant", out vcfChecksum, out gvcfChecksum);
-            Assert.Equal(Md5(output), vcfChecksum);
-            Assert.Equal(new byte[16], gvcfChecksum);
+            var ant = AntFile.Read(output + ".ant");
+            Assert.Equal(0, ant.CollectionId);
+            Assert.Equal(Md5(output), ant.VcfChecksum);
+            Assert.Equal(new byte[16], ant.GvcfChecksum);
             Assert.Equal(new[]
             {
                 "chr1:100 C>T Positional(Site,Allelic) Regulatory(ENSR0001) RefSeq(NM_0001)",
                 "chr1:200 G>A ",
                 "chr2:50 T>G "
-            }, chunks);
+            }, ant.Chunks.Select(AntFile.Describe));
         }
 
         [Fact]
@@ -180,10 +135,10 @@ namespace SecondaryAnalysis.Tests.Annotate
             Assert.Equal(new[] { genomeRecords[0], genomeRecords[1], genomeRecords[3] }, variantRecords);
             Assert.Contains(AnnotatedInfo, variantRecords[0]);
 
-            byte[] vcfChecksum, gvcfChecksum;
-            Assert.Equal(3, ReadAnt(genomeVcf + ".ant", out vcfChecksum, out gvcfChecksum).Count);
-            Assert.Equal(Md5(variantsVcf), vcfChecksum);
-            Assert.Equal(Md5(genomeVcf), gvcfChecksum);
+            var ant = AntFile.Read(genomeVcf + ".ant");
+            Assert.Equal(3, ant.Chunks.Count);
+            Assert.Equal(Md5(variantsVcf), ant.VcfChecksum);
+            Assert.Equal(Md5(genomeVcf), ant.GvcfChecksum);
         }
 
         private static IEnumerable<string> VcfLines(string bgzipPath)
