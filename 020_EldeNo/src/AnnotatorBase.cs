@@ -9,6 +9,9 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using Ralnedex.SecondaryAnalysis;
 using EldeNo.ServiceClient;
+using SequencingFiles;
+using TranscriptSource = EldeNo.Model.TranscriptSource;
+using Variant = EldeNo.Model.Variant;
 
 namespace EldeNo
 {
@@ -756,6 +759,9 @@ namespace EldeNo
                                 csqFields.Canonical = value.Value;
                                 break;
                             }
+                        case "gene": csqFields.Gene = value.Value; break;
+                        case "featuretype": csqFields.FeatureType = value.Value; break;
+                        case "cdspos": csqFields.CDSPosition = value.Value; break;
                     }
                 }
                 if (csqFields.Canonical == null || csqFields.Canonical.ToLowerInvariant() != "true") continue;
