@@ -315,16 +315,18 @@ namespace Ralnedex.SecondaryAnalysis
             else
             {
                 // With no VCF file available, the executable is run directly. Under Mono, the Mono
-                // runtime path is run with no arguments instead.
+                // runtime is run with the executable as its argument.
                 Console.WriteLine("Cannot find VCF file. Will try Somatic Variant Caller executable.");
                 string output = null;
                 string executable = Utilities.GetExecutablePath(@"CallSomaticVariants.exe", CustomExecutablePaths);
+                string arguments = "";
                 if (Utilities.IsThisMono())
                 {
+                    arguments = "\"" + executable + "\"";
                     executable = Utilities.GetMonoPath();
                 }
 
-                output = RunCommand(executable, "", true);
+                output = RunCommand(executable, arguments, true);
 
                 // No break follows a match, so the last line containing "Version:" wins.
                 foreach (string line in output.Split('\n'))

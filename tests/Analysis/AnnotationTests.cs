@@ -76,22 +76,24 @@ namespace SecondaryAnalysis.Tests.Analysis
             Assert.Equal("DP=30", records[3][7]);
         }
 
-        [Fact]
-        public void HgvsNamesTheSnvOnChromosomeCodingDnaAndProtein()
+        [Theory]
+        [InlineData(34, "GENE1", "g.34C>T", "c.4C>T", "p.Arg2Trp")]
+        [InlineData(176, "GENE2", "g.176C>T", "c.6C>T", "p.Trp2X")]
+        public void HgvsNamesTheSnvOnChromosomeCodingDnaAndProteinFromTheTranscriptStart(int position, string gene, string chromosomeName, string codingName, string proteinName)
         {
             var genome = MakeGenomeAndAnnotations();
             var annotator = new AnnotateVariants.Annotator(Path.Combine(_folder, "Genome"), Path.Combine(_folder, "Annotation"));
             annotator.LoadReferenceSequence(genome, "chr1");
             annotator.CurrentGene = new GeneData { GeneStartIndex = 1, GeneLastIndex = 200 };
-            var variant = new VcfVariant { ReferenceName = "chr1", ReferencePosition = 34, ReferenceAllele = "C", VariantAlleles = new[] { "T" } };
+            var variant = new VcfVariant { ReferenceName = "chr1", ReferencePosition = position, ReferenceAllele = "C", VariantAlleles = new[] { "T" } };
 
             var names = annotator.Annotate(new ShortVcfVariant(variant)).Single().Single();
 
-            Assert.Equal("GENE1", names.RefGeneEntry.GeneID);
-            Assert.Equal("chr1:34", names.GenomeCoordinate);
-            Assert.Equal("g.34C>T", names.HGVSAnnotation.NomenclatureRelativeToChromosome);
-            Assert.Equal("c.4C>T", names.HGVSAnnotation.NomenclatureRelativeToCodingDNA);
-            Assert.Equal("p.Arg2Trp", names.HGVSAnnotation.NomenclatureRelativeToProtein);
+            Assert.Equal(gene, names.RefGeneEntry.GeneID);
+            Assert.Equal("chr1:" + position, names.GenomeCoordinate);
+            Assert.Equal(chromosomeName, names.HGVSAnnotation.NomenclatureRelativeToChromosome);
+            Assert.Equal(codingName, names.HGVSAnnotation.NomenclatureRelativeToCodingDNA);
+            Assert.Equal(proteinName, names.HGVSAnnotation.NomenclatureRelativeToProtein);
         }
     }
 }

@@ -55,6 +55,7 @@ namespace SecondaryAnalysis.Tests.Workflow
             foreach (var output in new[] { "Tumour_S1.bam", "Tumour_S2.bam", "Tumour.genome.vcf", "Tumour.coverage.csv", "Tumour.report.html", "aggregate.summary.csv", "Summary.htm", "CompletedJobInfo.xml" })
                 Assert.True(File.Exists(Path.Combine(alignment, output)), output);
             Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(alignment, "Tumour.report.pdf")));
+            Assert.Contains("SomaticVariantCaller (Variant Caller)</td><td>1.0.0.0<", File.ReadAllText(Path.Combine(alignment, "Tumour.report.html")));
             Assert.True(File.Exists(Path.Combine(run, "InterOp", "IndexMetricsOut.bin")));
         }
 

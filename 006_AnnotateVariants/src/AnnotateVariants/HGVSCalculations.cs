@@ -395,16 +395,15 @@ namespace AnnotateVariants
             if (IsComplex) return AnnotatePhasedVariantWithHGVS(rgEntry);
             SetChrAndGeneNames();
             var codingPositions = GetCodingPositions(rgEntry);
-            // A start that is missing from the coding positions means the variant is intronic or
-            // outside the coding region. The lookup must happen before the list is reversed for
-            // the minus strand.
-            var indexStart = codingPositions.IndexOf(VariantInclusiveStartInChrCoords);
-            var variantIsInInteron = indexStart < 0;
-            var interonIndex = variantIsInInteron ? GetInteronIndex(rgEntry, VariantInclusiveStartInChrCoords) : null;
-
             var isAnnotationOnReverseStrand = rgEntry.Strand == '-';
             if (isAnnotationOnReverseStrand)
                 codingPositions.Reverse();
+            // A start that is missing from the coding positions means the variant is intronic or
+            // outside the coding region. The lookup follows the reverse, so that on the minus
+            // strand the index counts from the transcript's start.
+            var indexStart = codingPositions.IndexOf(VariantInclusiveStartInChrCoords);
+            var variantIsInInteron = indexStart < 0;
+            var interonIndex = variantIsInInteron ? GetInteronIndex(rgEntry, VariantInclusiveStartInChrCoords) : null;
             if (variantIsInInteron)
             {
                 if (interonIndex != null)
