@@ -17,12 +17,14 @@ using Ralnedex.MAP.Api.Client.RequestResponse;
 using Ralnedex.MAP.Api.Model;
 using Ralnedex.MAP.Api.Model.Model;
 using ServiceStack.Common.ServiceClient.Web;
+using IndexSequence = Ralnedex.MAP.Api.Model.Model.IndexSequence;
 
 namespace MapServer
 {
     /// <summary>
-    /// Runs, analyses, samples, libraries, modules with their resources and files, users and system
-    /// settings; the instrument it names and the genomes under the GlobalAdmin setting's genome folder.
+    /// Runs, analyses, samples, libraries, modules with their resources and files, kits with their
+    /// resources and index sequences, users and system settings; the instrument it names and the
+    /// genomes under the GlobalAdmin setting's genome folder.
     /// Sign-in is by challenge: the client hashes the password with the user's salt and a fresh
     /// challenge number (Hasher), and gets a session cookie back. Other routes need that session
     /// or ?authsecret= with the key the server was started with. Unknown routes answer 404.
@@ -45,6 +47,8 @@ namespace MapServer
         private readonly Dictionary<long, Module> _modules = new Dictionary<long, Module>();
         private readonly Dictionary<long, Resource> _resources = new Dictionary<long, Resource>();
         private readonly Dictionary<long, FileCompact> _files = new Dictionary<long, FileCompact>();
+        private readonly Dictionary<long, Kit> _kits = new Dictionary<long, Kit>();
+        private readonly Dictionary<long, IndexSequence> _indexes = new Dictionary<long, IndexSequence>();
 
         public Server()
         {
@@ -56,8 +60,12 @@ namespace MapServer
             On("GET", "systeminfo", (m, c) => Ok(new SystemInfo { Version = typeof(Server).Assembly.GetName().Version.ToString(), InstrumentName = Instrument }), true);
             On("GET", "instrument", (m, c) => Ok(new InstrumentType { Name = Instrument }));
             On("GET", "genomes", Genomes);
-            // The stand-in holds no kits, so every sample sheet is checked as one of a custom kit.
-            On("GET", "kits", (m, c) => Page(new List<KitCompact>(), c));
+            On("POST", "kits", CreateKit);
+            On("GET", "kits", (m, c) => Page(_kits.Values.Where(k => (c.Query["KitName"] == null || k.Name == c.Query["KitName"]) &&
+                (c.Query["ModuleName"] == null || k.SupportedModules.Split(',').Contains(c.Query["ModuleName"]))), c));
+            On("POST", @"kits/(\d+)/resources", CreateKitResource);
+            On("GET", @"kits/(\d+)/resources", (m, c) => Ok(Find(_kits, Id(m), "Kit").Resources));
+            On("GET", @"kits/(\d+)/indexsequences", (m, c) => Ok(Find(_kits, Id(m), "Kit").IndexSequence));
 
             On("POST", "runs", CreateRun);
             On("GET", @"runs/(\d+)", (m, c) => Ok(Find(_runs, Id(m), "Run")));
@@ -354,7 +362,7 @@ namespace MapServer
                 var sample = long.TryParse(dto.SampleId, out sampleId) && _samples.ContainsKey(sampleId)
                     ? _samples[sampleId]
                     : _samples.Values.FirstOrDefault(s => s.Name == dto.SampleName);
-                var library = Add(_libraries, new Library { Name = dto.Name, PlateWell = dto.PlateWell, HrefAnalysis = Href(analysis), HrefSample = sample == null ? null : Href(sample) });
+                var library = Add(_libraries, new Library { Name = dto.Name, PlateWell = dto.PlateWell, HrefAnalysis = Href(analysis), HrefSample = sample == null ? null : Href(sample), Index1 = KitIndex(dto.Index1Id), Index2 = KitIndex(dto.Index2Id) });
                 ((List<Library>)analysis.Libraries).Add(library);
                 if (sample != null)
                 {
@@ -364,6 +372,48 @@ namespace MapServer
                 created.Add(library);
             }
             return created;
+        }
+
+        /// <summary>
+        /// A library's index: the kit index whose Id the sheet's validation wrote in its place, or none
+        /// for a custom sequence.
+        /// </summary>
+        private IndexSequence KitIndex(string id)
+        {
+            long indexId;
+            return long.TryParse(id, out indexId) && _indexes.ContainsKey(indexId) ? _indexes[indexId] : null;
+        }
+
+        /// <summary>
+        /// A kit with its index sequences, each given an Id of its own; the modules it supports are
+        /// kept comma-separated.
+        /// </summary>
+        private object CreateKit(Match m, Call c)
+        {
+            var r = Read<CreateKitRequest>(c);
+            return Ok(Add(_kits, new Kit
+            {
+                Name = r.Name,
+                Description = r.Description,
+                IndexStrategy = r.IndexStrategy,
+                ReadType = r.ReadType,
+                DefaultReadLength1 = r.DefaultReadLength1,
+                DefaultReadLength2 = r.DefaultReadLength2,
+                SupportedModules = string.Join(",", r.SupportedModules ?? new List<string>()),
+                UserAdded = true,
+                Resources = new List<KitResources>(),
+                IndexSequence = (r.SupportedIndices ?? new List<Ralnedex.MAP.Api.Client.RequestResponse.IndexSequence>())
+                    .Select(i => Add(_indexes, new IndexSequence { Name = i.Name, Sequence = i.Sequence, IndexReadNumber = i.IndexReadNumber })).ToList()
+            }));
+        }
+
+        private object CreateKitResource(Match m, Call c)
+        {
+            var kit = Find(_kits, Id(m), "Kit");
+            var r = Read<CreateKitResourceRequest>(c);
+            var resource = new KitResources { Id = kit.Resources.Count + 1, Name = r.Name, Type = r.Type, Format = r.Format, Value = r.Value, ModifiedOn = DateTime.UtcNow };
+            kit.Resources.Add(resource);
+            return Ok(resource);
         }
 
         /// <summary>

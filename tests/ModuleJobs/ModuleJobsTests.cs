@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -116,9 +117,9 @@ namespace SecondaryAnalysis.Tests.ModuleJobs
             return _module.ValidateModuleFile(type, file.Id, runId);
         }
 
-        private Ralnedex.MAP.Api.Model.Model.Run CreateRunWithManifests()
+        private Ralnedex.MAP.Api.Model.Model.Run CreateRunWithManifests(string sheet = null)
         {
-            var run = CreateRun();
+            var run = CreateRun(sheet);
             Assert.True(ValidateFile(run.Id, "PoolA.txt", Manifest));
             Assert.True(ValidateFile(run.Id, "PoolB.txt", Manifest));
             return run;
@@ -187,6 +188,47 @@ namespace SecondaryAnalysis.Tests.ModuleJobs
             Assert.EndsWith("[Data]\nSample_ID,Sample_Name,Description,index,I7_Index_ID,index2,I5_Index_ID,Sample_Project,Manifest,GenomeFolder\n" +
                             "S1-A,S1,,ACGTACGT,ACGTACGT,TTGGCCAA,TTGGCCAA,,manifest1," + Genome + "\n" +
                             "S1-B,S1,,CATGCATG,CATGCATG,TTGGCCAA,TTGGCCAA,,manifest2," + Genome + "\n", sheet);
+        }
+
+        /// <summary>
+        /// A kit of the module, made through the REST client: i7 indexes N701 and N702, i5 S501, laid out
+        /// as N701-S501 in well A01 and N702-S501 in A02; and the pair's sheet naming it, with those wells.
+        /// </summary>
+        private static string KitSheet(MapConnection connection, string secondIndex)
+        {
+            var kit = connection.CreateKit("Pair Kit", "", "DualOnly", "Paired", 151, 151, new List<string> { ModuleName }, new List<IndexSequence>
+            {
+                new IndexSequence { Name = "N701", IndexReadNumber = 1, Sequence = "ACGTACGT" },
+                new IndexSequence { Name = "N702", IndexReadNumber = 1, Sequence = "CATGCATG" },
+                new IndexSequence { Name = "S501", IndexReadNumber = 2, Sequence = "TTGGCCAA" }
+            });
+            connection.CreateKitResource(kit.Id, "FixedLayout", "Layout", "bool", "true");
+            connection.CreateKitResource(kit.Id, "A01", "Well", "string", "N701-S501");
+            connection.CreateKitResource(kit.Id, "A02", "Well", "string", "N702-S501");
+            return Sheet(Pair[0], Pair[1].Replace("CATGCATG", secondIndex)).Replace("Chemistry,Amplicon\n", "Library Prep Kit,Pair Kit\nChemistry,Amplicon\n")
+                .Replace("Description,index", "Description,Index_Plate_Well,index").Replace("S1-A,S1,,", "S1-A,S1,,A01,").Replace("S1-B,S1,,", "S1-B,S1,,A02,");
+        }
+
+        [Fact]
+        public void SampleSheetNamingAKitIsWrittenWithTheKitsIndexNames()
+        {
+            var run = CreateRunWithManifests(KitSheet(_connection, "CATGCATG"));
+            var runFolder = Directory.CreateDirectory(Path.Combine(_temp, "Run1")).FullName;
+            _module.GenerateSampleSheet(run.Id, run.LastAnalysis.Id, runFolder, "Experiment1");
+
+            var sheet = File.ReadAllText(Path.Combine(runFolder, "SampleSheet.csv")).Replace("\r", "");
+            Assert.Contains("Library Prep Kit,Pair Kit\n", sheet);
+            Assert.EndsWith("[Data]\nSample_ID,Sample_Name,Description,Index_Plate_Well,index,I7_Index_ID,index2,I5_Index_ID,Sample_Project,Manifest,GenomeFolder\n" +
+                            "S1-A,S1,,A01,ACGTACGT,N701,TTGGCCAA,S501,,manifest1," + Genome + "\n" +
+                            "S1-B,S1,,A02,CATGCATG,N702,TTGGCCAA,S501,,manifest2," + Genome + "\n", sheet);
+        }
+
+        [Fact]
+        public void SampleSheetWhoseIndexIsNotTheKitsSequenceForItsNameIsRefused()
+        {
+            var result = _module.ValidateSampleSheetAndCreateRun("SampleSheet.csv", KitSheet(_connection, "CATGCATC"), ModuleName, Version);
+            Assert.True(result.HasError);
+            Assert.Equal(new[] { "Index name 'N702' does not match sequence 'CATGCATC'" }, result.ListOfErrors);
         }
 
         private ResultStatus Execute(long analysisId, out IUniversalCopyService copyService)
