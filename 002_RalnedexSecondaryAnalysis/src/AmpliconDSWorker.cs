@@ -275,7 +275,7 @@ namespace Ralnedex.SecondaryAnalysis
                               TruSeqAmpliconAlignerMaxIndelSize = RunJob.Workflow.AmpliconSettings.TruSeqAmpliconAlignerMaxIndelSize
                 };
                 align.StitchReads = RunJob.Workflow.AmpliconSettings.StitchReads;
-                // Duplicate marking is turned off for amplicon reads.
+                // The aligner does not store every target hit of a read.
                 align.Align(storeTargetHits: false);
 
                 // Send BAMs back to BSSH (for CNV analysis)
@@ -311,8 +311,8 @@ namespace Ralnedex.SecondaryAnalysis
                     // An annotation failure is only reported, so statistics and reports still run.
                     try
                     {
-                        // Annotation runs twice over the combined results, once without and once
-                        // with complex deletions.
+                        // Annotation runs twice over the combined results, once over the VCFs and
+                        // once over the genome VCFs.
                         AnnotateSampleVCFFiles(UsePairedSamples: true, isGenomeVCF: false);
                         AnnotateSampleVCFFiles(UsePairedSamples: true, isGenomeVCF: true);
                     }

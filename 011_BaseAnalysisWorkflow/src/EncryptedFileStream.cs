@@ -8,7 +8,7 @@ namespace BaseAnalysisWorkflow
     /// <summary>
     /// A file whose contents are encrypted with a key that the caller supplies: a 16-byte IV, then
     /// the AES-256-CBC (PKCS7 padding) encryption of what is written; the AES key is the SHA-256 of
-    /// the UTF-8 key. Opened for writing it creates the file; opened for reading it decrypts it.
+    /// the UTF-8 key. It is opened for writing only, and creates the file.
     /// </summary>
     public class EncryptedFileStream : Stream
     {
@@ -33,30 +33,19 @@ namespace BaseAnalysisWorkflow
                 _file.Write(_aes.IV, 0, _aes.IV.Length);
                 _crypto = new CryptoStream(_file, _aes.CreateEncryptor(), CryptoStreamMode.Write);
             }
-            else if (access == FileAccess.Read)
-            {
-                _file = new FileStream(path, FileMode.Open, FileAccess.Read);
-                var iv = new byte[16];
-                if (_file.Read(iv, 0, iv.Length) != iv.Length)
-                {
-                    throw new CryptographicException("The file is too short to hold an IV.");
-                }
-                _aes.IV = iv;
-                _crypto = new CryptoStream(_file, _aes.CreateDecryptor(), CryptoStreamMode.Read);
-            }
             else
             {
-                throw new ArgumentException("An encrypted file is opened either for reading or for writing.", nameof(access));
+                throw new ArgumentException("An encrypted file is opened for writing only.", nameof(access));
             }
         }
 
-        public override bool CanRead => _crypto.CanRead;
+        public override bool CanRead => false;
         public override bool CanWrite => _crypto.CanWrite;
         public override bool CanSeek => false;
         public override long Length => throw new NotSupportedException();
         public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
 
-        public override int Read(byte[] buffer, int offset, int count) => _crypto.Read(buffer, offset, count);
+        public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
         public override void Write(byte[] buffer, int offset, int count) => _crypto.Write(buffer, offset, count);
         public override void Flush() => _crypto.Flush();
         public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();

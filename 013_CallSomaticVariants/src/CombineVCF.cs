@@ -93,14 +93,7 @@ namespace CallSomaticVariants
                         var call = NewCall(key.Item1, key.Item2, lines.First(l => l.Count > 0)[0].ReferenceAllele, noise);
                         call.Coverage = depths.Sum();
                         call.ReferenceSupport = lines.Sum(l => l.Count == 0 ? 0 : AlleleDepths(l[0])[0]);
-                        call.VarSupport = Math.Max(0, call.Coverage - call.ReferenceSupport);
-                        SomaticVariantCaller.SetFrequencies(call);
-                        call.QScore = Stats.ReferenceQScore(call.VarSupport, call.Coverage, filters.VariantFrequencyEmitCutoff, options.MaximumVariantQScore);
-                        if (call.Coverage >= filters.MinimumCoverageDepthEmitCutoff)
-                        {
-                            call.GT = GenotypeEnum.HomozygousRef;
-                            call.FilterLine = "PASS";
-                        }
+                        SomaticVariantCaller.ScoreReferenceCall(call, filters.VariantFrequencyEmitCutoff, options.MaximumVariantQScore, filters.MinimumCoverageDepthEmitCutoff);
                         calls.Add(call);
                     }
                     calls.Sort();

@@ -140,15 +140,8 @@ namespace CallSomaticVariants
                 if (reference.Coverage == 0 && !everyPosition)
                     continue;
                 reference.SetRefCallsForSNP(baseCalls, referenceBase, 0);
-                reference.VarSupport = reference.Coverage - reference.ReferenceSupport;
-                SetFrequencies(reference);
                 reference.SetNeighborhoodBaseCallQuality(_options, block, i);
-                reference.QScore = Stats.ReferenceQScore(reference.VarSupport, reference.Coverage, _options.MinimumFrequency, _options.MaximumVariantQScore);
-                if (reference.Coverage >= _options.MinimumCoverage)
-                {
-                    reference.GT = GenotypeEnum.HomozygousRef;
-                    reference.FilterLine = "PASS";
-                }
+                ScoreReferenceCall(reference, _options.MinimumFrequency, _options.MaximumVariantQScore, _options.MinimumCoverage);
                 calls.Add(reference);
             }
 
@@ -195,6 +188,22 @@ namespace CallSomaticVariants
                 filters.Add("LowDP");
             call.FilterLine = filters.Count == 0 ? "PASS" : string.Join(";", filters);
             calls.Add(call);
+        }
+
+        /// <summary>
+        /// Scores a reference call from its coverage and reference support; one covered to
+        /// minimumCoverage is a passing 0/0.
+        /// </summary>
+        internal static void ScoreReferenceCall(SomaticVariantInfo reference, double minimumFrequency, int maximumQScore, int minimumCoverage)
+        {
+            reference.VarSupport = Math.Max(0, reference.Coverage - reference.ReferenceSupport);
+            SetFrequencies(reference);
+            reference.QScore = Stats.ReferenceQScore(reference.VarSupport, reference.Coverage, minimumFrequency, maximumQScore);
+            if (reference.Coverage >= minimumCoverage)
+            {
+                reference.GT = GenotypeEnum.HomozygousRef;
+                reference.FilterLine = "PASS";
+            }
         }
 
         internal static void SetFrequencies(SomaticVariantInfo call)

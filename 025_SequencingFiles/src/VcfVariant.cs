@@ -10,8 +10,8 @@ namespace SequencingFiles
     /// Kinds of variant. For one allele against the reference (VcfVariant.GetVariantType, VarType1,
     /// VarType2): NORef (the reference itself or no allele), SNP, MNV, Insertion, Deletion and
     /// Complex (symbolic alleles such as &lt;DEL&gt;). For a whole record (VcfVariant.VarType):
-    /// none (no allele called), NORef (reference call), SNV, MNV or Indel. VcfVariant assigns none
-    /// of the lower-case names.
+    /// none (no allele called), NORef (reference call), SNV, MNV or Indel. Of the lower-case names,
+    /// VcfVariant assigns only none.
     /// </summary>
     public enum VariantType
     {

@@ -9,21 +9,22 @@ namespace Ralnedex.SecondaryAnalysis
     /// </summary>
     public class JobManager
     {
-        public readonly float MaximumGigabytesPerProcess;
-        public readonly float GigabytesPerJob;
         private readonly ErrorHandler _log;
+        private readonly ErrorHandler _error;
 
+        /// <summary>
+        /// The memory figures are the callers' sizing of the job; a job runs on this machine as it is.
+        /// </summary>
         public JobManager(float maximumGigabytesPerProcess, float gigabytesPerJob, ErrorHandler log, ErrorHandler error)
         {
-            MaximumGigabytesPerProcess = maximumGigabytesPerProcess;
-            GigabytesPerJob = gigabytesPerJob;
             _log = log ?? Console.WriteLine;
+            _error = error ?? _log;
         }
 
         /// <summary>
         /// Runs the job to its end and sets its ExitCode. A job whose program cannot be started,
         /// or that ends with a non-zero exit code, throws a JobFailedException when throwOnError
-        /// is set; otherwise it is only logged, and the caller reads ExitCode.
+        /// is set; otherwise the failure goes to the error handler, and the caller reads ExitCode.
         /// </summary>
         public void ProcessJob(UnitOfWork job, bool logCommandLine, bool logCompletion, bool throwOnError)
         {
@@ -64,7 +65,7 @@ namespace Ralnedex.SecondaryAnalysis
             if (logCompletion) _log(string.Format("{0} finished in {1} (exit code {2})", name, benchmark.GetElapsedTime(), job.ExitCode));
             if (failure == null) return;
             if (throwOnError) throw new JobFailedException(failure);
-            _log(failure);
+            _error(failure);
         }
     }
 }

@@ -5,16 +5,18 @@ using System.Text;
 using EldeNo.Model;
 using Newtonsoft.Json;
 using ProtoBuf.Meta;
+using Ralnedex.Annotator;
 
 namespace EldeNo.ServiceClient
 {
     /// <summary>
     /// Annotation results to bytes and back, in three forms: JSON, protobuf and the binary chunk
-    /// of an .ant file, laid out as 014's AntWriter writes it: an int32 result count, and per
-    /// result its variant (chromosome, int32 position, reference allele, variant alleles) and its
-    /// annotation (a ushort group count, per group its ushort AnnotationGroupName and a ushort
-    /// entry count, per entry its key and a ushort field count, per field its name and value);
-    /// strings are BinaryWriter strings.
+    /// of an .ant file, which 014's AntWriter writes (the group's index there is its
+    /// AnnotationGroupName value): an int32 result count, and per result its variant
+    /// (chromosome, int32 position, reference allele, variant alleles) and its annotation (a
+    /// ushort group count, per group its ushort AnnotationGroupName and a ushort entry count, per
+    /// entry its key and a ushort field count, per field its name and value); strings are
+    /// BinaryWriter strings.
     /// </summary>
     public static class SerializationExtensions
     {
@@ -55,41 +57,7 @@ namespace EldeNo.ServiceClient
 
         public static byte[] SerializeToBinary(this IEnumerable<AnnotationResult> results)
         {
-            var list = results.ToList();
-            using (var stream = new MemoryStream())
-            using (var writer = new BinaryWriter(stream))
-            {
-                writer.Write(list.Count);
-                foreach (var result in list)
-                {
-                    writer.Write(result.Variant.Chromosome);
-                    writer.Write((int)result.Variant.Position);
-                    writer.Write(result.Variant.ReferenceAllele);
-                    writer.Write(result.Variant.VariantAlleles);
-                    var groups = result.Annotation ?? new Dictionary<AnnotationGroupName, Dictionary<string, Dictionary<string, string>>>();
-                    writer.Write((ushort)groups.Count);
-                    foreach (var group in groups)
-                    {
-                        // protobuf gives an empty group or entry back as null
-                        var entries = group.Value ?? new Dictionary<string, Dictionary<string, string>>();
-                        writer.Write((ushort)group.Key);
-                        writer.Write((ushort)entries.Count);
-                        foreach (var entry in entries)
-                        {
-                            var fields = entry.Value ?? new Dictionary<string, string>();
-                            writer.Write(entry.Key);
-                            writer.Write((ushort)fields.Count);
-                            foreach (var field in fields)
-                            {
-                                writer.Write(field.Key);
-                                writer.Write(field.Value);
-                            }
-                        }
-                    }
-                }
-                writer.Flush();
-                return stream.ToArray();
-            }
+            return AntWriter.SerializeChunk(results.Select(r => (r.Variant, r.Annotation)), group => (ushort)group);
         }
 
         public static IEnumerable<AnnotationResult> DeserializeFromBinary(this byte[] data)

@@ -101,7 +101,7 @@ class Program
                 var resultRun = connection.GetRun(long.Parse(a[0]));
                 var last = connection.GetAnalysis(resultRun.LastAnalysis.Id);
                 module.UpdateAnalysisResult(a[1], last.AnalysisFolder, resultRun.Id, last.Id, ModuleName, ModuleVersion);
-                Console.WriteLine($"Result of analysis {last.Id} updated");
+                Console.WriteLine($"Result {a[1]} handed to the module for analysis {last.Id}");
                 return 0;
             default:
                 Console.WriteLine("Jobs: validate, validatefile, samplesheet, execute, diskspace, partnumber, result");

@@ -262,8 +262,16 @@ namespace MapServer
 
         private object CreateRun(Match m, Call c)
         {
+            return Ok(AddRun(c));
+        }
+
+        /// <summary>
+        /// A new run of the fields that the body shares with CreateRunRequest.
+        /// </summary>
+        private Run AddRun(Call c)
+        {
             var r = Read<CreateRunRequest>(c);
-            return Ok(Add(_runs, new Run
+            return Add(_runs, new Run
             {
                 ExperimentName = r.ExperimentName,
                 Module = ModuleFor(r.Module, r.ModuleVersion),
@@ -279,7 +287,7 @@ namespace MapServer
                 HasIndex2CustomPrimer = r.HasIndex2CustomPrimer,
                 CreatedByUser = c.User?.Model,
                 Analyses = new List<AnalysisCompact>()
-            }));
+            });
         }
 
         private object UpdateRunState(Match m, Call c)
@@ -424,19 +432,7 @@ namespace MapServer
         private object RunSetup(Match m, Call c)
         {
             var r = Read<RunSetupRequest>(c);
-            var run = Add(_runs, new Run
-            {
-                ExperimentName = r.ExperimentName,
-                Module = ModuleFor(r.Module, r.ModuleVersion),
-                State = "New",
-                Read1Cycles = r.Read1Cycles,
-                Read2Cycles = r.Read2Cycles,
-                Index1Cycles = r.Index1Cycles,
-                Index2Cycles = r.Index2Cycles,
-                ChemistryType = r.ChemistryType,
-                CreatedByUser = c.User?.Model,
-                Analyses = new List<AnalysisCompact>()
-            });
+            var run = AddRun(c);
             var analysis = AddAnalysis(run, r.ModuleVersion, c);
             foreach (var dto in r.Samples ?? new List<SampleDto>())
             {

@@ -40,8 +40,10 @@ namespace SecondaryAnalysis.Tests.Analysis
             Assert.Contains("failing failed with exit code 3", e.Message);
             Assert.Equal("broken", File.ReadAllText(failing.ErrorLogPath).Trim());
 
-            Utilities.DoWorkParallelThreads(IsisConfiguration.GetConfiguration(), log.Add, log.Add, new List<UnitOfWork> { failing }, 1, true, true, false);
+            var errors = new List<string>();
+            Utilities.DoWorkParallelThreads(IsisConfiguration.GetConfiguration(), log.Add, errors.Add, new List<UnitOfWork> { failing }, 1, true, true, false);
             Assert.Equal(3, failing.ExitCode);
+            Assert.Contains(errors, m => m.StartsWith("failing failed with exit code 3"));
 
             var missing = new UnitOfWork { ExecutablePath = Path.Combine(logFolder, "missing-tool"), LoggingFolder = logFolder, LoggingStub = "missing" };
             Assert.Contains("Unable to run missing", Assert.Throws<JobFailedException>(() => Utilities.DoWorkSingleThread(IsisConfiguration.GetConfiguration(), log.Add, log.Add, missing)).Message);

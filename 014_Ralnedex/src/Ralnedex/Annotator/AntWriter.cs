@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using EldeNo.Model;
 using Ralnedex.Annotator.Model;
 using Ralnedex.Annotator.Serialization;
@@ -36,27 +37,43 @@ namespace Ralnedex.Annotator
 
     public void WriteAnnotationChunk(List<AnnotationResult> results)
     {
+      var chunk = SerializeChunk(results.Select(r => (r.Variant, r.Annotation)), group => group.ToIndex());
+      _writer.Write(chunk.Length);
+      _writer.Write(chunk);
+    }
+
+    /// <summary>
+    /// One chunk as laid out above, without its byte count, of results whose groups are keyed by
+    /// any type that groupIndex turns into the group's index.
+    /// </summary>
+    public static byte[] SerializeChunk<TGroup>(IEnumerable<(Variant Variant, Dictionary<TGroup, Dictionary<string, Dictionary<string, string>>> Annotation)> results,
+      Func<TGroup, ushort> groupIndex)
+    {
+      var list = results.ToList();
       using (var stream = new MemoryStream())
       using (var chunk = new BinaryWriter(stream))
       {
-        chunk.Write(results.Count);
-        foreach (var result in results)
+        chunk.Write(list.Count);
+        foreach (var result in list)
         {
           chunk.Write(result.Variant.Chromosome);
           chunk.Write((int)result.Variant.Position);
           chunk.Write(result.Variant.ReferenceAllele);
           chunk.Write(result.Variant.VariantAlleles);
-          var groups = result.Annotation ?? new Dictionary<string, Dictionary<string, Dictionary<string, string>>>();
+          var groups = result.Annotation ?? new Dictionary<TGroup, Dictionary<string, Dictionary<string, string>>>();
           chunk.Write((ushort)groups.Count);
           foreach (var group in groups)
           {
-            chunk.Write(group.Key.ToIndex());
-            chunk.Write((ushort)group.Value.Count);
-            foreach (var entry in group.Value)
+            // protobuf gives an empty group or entry back as null
+            var entries = group.Value ?? new Dictionary<string, Dictionary<string, string>>();
+            chunk.Write(groupIndex(group.Key));
+            chunk.Write((ushort)entries.Count);
+            foreach (var entry in entries)
             {
+              var fields = entry.Value ?? new Dictionary<string, string>();
               chunk.Write(entry.Key);
-              chunk.Write((ushort)entry.Value.Count);
-              foreach (var field in entry.Value)
+              chunk.Write((ushort)fields.Count);
+              foreach (var field in fields)
               {
                 chunk.Write(field.Key);
                 chunk.Write(field.Value);
@@ -65,8 +82,7 @@ namespace Ralnedex.Annotator
           }
         }
         chunk.Flush();
-        _writer.Write((int)stream.Length);
-        _writer.Write(stream.ToArray());
+        return stream.ToArray();
       }
     }
 

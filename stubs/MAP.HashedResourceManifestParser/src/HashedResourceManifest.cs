@@ -1,3 +1,5 @@
+// Stand-in for the maker's hashed resource manifest parser library (MAP.HashedResourceManifestParser,
+// not served): the one type 011's BaseAnalysisWorkflow calls, its integrity check of the module's files.
 using System;
 using System.Collections.Generic;
 using System.IO;
