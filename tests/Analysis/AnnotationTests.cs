@@ -9,7 +9,8 @@ using Xunit;
 namespace SecondaryAnalysis.Tests.Analysis
 {
     /// <summary>
-    /// A 200-base chr1 with GENE1 on the plus strand (exon 21-120, coding 31-90: ATG CGG ...) and
+    /// A 200-base chr1 with GENE1 on the plus strand (exon 21-120, coding 31-90: ATG CGG CAG AGC ...,
+    /// then GTG TAA and a tail with stops in each frame) and
     /// GENE2 on the minus strand (exon 130-190, coding 140-181: its codon 2 is genome 176-178, CCA,
     /// read as TGG), a refGene.txt of both and a dbSNP table whose chr1 rows follow chr2 rows.
     /// </summary>
@@ -20,7 +21,7 @@ namespace SecondaryAnalysis.Tests.Analysis
         private GenomeMetadata MakeGenomeAndAnnotations()
         {
             var bases = Enumerable.Range(0, 200).Select(i => "ACGT"[i % 4]).ToArray();
-            Put(bases, 31, "ATGCGG");
+            Put(bases, 31, "ATGCGGCAGAGCTTGGACTACCTGAAGGTGATCCATGGTTTCAACTGGCCGAAGCTGGTGTAACCGGTTAACCGGTTAACCGG");
             Put(bases, 176, "CCACAT");
             Directory.CreateDirectory(Path.Combine(_folder, "Genome"));
             File.WriteAllText(Path.Combine(_folder, "Genome", "genome.fa"), ">chr1\n" + new string(bases) + "\n");
@@ -77,15 +78,17 @@ namespace SecondaryAnalysis.Tests.Analysis
         }
 
         [Theory]
-        [InlineData(34, "GENE1", "g.34C>T", "c.4C>T", "p.Arg2Trp")]
-        [InlineData(176, "GENE2", "g.176C>T", "c.6C>T", "p.Trp2X")]
-        public void HgvsNamesTheSnvOnChromosomeCodingDnaAndProteinFromTheTranscriptStart(int position, string gene, string chromosomeName, string codingName, string proteinName)
+        [InlineData(34, "C", "T", "GENE1", "g.34C>T", "c.4C>T", "p.Arg2Trp")]
+        [InlineData(176, "C", "T", "GENE2", "g.176C>T", "c.6C>T", "p.Trp2X")]
+        [InlineData(35, "GG", "G", "GENE1", "g.36delG", "c.6delG", "p.Gln3ArgfsX6")]
+        [InlineData(36, "G", "GA", "GENE1", "g.36_37insA", "c.6_7insA", "p.Gln3ThrfsX22")]
+        public void HgvsNamesTheVariantOnChromosomeCodingDnaAndProteinFromTheTranscriptStart(int position, string reference, string alternate, string gene, string chromosomeName, string codingName, string proteinName)
         {
             var genome = MakeGenomeAndAnnotations();
             var annotator = new AnnotateVariants.Annotator(Path.Combine(_folder, "Genome"), Path.Combine(_folder, "Annotation"));
             annotator.LoadReferenceSequence(genome, "chr1");
             annotator.CurrentGene = new GeneData { GeneStartIndex = 1, GeneLastIndex = 200 };
-            var variant = new VcfVariant { ReferenceName = "chr1", ReferencePosition = position, ReferenceAllele = "C", VariantAlleles = new[] { "T" } };
+            var variant = new VcfVariant { ReferenceName = "chr1", ReferencePosition = position, ReferenceAllele = reference, VariantAlleles = new[] { alternate } };
 
             var names = annotator.Annotate(new ShortVcfVariant(variant)).Single().Single();
 

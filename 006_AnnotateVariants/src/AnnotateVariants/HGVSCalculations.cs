@@ -128,10 +128,7 @@ namespace AnnotateVariants
         private string GetChunkOfDownStreamBases(int displacementFromVariantStart, int lenghtOfChunk)
         {
             // An insertion's end equals its start minus one, because ReferenceBases is empty, so
-            // the chunk is read one base earlier than for other types.
-            if (IsInsertion)
-                return ChrInfo.ReferenceChromosome.Substring(VariantInclusiveEndInChrCoords - 1 +
-                                                             displacementFromVariantStart, lenghtOfChunk);
+            // the same form reads the base after the insertion point.
             return ChrInfo.ReferenceChromosome.Substring(VariantInclusiveEndInChrCoords + displacementFromVariantStart,
                 lenghtOfChunk);
         }
@@ -445,7 +442,6 @@ namespace AnnotateVariants
             var lengthOfChunk = threeBaseCoding.Length;
             var altRealignedBases = AlternateBases;
             var refRealignedBases = ReferenceBases;
-            var stopgap = frameOffset;
             // For an indel, this walks codon by codon until the reference and variant amino acids
             // differ. A substitution stops after the first codon. Limit caps the walk at about
             // 1000 codons.
@@ -487,15 +483,15 @@ namespace AnnotateVariants
             }
             //for frameshifted indels, we check how far we need to iterate to encounter a stop codon...
             var refFrameShiftAA = theVar;
-            // For a frameshift, the walk continues in the variant frame until a stop codon
-            // appears, to count the length of the new tail.
+            // For a frameshift, the walk continues in the variant frame, at the offset that the
+            // first walk left, until a stop codon appears, to count the length of the new tail.
             while (refFrameShiftAA != "X" && refFrameShiftAA != "Xaa")
             {
                 if (lastSlidingIndex > Limit * lengthOfChunk)
                     break;
                 var nextCodonPairs = GetNextRefAndVarAminoAcids(isAnnotationOnReverseStrand, threeBaseCoding,
                     codingPositions, indexStart, ref lastSlidingIndex, lengthOfChunk,
-                    ref refRealignedBases, ref altRealignedBases, ref stopgap);
+                    ref refRealignedBases, ref altRealignedBases, ref frameOffset);
                 if (nextCodonPairs == null)
                     break;
                 refFrameShiftAA = nextCodonPairs[1];
