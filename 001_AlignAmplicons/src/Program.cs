@@ -55,9 +55,15 @@ namespace AlignAmplicons
             aligner.Bandwidth = Math.Max(aligner.Bandwidth, args.TruSeqAmpliconAlignerMaxIndelSize);
 
             var target_hit_counts = new Dictionary<TranscriptTuple, uint>();
-            // Thread failures go to HandleThreadException, which only prints them, so the run
-            // still continues and may save counts.
+            // Thread failures go to HandleThreadException, which prints them and marks the run
+            // as failed, so no counts are saved and the process exits with an error code.
             aligner.AlignReads(cmdArgs.ThreadCount, target_hit_counts, HandleThreadException);
+
+            if (threadFailed)
+            {
+                Environment.ExitCode = 1;
+                return;
+            }
 
             if (args.StoreTargetHits)
             {
@@ -69,8 +75,11 @@ namespace AlignAmplicons
             }
         }
 
+        private static volatile bool threadFailed;
+
         private static void HandleThreadException(Exception e)
         {
+            threadFailed = true;
             Console.WriteLine(String.Format("ERROR: An error occurred while aligning the amplicon reads:\n{0}", e.ToString()));
         }
     }
