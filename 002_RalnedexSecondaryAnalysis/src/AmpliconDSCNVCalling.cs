@@ -787,8 +787,8 @@ namespace Ralnedex.SecondaryAnalysis
             int sampleCount = sampleNames.Length;
             string sampleCorrelationFile = Path.Combine(CNVFolder, filename);
             // The combined matrix averages the first two manifests in dictionary enumeration
-            // order, so at least two manifests are needed. A third or later manifest appears only
-            // in its own per-manifest file.
+            // order, or uses the only manifest when there is just one. A third or later manifest
+            // appears only in its own per-manifest file.
             AmpliconManifest[] manifests = sampleCorrelationByManifest.Keys.ToArray();
             using (StreamWriter writer = new StreamWriter(sampleCorrelationFile))
             {
@@ -802,7 +802,7 @@ namespace Ralnedex.SecondaryAnalysis
                     for (int j = 0; j < sampleCount; j++)
                     {
                         //## Lazy : (A+C)/2 instead of average
-                        double correlation = (sampleCorrelationByManifest[manifests[0]][i, j] + sampleCorrelationByManifest[manifests[1]][i, j]) / 2;
+                        double correlation = (sampleCorrelationByManifest[manifests[0]][i, j] + sampleCorrelationByManifest[manifests[manifests.Length > 1 ? 1 : 0]][i, j]) / 2;
                         writer.Write("\t{0}", correlation);
                     }
                     writer.Write("\n");
