@@ -46,7 +46,7 @@ namespace AnnotateVariants
             ReferenceFolder = referenceFolder;
 
             // On either early return RefGeneReader stays null, so GetRefGeneEntries returns null
-            // and Annotate throws on its foreach.
+            // and Annotate returns empty annotations.
             if (string.IsNullOrEmpty(annotationFolder))
             {
                 Console.WriteLine("WARNING: No annotation folder was found. No annotations will be made.");
@@ -92,7 +92,7 @@ namespace AnnotateVariants
             {
                 List<RefGeneEntry> refGeneEntries = GetRefGeneEntries(variant, i);
                 List<AtomicAnnotation> MARSCallsForAllele = new List<AtomicAnnotation>();
-                foreach (RefGeneEntry refGeneEntry in refGeneEntries)
+                foreach (RefGeneEntry refGeneEntry in refGeneEntries ?? new List<RefGeneEntry>())
                 {
                     AtomicAnnotation marsCall = new AtomicAnnotation
                     {
