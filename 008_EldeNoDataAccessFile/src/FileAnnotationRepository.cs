@@ -52,11 +52,20 @@ namespace EldeNo.DataAccess.File
         public IEnumerable<object> Get(AnnotationCollection collection, IEnumerable<Variant> variants)
         {
             // Both tasks run independently. The enumerable returned below blocks until the
-            // consumer calls CompleteAdding on the results.
-            Task.Factory.StartNew(() => ProducerThread(variants));
+            // consumer calls CompleteAdding on the results. A failed producer completes the
+            // buffers so that the consumer ends, and its error is thrown after the last result.
+            var producer = Task.Factory.StartNew(() => ProducerThread(variants));
+            producer.ContinueWith(t => _buffers.CompleteAdding(), TaskContinuationOptions.OnlyOnFaulted);
             Task.Factory.StartNew(() => ConsumerThread());
 
-            return _results.GetConsumingEnumerable();
+            return GetResults(producer);
+        }
+
+        private IEnumerable<object> GetResults(Task producer)
+        {
+            foreach (var result in _results.GetConsumingEnumerable())
+                yield return result;
+            producer.Wait();
         }
 
         private void ProducerThread(IEnumerable<Variant> variants)
@@ -87,6 +96,8 @@ namespace EldeNo.DataAccess.File
 
                     // move on to next chromosome and reset main loop indices
                     _currentChr = variant.Chromosome;
+                    if (_reader != null)
+                        _reader.Dispose();
                     _reader = GetReader(_currentChr);
                     if (_reader == null)
                     {
