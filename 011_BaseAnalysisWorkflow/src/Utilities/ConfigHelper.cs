@@ -31,7 +31,7 @@ namespace BaseAnalysisWorkflow.Utilities
                         string[] pair = currentLine.Trim(' ').Split(separator);
 
                         // Older files may not have a value
-                        parameters.Add(pair[0].Trim(), pair.Length > 1 ? pair[1].Trim() : string.Empty);
+                        parameters[pair[0].Trim()] = pair.Length > 1 ? pair[1].Trim() : string.Empty;
                     }
                 }
             }
