@@ -187,10 +187,10 @@ namespace CallSomaticVariants
                 }
                 else if (nextBlock != null)
                 {
-                    // When the span runs past this block, NumDeletedBases is used directly as the
-                    // index into the next block.
-                    forwardCoverage += nextBlock.ForwardReadCounts[NumDeletedBases*4+sampleIndex];
-                    reverseCoverage += nextBlock.ReverseReadCounts[NumDeletedBases*4+sampleIndex];
+                    // When the span runs past this block, the position is offset by this block's
+                    // length to index into the next block.
+                    forwardCoverage += nextBlock.ForwardReadCounts[(nextPosition - block.PhasedSnpForwardReadCounts.Length)*4+sampleIndex];
+                    reverseCoverage += nextBlock.ReverseReadCounts[(nextPosition - block.PhasedSnpForwardReadCounts.Length)*4+sampleIndex];
                 }
             }
             forwardCoverage += block.PhasedSnpForwardReadCounts[baseIndex];
@@ -202,8 +202,8 @@ namespace CallSomaticVariants
             }
             else if (nextBlock != null)
             {
-                forwardCoverage += nextBlock.PhasedSnpForwardReadCounts[NumDeletedBases];
-                reverseCoverage += nextBlock.PhasedSnpReverseReadCounts[NumDeletedBases];
+                forwardCoverage += nextBlock.PhasedSnpForwardReadCounts[nextPosition - block.PhasedSnpForwardReadCounts.Length];
+                reverseCoverage += nextBlock.PhasedSnpReverseReadCounts[nextPosition - block.PhasedSnpForwardReadCounts.Length];
             }
             // Halves only when a second position could be added; integer division truncates, so 7
             // forward reads become 3.
