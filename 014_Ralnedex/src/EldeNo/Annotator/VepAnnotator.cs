@@ -84,7 +84,7 @@ namespace EldeNo.Annotator
 						process.StandardInput.Close();
 						Console.WriteLine("Waiting for process exit...");
 						// WaitForExit(int) can return before the asynchronous output handlers have
-						// drained, so results may still be growing when the loop ends; the killed
+						// drained, so the parameterless WaitForExit below waits for them; the killed
 						// process on timeout is surfaced as an exception so the retry path handles
 						// it.
 						if (!process.WaitForExit(_vepTimeout))
@@ -92,6 +92,7 @@ namespace EldeNo.Annotator
 							process.Kill();
 							throw new Exception("VEP execution timeout.");
 						}
+						process.WaitForExit();
 
 						retry = false;
 					}
