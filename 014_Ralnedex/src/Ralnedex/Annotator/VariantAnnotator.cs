@@ -76,6 +76,15 @@ namespace Ralnedex.Annotator
     /// </summary>
     public IEnumerable<AnnotationResult> Annotate(IEnumerable<Variant> variants)
     {
+      // A finished run lets the background thread exit, so start a fresh one for this run.
+      if (_novelVariantAnnotationThread != null && _isLookupFinished)
+      {
+        _novelVariantAnnotationThread.Join();
+        _isLookupFinished = false;
+        _novelVariantAnnotationThread = new Thread(AnnotateNovelVariants);
+        _novelVariantAnnotationThread.Start();
+      }
+
       // Reset so the background thread waits for this run's lookup before draining everything.
       _isLookupFinished = false;
 
@@ -145,7 +154,7 @@ namespace Ralnedex.Annotator
     /// </summary>
     private void AnnotateNovelVariants()
     {
-      while (true)
+      while (!Volatile.Read(ref _disposed))
       {
         if (_novelVariants.Count() > NovelVariantChunkThreshold || (_novelVariants.Any() && _isLookupFinished))
         {
