@@ -97,6 +97,7 @@ namespace Ralnedex.Annotator.Model
 		        {
 			        // Each feature must carry exactly one FeatureId; entries whose id is empty are
 			        // skipped, and for a repeated id the first entry wins.
+			        if (!item.Any()) continue;
 			        var geneId = item.Single(p=>p.Key.Equals("FeatureId")).Value;
 			        if (string.IsNullOrEmpty(geneId)) continue;
 			        var dictionary = item.Where(p => !p.Key.Equals("FeatureId")).SplitAmpersandDelimitedValues();
