@@ -63,9 +63,9 @@ namespace EldeNo
 				// construction.
 				throw new Exception(string.Format("Error attempting to load config file from '{0}'.  Verbose error message:\n{1}", overrideConfigPath, ex.ToString()));
 			}
-			// The cast to XmlElement means a comment or text node directly under the root will
-			// throw an invalid cast.
-			foreach (XmlElement XmlNode in OverrideConfigDoc.DocumentElement)
+			// Only element nodes directly under the root are examined; comments and text nodes
+			// are skipped.
+			foreach (XmlElement XmlNode in OverrideConfigDoc.DocumentElement.OfType<XmlElement>())
 			{
 				if (XmlNode.Name.Equals("appSettings") && XmlNode.ChildNodes != null)
 				{
