@@ -221,7 +221,7 @@ namespace EldeNo
                         {
                             if (referenceProvider != null)
                             {
-                                if (referenceProvider == provider && referenceVersion == genome)
+                                if (referenceProvider == provider && String.Equals(referenceVersion, genome, StringComparison.OrdinalIgnoreCase))
                                 {
                                     providerMatch = true;
                                 }
@@ -764,7 +764,7 @@ namespace EldeNo
                         case "cdspos": csqFields.CDSPosition = value.Value; break;
                     }
                 }
-                if (csqFields.Canonical == null || csqFields.Canonical.ToLowerInvariant() != "true") continue;
+                if (csqFields.Canonical == null || (csqFields.Canonical.ToLowerInvariant() != "true" && csqFields.Canonical.ToLowerInvariant() != "yes")) continue;
                 annotationCounter++;
                 if (annotationCounter > 1) tags.CSQTString += ',';
                 if (Parameters.Structural)
