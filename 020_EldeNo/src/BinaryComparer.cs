@@ -268,7 +268,8 @@ namespace EldeNo
                         }
                         var dictionary1 = resList1Enumerator.Current.Annotation;
                         var dictionary2 = resList2Enumerator.Current.Annotation;
-                        BinaryComparer.CompareDictionaries(dictionary1, dictionary2);
+                        if (!BinaryComparer.CompareDictionaries(dictionary1, dictionary2))
+                            same = false;
                         annotationNumber++;
                     }
                 }
