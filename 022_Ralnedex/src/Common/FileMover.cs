@@ -8,8 +8,8 @@ namespace Ralnedex.Common
 {
     /// <summary>
     /// Copies files matching a mask from the SourceDirectory tree into one or two target trees.
-    /// Target paths are built by string replacement of SourceDirectory, and sources can be deleted
-    /// afterwards.
+    /// Target paths are built by putting the target directory in place of the SourceDirectory
+    /// prefix, and sources can be deleted afterwards.
     /// </summary>
     public class FileMover
     {
@@ -81,8 +81,8 @@ namespace Ralnedex.Common
                                                       out ulong lpTotalNumberOfFreeBytes);
 
         /// <summary>
-        /// Only lpFreeBytesAvailable is filled, and the totals stay 0. It adds up every ready drive
-        /// whose root is a case-insensitive prefix of the path, and it always reports success.
+        /// Only lpFreeBytesAvailable is filled, and the totals stay 0. It uses the ready drive with
+        /// the longest root that is a case-insensitive prefix of the path, and it always reports success.
         /// </summary>
         private static bool GetDiskFreeSpaceManaged(string lpDirectoryName,
                                                     out ulong lpFreeBytesAvailable,
@@ -93,11 +93,16 @@ namespace Ralnedex.Common
             lpFreeBytesAvailable = 0;
             lpTotalNumberOfBytes = 0;
             lpTotalNumberOfFreeBytes = 0;
+            int bestLength = -1;
 
             foreach (DriveInfo info in driveInfo)
             {
-                if (info.IsReady && lpDirectoryName.IndexOf(info.Name, StringComparison.OrdinalIgnoreCase) == 0)
-                    lpFreeBytesAvailable += (ulong) info.AvailableFreeSpace;
+                if (info.IsReady && lpDirectoryName.IndexOf(info.Name, StringComparison.OrdinalIgnoreCase) == 0
+                    && info.Name.Length > bestLength)
+                {
+                    bestLength = info.Name.Length;
+                    lpFreeBytesAvailable = (ulong) info.AvailableFreeSpace;
+                }
             }
             return true;
         }
@@ -145,14 +150,12 @@ namespace Ralnedex.Common
 
         private bool ProcessDirectory(DirectoryInfo sourceDir, bool processSubDirectories)
         {
-            // Replace is case-sensitive and hits every occurrence, so SourceDirectory must match
-            // FullName's form. For example, C:\src\a with source C:\src and target D:\dst gives
-            // D:\dst\a.
-            string tdir = sourceDir.FullName.Replace(SourceDirectory, TargetDirectory);
+            // sourceDir is the source root here, so its targets are the target roots themselves.
+            string tdir = TargetDirectory;
             bool returnVal = ProcessDirectory(sourceDir, tdir, processSubDirectories);
             if (!String.IsNullOrEmpty(TargetDirectory2))
             {
-                tdir = sourceDir.FullName.Replace(SourceDirectory, TargetDirectory2);
+                tdir = TargetDirectory2;
                 // With &=, both targets are always attempted. The result is true only if both
                 // succeed.
                 returnVal &= ProcessDirectory(sourceDir, tdir, processSubDirectories);
@@ -230,7 +233,10 @@ namespace Ralnedex.Common
                     return false;
             }
 
-            string targetFilePathname = sourceFile.FullName.Replace(SourceDirectory, targetDirectory);
+            string sourceRoot = Path.GetFullPath(SourceDirectory);
+            string targetFilePathname = sourceFile.FullName.StartsWith(sourceRoot, StringComparison.Ordinal)
+                                            ? targetDirectory + sourceFile.FullName.Substring(sourceRoot.Length)
+                                            : sourceFile.FullName.Replace(SourceDirectory, targetDirectory);
             var targetFileInfo = new FileInfo(targetFilePathname);
 
             if (ProcessedFile != null)
@@ -330,7 +336,7 @@ namespace Ralnedex.Common
 
         /// <summary>
         /// Mirrors only the folder tree, not the files. Each level recurses with its own source and
-        /// target pair so Replace matches at every depth.
+        /// target pair.
         /// </summary>
         public static void CreateDirectoryStructure(string imageBasePath, string intermediateBasePath)
         {
@@ -338,7 +344,7 @@ namespace Ralnedex.Common
             var tdirInfo = new DirectoryInfo(imageBasePath);
             foreach (DirectoryInfo dirInfo in tdirInfo.GetDirectories())
             {
-                string newSourceDir = dirInfo.FullName.Replace(imageBasePath, intermediateBasePath);
+                string newSourceDir = Path.Combine(intermediateBasePath, dirInfo.Name);
                 Directory.CreateDirectory(newSourceDir);
 
                 CreateDirectoryStructure(dirInfo.FullName, newSourceDir);
@@ -359,7 +365,7 @@ namespace Ralnedex.Common
                                   out TotalNumberOfFreeBytes))
             {
                 Console.Error.WriteLine("Error occurred: {0}",
-                                        Marshal.GetExceptionForHR(Marshal.GetLastWin32Error()).Message);
+                                        Marshal.GetExceptionForHR(Marshal.GetHRForLastWin32Error()).Message);
             }
             else
                 return FreeBytesAvailable;
