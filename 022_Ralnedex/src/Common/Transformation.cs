@@ -319,7 +319,7 @@ namespace Ralnedex.Common
             // The 2x2 determinant divided by yScaling, so xScaling * yScaling equals the
             // determinant. Example: identity gives 1, 1 and shear 0.
             xScaling = (A * E - B * D) / yScaling;
-            shear = (A * B - D * E) / (yScaling * yScaling);
+            shear = (A * B + D * E) / (yScaling * yScaling);
         }
 
         /// <summary>
