@@ -735,6 +735,7 @@ namespace Ralnedex.Image
                         }
                         catch
                         {
+                            throw;
                         }
                     }
                     else //Use full image
