@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Ralnedex.Common;
 
 namespace Ralnedex.Image
@@ -275,37 +276,35 @@ namespace Ralnedex.Image
                 copyArray[i] = _data[i];
             // need to remove outliers - sort the image data
             Array.Sort(copyArray);
+            T keptMax;
             if (imgLength > 10)
             {
                 minVal = copyArray[(Int32) (imgLength*(fractionToRemoveAsOutliers/2))];
                 // Add1 wraps on integer types, so a trimmed maximum equal to the type's MaxValue
                 // becomes the type's minimum.
-                maxVal = Arithmetic.Add1(copyArray[(Int32) (imgLength*(1 - fractionToRemoveAsOutliers/2)) - 1]);
+                keptMax = copyArray[(Int32) (imgLength*(1 - fractionToRemoveAsOutliers/2)) - 1];
+                maxVal = Arithmetic.Add1(keptMax);
             }
             else
             {
                 minVal = copyArray[0];
-                maxVal = Arithmetic.Add1(copyArray[imgLength - 1]);
+                keptMax = copyArray[imgLength - 1];
+                maxVal = Arithmetic.Add1(keptMax);
             }
 
-            // The range is taken in T's own arithmetic, so it can wrap for narrow types such as
-            // byte.
-            T division = Arithmetic.Subtract(maxVal, minVal);
-            // The float range is captured before the zero check below, so the substitution of 1
-            // never reaches the binning division or the percentile range.
-            Single divisionF = Convert.ToSingle(division);
-            // Avoid divide by zero errors for images with no depth
-            if (Arithmetic.IsZero(division))
-                division = Arithmetic.FromInt(1);
+            // The float range is the kept span plus one, with the 1 added in float, so it neither
+            // wraps for narrow types such as byte nor is lost on large values, and is never zero.
+            Single divisionF = Convert.ToSingle(Arithmetic.Subtract(keptMax, minVal)) + 1;
 
             // We could do a binary search on the copyArray to see which BIN to add each
             // value to, which would probably be faster for high bin numbers
             for (Int32 pos = 0; pos < imgLength; pos++)
             {
                 // Bin the pixel
-                Single index = Convert.ToSingle(Arithmetic.Subtract(_data[pos], minVal));
-                // When all kept values are equal this divides by zero. For nonzero numerators the
-                // result is infinite and is clamped to the last bin.
+                // A value below the kept minimum goes to the first bin; unsigned subtraction would wrap.
+                Single index = Comparer<T>.Default.Compare(_data[pos], minVal) < 0 ? 0 : Convert.ToSingle(Arithmetic.Subtract(_data[pos], minVal));
+                // When all kept values are equal the float range is 1, so this never divides by
+                // zero.
                 index /= divisionF;
                 index *= _numBins - 1;
                 index += 0.5f;
