@@ -6,7 +6,7 @@ namespace ModuleCommon
     {
         public static T GetValueOrDefault<T>(this DataRow target, string columnName, T defaultValue)
         {
-            if (!target.Table.Columns.Contains(columnName))
+            if (!target.Table.Columns.Contains(columnName) || target.IsNull(columnName))
             {
                 return defaultValue;
             }
