@@ -160,7 +160,7 @@ namespace ModuleCommon
                 summaryByRead = new List<ReadSummary>(summaryByRead.OrderBy(read => read.Read.Number));
                 var firstRead = summaryByRead[0];
                 //If the last read is an index, we need to pass in a null reference.
-                var lastRead = summaryByRead[summaryByRead.Count - 1].Read.IsIndexed ? null : summaryByRead[summaryByRead.Count - 1];
+                var lastRead = summaryByRead.Count == 1 || summaryByRead[summaryByRead.Count - 1].Read.IsIndexed ? null : summaryByRead[summaryByRead.Count - 1];
                 GetReadDataForEachLane(firstRead, Read1ResultData);
                 GetReadDataForEachLane(lastRead, Read2ResultData);
 
