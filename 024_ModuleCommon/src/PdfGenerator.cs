@@ -290,13 +290,13 @@ namespace ModuleCommon
             PdfTable tbl = new PdfTable(_currentPage, _currentContents, tableStyle.Font ?? _currentFont, tableStyle.TextSize > 0 ? tableStyle.TextSize : 9);
             double[] columnWidths = tableStyle.ColumnWidths;
 
-            // When no area is given, the default right edge of 24.5 cm is wider than a portrait
+            // When no area is given, the default right edge of 19.5 cm fits within a portrait
             // Letter page.
             tbl.TableArea = tableStyle.TableArea ?? new PdfRectangle
             {
                 Bottom = 3.5,
                 Left = 2,
-                Right = 24.5,
+                Right = 19.5,
                 Top = 27.5
             };
 
@@ -322,15 +322,17 @@ namespace ModuleCommon
             else
                 tbl.Borders.SetAllBorders(tableStyle.TableBorder.FrameWidth, tableStyle.TableBorder.FrameColor, tableStyle.TableBorder.GridWidth, tableStyle.TableBorder.GridColor);
 
+            tbl.DefaultCellStyle.ForegroundColor = tableStyle.TextColor != default(Color) ? tableStyle.TextColor : Color.Black;
             // Any unset (default-valued) property of the user's style is filled from the library
             // default. This writes into the caller's PdfTableStyle object.
-            MergeStyle(tableStyle.HeaderStyle, tbl.DefaultHeaderStyle);
-            MergeStyle(tableStyle.CellStyle, tbl.DefaultCellStyle);
+            if (tableStyle.HeaderStyle != null)
+                MergeStyle(tableStyle.HeaderStyle, tbl.DefaultHeaderStyle);
+            if (tableStyle.CellStyle != null)
+                MergeStyle(tableStyle.CellStyle, tbl.DefaultCellStyle);
 
-            tbl.DefaultCellStyle.ForegroundColor = tableStyle.TextColor != default(Color) ? tableStyle.TextColor : Color.Black;
-            // This throws if HeaderStyle was set to null, even though the loop below checks it for
-            // null.
-            tableStyle.HeaderStyle.Font = tableStyle.HeaderStyle.Font ?? _currentFont;
+            // A null HeaderStyle is left alone here; the loop below falls back to the default.
+            if (tableStyle.HeaderStyle != null)
+                tableStyle.HeaderStyle.Font = tableStyle.HeaderStyle.Font ?? _currentFont;
 
             for (int i = 0; i < headers.Length; i++)
             {
