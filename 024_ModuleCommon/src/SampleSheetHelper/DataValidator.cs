@@ -407,11 +407,10 @@ namespace ModuleCommon.SampleSheetHelper
             var regexDescName = new Regex("^([a-zA-Z0-9`~!@#$%_{}.-]+)$");
             if (data.Columns.Contains("Description"))
             {
-                var desc = data.AsEnumerable().Select(dr => dr.Field<string>("Description"));
+                var desc = data.AsEnumerable().Select(dr => dr.Field<string>("Description") ?? string.Empty);
                 if (desc.Any())
                 {
-                    // A null Description cell throws here, because the values are read with
-                    // Field<string> and not ToString().
+                    // A null Description cell is read as an empty string, like a blank value.
                     foreach (var val in desc)
                     {
                         if (!regexDescName.IsMatch(val) && val.Length > 0)
