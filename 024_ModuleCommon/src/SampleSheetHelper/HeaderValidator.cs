@@ -145,7 +145,7 @@ namespace ModuleCommon.SampleSheetHelper
             }
             
             // Any failure in the kit lookup, including an empty result making ElementAt throw, is
-            // reported as a missing kit.
+            // reported as a missing kit, which is then not a usable kit.
             try
             {
                 if (this.IsCustomKit)
@@ -161,6 +161,7 @@ namespace ModuleCommon.SampleSheetHelper
                 }
             } catch (Exception)
             { /* The kit name found in the samplesheet was not the name of an existing kit - fail the run */
+                this.IsValidKit = false;
                 retResponse.HasError = true;
                 retResponse.ErrorList.Add(string.Format("Kit type \"{0}\" not found", assayType));
             }

@@ -70,7 +70,13 @@ namespace ModuleCommon.SampleSheetHelper
                 return retResponse;
 
 
-            // Uses the first kit returned; an empty result makes this throw.
+            // Uses the first kit returned; an empty result is reported as an error.
+            if (_kitInfoEnum == null || !_kitInfoEnum.Any())
+            {
+                retResponse.HasError = true;
+                retResponse.ErrorList.Add("Kit information was not found");
+                return retResponse;
+            }
             string readType = _kitInfoEnum.ElementAt(0).ReadType;
             if(readType == "Paired" && readList.Count < 2)
             {
