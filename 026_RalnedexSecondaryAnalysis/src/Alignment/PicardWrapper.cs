@@ -152,10 +152,8 @@ namespace Ralnedex.SecondaryAnalysis.Alignment
                 }
                 else
                 {
-                    // pathIndex is a manifest index, yet the baits list holds at most one entry,
-                    // so any sample mapped to a manifest other than the first would be out of
-                    // range here.
-                    string bf = _baitsintervalPathsPerManifest[pathIndex];
+                    // The baits list holds at most one entry, shared by every sample.
+                    string bf = _baitsintervalPathsPerManifest[0];
                     string ti = _intervalPathsPerManifest[pathIndex];
                     work.CommandLine += string.Format(" BI=\"{0}\" TI=\"{1}\"", bf, ti);
                 }
@@ -235,11 +233,11 @@ namespace Ralnedex.SecondaryAnalysis.Alignment
 
                 string manifestNameNoExt = Path.GetFileNameWithoutExtension(intervalSetsPerManifest[i].ManifestName);
                 string outputPath = Path.Combine(_outputFolder, string.Format("{0}_Intervals.txt", manifestNameNoExt));
-                // Manifests without a reference produce no file, which leaves the path list
-                // shorter than the manifest list so later positions no longer line up with
-                // manifest indexes.
+                // Manifests without a reference produce no file; a null entry keeps list
+                // positions in line with manifest indexes.
                 if (intervalSet.ReferencePath == null)
                 {
+                    _intervalPathsPerManifest.Add(null);
                     continue;
                 }
                 string dictPath = Path.Combine(Path.GetDirectoryName(intervalSet.ReferencePath), Path.GetFileNameWithoutExtension(intervalSet.ReferencePath) + ".dict");
