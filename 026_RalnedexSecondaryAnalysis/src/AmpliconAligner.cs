@@ -284,6 +284,35 @@ namespace Ralnedex.SecondaryAnalysis
                     bestMate2Alignment.Alignment.MapQuality = (uint)bestMate2Alignment.SingleEndAlignmentQuality;
                 }
             }
+            else if (mate1Aligned || mate2Aligned)
+            {
+                // Following the SAM convention, an unmapped mate takes its partner's RefID
+                // and Position.
+                if (!mate1Aligned)
+                {
+                    // Assign unmapped the location of the other mate
+                    var refID = bestMate2Alignment.Alignment.RefID;
+                    var position = bestMate2Alignment.Alignment.Position;
+                    bestMate1Alignment.Alignment.RefID = refID;
+                    bestMate1Alignment.Alignment.Position = position;
+                    bestMate2Alignment.Alignment.MateRefID = refID;
+                    bestMate2Alignment.Alignment.MatePosition = position;
+                    bestMate2Alignment.Alignment.SetIsMateUnmapped(true);
+                    bestMate2Alignment.Alignment.MapQuality = (uint) bestMate2Alignment.SingleEndAlignmentQuality;
+                }
+                else
+                {
+                    var refID = bestMate1Alignment.Alignment.RefID;
+                    var position = bestMate1Alignment.Alignment.Position;
+                    // Assign unmapped the location of the other mate
+                    bestMate1Alignment.Alignment.MateRefID = refID;
+                    bestMate1Alignment.Alignment.MatePosition = position;
+                    bestMate2Alignment.Alignment.RefID = refID;
+                    bestMate2Alignment.Alignment.Position = position;
+                    bestMate1Alignment.Alignment.SetIsMateUnmapped(true);
+                    bestMate1Alignment.Alignment.MapQuality = (uint) bestMate1Alignment.SingleEndAlignmentQuality;
+                }
+            }
             // One TagUtils is reused per thread; AddTags clears it first.
             AddTags(ref bestMate1Alignment, ref tagUtils);
             AddTags(ref bestMate2Alignment, ref tagUtils);
@@ -572,7 +601,8 @@ namespace Ralnedex.SecondaryAnalysis
                                                                           RefID = bestStitchedAlignment.Alignment.RefID
                                                                       },
                                                       AmpliconID = bestStitchedAlignment.AmpliconID,
-                                                      AssayID = bestStitchedAlignment.AmpliconID,
+                                                      AssayID = bestStitchedAlignment.AssayID,
+                                                      GeneName = bestStitchedAlignment.GeneName,
                                                       BarcodeIndex = bestStitchedAlignment.BarcodeIndex,
                                                       SingleEndAlignmentQuality =
                                                           bestStitchedAlignment.SingleEndAlignmentQuality,
@@ -624,7 +654,8 @@ namespace Ralnedex.SecondaryAnalysis
                                 RefID = bestStitchedAlignment.Alignment.RefID
                             },
                             AmpliconID = bestStitchedAlignment.AmpliconID,
-                            AssayID = bestStitchedAlignment.AmpliconID,
+                            AssayID = bestStitchedAlignment.AssayID,
+                            GeneName = bestStitchedAlignment.GeneName,
                             BarcodeIndex = bestStitchedAlignment.BarcodeIndex,
                             SingleEndAlignmentQuality =
                                 bestStitchedAlignment.SingleEndAlignmentQuality,
@@ -1248,13 +1279,12 @@ namespace Ralnedex.SecondaryAnalysis
             if (bestMate1.Alignment.IsMapped())
             {
                 // Only the tie count from the first pass decides quality, and ties1 counts equal
-                // scores after the first best. So two equal alignments give ties1 = 1 and still
-                // get the default quality; only three or more equal alignments drop it to 0.
-                bestMate1.SingleEndAlignmentQuality = ties1 > 1 ? 0 : DefaultAlignmentQuality;
+                // scores after the first best. So any tie for the top score drops it to 0.
+                bestMate1.SingleEndAlignmentQuality = ties1 > 0 ? 0 : DefaultAlignmentQuality;
             }
             if (bestMate2.Alignment.IsMapped())
             {
-                bestMate2.SingleEndAlignmentQuality = ties2 > 1 ? 0 : DefaultAlignmentQuality;
+                bestMate2.SingleEndAlignmentQuality = ties2 > 0 ? 0 : DefaultAlignmentQuality;
             }
         }
 

@@ -120,7 +120,8 @@ namespace SecondaryAnalysis.Tests.HelperPrograms
         public void OfMoreThanFiveCandidateAmpliconsTheBestMatchIsKept()
         {
             // Six amplicons share their probes; Copy0 is AmpA itself and Copy1-5 differ from it in
-            // one base each, so a read of AmpA matches Copy0 best.
+            // one base each, so a read of AmpA matches Copy0 best. Mate 2 starts past Copy1's base
+            // and ties Copy0 with Copy1, so its quality is 0 and the pair's is 10.
             var genome = new StringBuilder();
             var manifest = new StringBuilder("[Header]\nManifest Name\tcopies\n[Probes]\nTarget ID\tChromosome\tULSO Sequence\tDLSO Sequence\n");
             var targets = new StringBuilder("[Targets]\nTargetA\tTargetB\tTarget Number\tChromosome\tStart Position\tEnd Position\tProbe Strand\tSequence\n");
@@ -136,7 +137,7 @@ namespace SecondaryAnalysis.Tests.HelperPrograms
             string console;
             var records = Align(genome.ToString(), manifest.ToString() + targets, new[] { Amplicon(21) }, out console);
 
-            Assert.Equal(new[] { "1000 1 1 49M Copy0.1 50", "1000 2 32 49M Copy0.1 50" }, records);
+            Assert.Equal(new[] { "1000 1 1 49M Copy0.1 10", "1000 2 32 49M Copy0.1 10" }, records);
         }
     }
 }
