@@ -513,9 +513,16 @@ namespace Ralnedex.SecondaryAnalysis
                 if (!File.Exists(outputPaths[i])) { continue; }
                 using (FileStream stream = new FileStream(outputPaths[i], FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
-                    // The deserialized counts replace the sample's dictionary rather than adding
-                    // to it.
-                    _targetHitsPerSample[alignmentSets[i].SampleIndex] = Serializer.Deserialize<Dictionary<TranscriptTuple, UInt32>>(stream);
+                    // The deserialized counts are added to the sample's dictionary, so lanes of
+                    // one sample are summed.
+                    var laneHits = Serializer.Deserialize<Dictionary<TranscriptTuple, UInt32>>(stream);
+                    var sampleHits = _targetHitsPerSample[alignmentSets[i].SampleIndex];
+                    foreach (var pair in laneHits)
+                    {
+                        uint existing;
+                        sampleHits.TryGetValue(pair.Key, out existing);
+                        sampleHits[pair.Key] = existing + pair.Value;
+                    }
                 }
             }
 
