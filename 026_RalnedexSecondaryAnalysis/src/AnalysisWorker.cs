@@ -3233,7 +3233,7 @@ namespace Ralnedex.SecondaryAnalysis
 
         public string AnnotateVCFFile(string vcfPath, SampleSheet.Sample sample)
         {
-            return AnnotateVCFFiles(new List<string>() { vcfPath }, sample).First();
+            return AnnotateVCFFiles(new List<string>() { vcfPath }, sample)?.First();
         }
 
         /// <summary>
@@ -3768,7 +3768,7 @@ namespace Ralnedex.SecondaryAnalysis
                 if (!File.Exists(genomeFilePath))
                 {
                     OnError(string.Format("Error: could not find genome.vcf file to extract variants from: {0}", genomeFile));
-                    return;
+                    continue;
                 }
                 if (File.Exists(variantFilePath))
                 {
