@@ -440,7 +440,8 @@ namespace Ralnedex.SecondaryAnalysis
                         if ((i >= prefixClip) && (i + suffixClip < readLength))
                         {
                             amplicon.AlignedBaseCount[readNumber - 1]++;
-                            if (errorFlags[i])
+                            int cycle = _alignment.IsReverseStrand() ? readLength - i - 1 : i;
+                            if (errorFlags[cycle])
                             {
                                 amplicon.ErrorCount[readNumber - 1]++;
                             }
