@@ -568,7 +568,7 @@ namespace Ralnedex.SecondaryAnalysis
             {
                 // bwa sampe can use a lot of memory for processing each set asynchronously.	
                 // Reduce the bufferSize to reduce the memory footprint. The default bufferSize is 2^18 reads
-                ulong maxMemory = (ulong)((MachineInfo.TotalPhysicalAvailableMemoryGB() / numParallelSampeInstances) * 1024 * 1024 * 1024 - (1024 * 1024 * 1024));
+                ulong maxMemory = (ulong)Math.Max(0.0, (MachineInfo.TotalPhysicalAvailableMemoryGB() / numParallelSampeInstances) * 1024 * 1024 * 1024 - (1024 * 1024 * 1024));
                 for (; numBufferBits >= 16; numBufferBits--)
                 {
                     ulong calculatedMemoryUsage = GetSampeMemoryUsage(numBufferBits, totalReadLength);
