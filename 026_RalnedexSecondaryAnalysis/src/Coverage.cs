@@ -210,9 +210,9 @@ namespace Ralnedex.SecondaryAnalysis
                         divider++;
                         value += values[j];
                     }
-                    // The group total is divided by bin size only, not by the number of bins
-                    // summed, so grouped points show sums.
-                    yValues[index] = (float) value/_binSize;
+                    // The group total is divided by the number of bins summed and by bin size,
+                    // so grouped points show averages.
+                    yValues[index] = (float) value/divider/_binSize;
                 }
 
                 i += everyN;
