@@ -179,11 +179,11 @@ namespace Ralnedex.SecondaryAnalysis
             for (var cycle = firstIndexCycle; cycle < firstIndexCycle + indexCycleCount; cycle++)
             {
                 string baseCallsFilePath = Path.Combine(baseCallsLaneFolder, String.Format("{0:D4}.bcl.bgzf", cycle));
-                // Prefers "NNNN.bcl.bgzf" and falls back to "NNNN.bcl.gz". For example, cycle 7
-                // gives "0007.bcl.bgzf".
+                // Prefers "NNNN.bcl.bgzf" and falls back to "NNNN.bcl", which LoadBaseCalls reads
+                // as "NNNN.bcl.gz" when that exists. For example, cycle 7 gives "0007.bcl.bgzf".
                 if (!File.Exists(baseCallsFilePath))
                 {
-                    baseCallsFilePath = Path.Combine(baseCallsLaneFolder, String.Format("{0:D4}.bcl.gz", cycle));
+                    baseCallsFilePath = Path.Combine(baseCallsLaneFolder, String.Format("{0:D4}.bcl", cycle));
                 }
                 baseCalls[cycle - firstIndexCycle] =
                     LoadBaseCalls(baseCallsFilePath, TotalClusters);
@@ -194,7 +194,7 @@ namespace Ralnedex.SecondaryAnalysis
                 string baseCallsFilePath = Path.Combine(baseCallsLaneFolder, String.Format("{0:D4}.bcl.bgzf", cycle));
                 if (!File.Exists(baseCallsFilePath))
                 {
-                    baseCallsFilePath = Path.Combine(baseCallsLaneFolder, String.Format("{0:D4}.bcl.gz", cycle));
+                    baseCallsFilePath = Path.Combine(baseCallsLaneFolder, String.Format("{0:D4}.bcl", cycle));
                 }
                 baseCalls[indexCycleCount + cycle - secondIndexStartCycle] =
                     LoadBaseCalls(baseCallsFilePath, TotalClusters);
@@ -330,11 +330,11 @@ namespace Ralnedex.SecondaryAnalysis
                     {
                         int mismatch = 0;
                         // Uses item.Key's length against kept entries. Once index2Cycles > 0, kept
-                        // entries contain an extra '|', which shifts the comparison after the
-                        // split point.
+                        // entries contain an extra '|', which is taken out before comparing.
+                        string keptSequence = item2.Replace("|", "");
                         for (var j = 0; j < item.Key.Length; j++)
                         {
-                            if (item.Key[j] != item2[j])
+                            if (item.Key[j] != keptSequence[j])
                             {
                                 mismatch++;
                             }
