@@ -306,7 +306,7 @@ namespace Ralnedex.SecondaryAnalysis
                 else
                 {
                     // copying to a different alignment folder specified, keep filename so go there directly
-                    targetFile = Path.Combine(_runInfo.AlignmentFolder, Path.GetFileName(sourceFile));
+                    targetFile = Path.Combine(baseTarget, Path.GetFileName(sourceFile));
                 }
 
                 var targetInfo = new FileInfo(targetFile);
