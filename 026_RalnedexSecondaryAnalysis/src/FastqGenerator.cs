@@ -810,13 +810,15 @@ namespace Ralnedex.SecondaryAnalysis
                     filterLaneCounts[i] = true;
             }
 
-            // Filter flags that disagree with the cluster count are dropped; filterLaneCounts is
-            // then null for the rest of the method.
+            // Filter flags that disagree with the cluster count are dropped, and all clusters are
+            // then treated as passing.
             if (filterLaneCounts.Length != clusterCount)
             {
                 OnError.Invoke(string.Format("Error: filter file at {0} has {1} entries, but we have {2} cluster locations.  Discarding filter information.",
                     filterFile, filterLaneCounts.Length, clusterCount));
-                filterLaneCounts = null;
+                filterLaneCounts = new bool[clusterCount];
+                for (int i = 0; i < filterLaneCounts.Length; ++i)
+                    filterLaneCounts[i] = true;
             }
 
             FloatPoint[] locs = null;
@@ -830,9 +832,8 @@ namespace Ralnedex.SecondaryAnalysis
                 {
                     OnError.Invoke(string.Format("Error loading cluster locations from {0} lane {1} tile {2}; using dummy locations to generate cluster names",
                                             sourceIntensitiesFolder, arguments.LaneNumber, tileNumber));
-                    // Dummy locations are sized from the filter flags, which by now match the
-                    // cluster count unless they were discarded above.
-                    locs = GenerateDummyLocs(filterLaneCounts.Length);
+                    // Dummy locations are sized to the cluster count.
+                    locs = GenerateDummyLocs(clusterCount);
                 }
                 else
                     throw new System.Exception(string.Format("Error loading cluster locations from {0} lane {1} tile {2}.", sourceIntensitiesFolder, arguments.LaneNumber, tileNumber), ex);
@@ -1054,11 +1055,7 @@ namespace Ralnedex.SecondaryAnalysis
                     {
                         if (_fastqSampleWriters[sampleNumber] != null)
                         {
-                            try
-                            {
-                                _fastqSampleWriters[sampleNumber].Close();
-                            }
-                            catch { }
+                            _fastqSampleWriters[sampleNumber].Close();
                             _fastqSampleWriters[sampleNumber] = null;
                         }
                     }
@@ -1324,11 +1321,7 @@ namespace Ralnedex.SecondaryAnalysis
                         {
                             if (_fastqSampleWriters[sampleNumber] != null)
                             {
-                                try
-                                {
-                                    _fastqSampleWriters[sampleNumber].Close();
-                                }
-                                catch { }
+                                _fastqSampleWriters[sampleNumber].Close();
                                 _fastqSampleWriters[sampleNumber] = null;
                             }
                         }
@@ -1433,6 +1426,7 @@ namespace Ralnedex.SecondaryAnalysis
             OverlapHistogram = new int[arguments.CycleCount + 1];
 
             Dictionary<string, FastqSummary> fastqSummaries = new Dictionary<string, FastqSummary>();
+            bool completed = false;
 
             try
             {
@@ -1471,11 +1465,13 @@ namespace Ralnedex.SecondaryAnalysis
                     string fastqSummaryPath = Path.Combine(arguments.BaseCallsFolder, string.Format("FastqSummaryF{0}L{1}.txt", arguments.RunFolderNumber, arguments.LaneNumber));
                     WriteFastqSummary(fastqSummaryPath, fastqSummaries);
                 }
+                completed = true;
             }
             finally
             {
-                // Closes any writers still open, even after a failure; close errors are ignored so
+                // Closes any writers still open, even after a failure; close errors are collected so
                 // every writer gets its turn.
+                Exception closeError = null;
                 for (int sampleNumber = 0; sampleNumber <= numberOfSamples; ++sampleNumber)
                 {
                     if(_fastqSampleWriters[sampleNumber] != null)
@@ -1484,10 +1480,16 @@ namespace Ralnedex.SecondaryAnalysis
                         {
                             _fastqSampleWriters[sampleNumber].Close();
                         }
-                        catch { }
+                        catch (Exception ex)
+                        {
+                            if (closeError == null)
+                                closeError = ex;
+                        }
                         _fastqSampleWriters[sampleNumber] = null;
                     }
                 }
+                if (completed && closeError != null)
+                    throw new IOException("Error closing FASTQ output file", closeError);
             }
 
         }
@@ -1633,7 +1635,7 @@ namespace Ralnedex.SecondaryAnalysis
                 // untouched.
                 if (minBalanceOffset > 0)
                 {
-                    trimmedLengths[clusterIndex] = minBalanceOffset;
+                    trimmedLengths[clusterIndex] = Math.Min(trimmedLengths[clusterIndex], minBalanceOffset);
                     totalTrimmedLength += (cycleCount - minBalanceOffset);
                 }
             }
