@@ -70,7 +70,7 @@ namespace Ralnedex.SecondaryAnalysis
             _numberOfBins = original._numberOfBins;
             _samplesPerBin = original._samplesPerBin;
             _numberOfReferenceSamples = original._numberOfReferenceSamples;
-            _numberOfHistogramSamples = original._numberOfHistogramSamples;
+            _numberOfHistogramSamples = 0;
             _histogram = new int[_numberOfBins];
         }
 
@@ -78,10 +78,13 @@ namespace Ralnedex.SecondaryAnalysis
         {
             if (gcBias == null)
                 return;
-            SampleStatistics.AggregateCounts(this._referenceHistogram, gcBias._referenceHistogram);
+            if (!ReferenceEquals(this._referenceHistogram, gcBias._referenceHistogram))
+            {
+                SampleStatistics.AggregateCounts(this._referenceHistogram, gcBias._referenceHistogram);
+                System.Threading.Interlocked.Add(ref this._numberOfReferenceSamples, gcBias._numberOfReferenceSamples);
+            }
             SampleStatistics.AggregateCounts(this._histogram, gcBias._histogram);
-            // Only the read sample count is summed. The reference count is not, although the
-            // reference histogram is summed.
+            // The reference histogram and its count are summed only when the array is not shared.
             System.Threading.Interlocked.Add(ref this._numberOfHistogramSamples, gcBias._numberOfHistogramSamples);
         }
 
