@@ -242,9 +242,9 @@ namespace Ralnedex.SecondaryAnalysis
         /// </summary>
         private void FilterAndAnnotateVcfFiles(List<GatkVariantCallingSet> variantSets)
         {
-            // Assumes genome indices run from zero up to the number of distinct genome keys; sets
-            // whose GenomeIndex is past that count are not processed.
-            int genomeCount = _sheet.SamplesByGenome.Keys.Count;
+            // Genome indices run from zero up to the largest GenomeIndex among the sets, so every
+            // set is processed even when genome numbers are not contiguous.
+            int genomeCount = variantSets.Count == 0 ? 0 : variantSets.Max(v => v.GenomeIndex) + 1;
             
             //
             // Perform filtering and annotation for each genome (if we have any work to process)
@@ -1189,7 +1189,7 @@ namespace Ralnedex.SecondaryAnalysis
 
                     if (useManifestIndices)
                     {
-                        item.IntervalPath = _intervalPathsPerManifest[i];
+                        item.IntervalPath = GetIntervalPathForManifest(i);
                     }
 
                     results.Add(item);
@@ -1217,7 +1217,7 @@ namespace Ralnedex.SecondaryAnalysis
                             _sampleIdToSampleVcfPath[_sheet.Samples[sampleIndex].SampleID] = vcfPath;
                             if (useManifestIndices)
                             {
-                                item.IntervalPath = _intervalPathsPerManifest[i];
+                                item.IntervalPath = GetIntervalPathForManifest(i);
                             }
                             sampleIndexToVariantSetMap[i] = item;
                         }
@@ -1296,7 +1296,7 @@ namespace Ralnedex.SecondaryAnalysis
         }
         /// <summary>
         /// Copies header lines and variant rows only. When clearFilters is set, FILTER (column 7)
-        /// becomes PASS; each rewritten row then ends with a trailing tab before its newline.
+        /// becomes PASS in each rewritten row.
         /// </summary>
         internal static void GetVariantsFromGenomeVcf(string genomeVcfPath, string variantsPath, bool clearFilters)
         {
@@ -1325,12 +1325,13 @@ namespace Ralnedex.SecondaryAnalysis
                     } else {
                         for (int i = 0; i < bits.Length; i++)
                         {
+                            if (i > 0)
+                                writer.Write("\t");
                             if(i == 6)
                             {
-                                writer.Write("PASS\t");
+                                writer.Write("PASS");
                             } else {
                                 writer.Write(bits[i]);
-                                writer.Write("\t");
                             }
                         }
                         writer.WriteLine();
@@ -1674,6 +1675,12 @@ namespace Ralnedex.SecondaryAnalysis
                     throw new ApplicationException(string.Format("Error: No valid intervals found in manifest {0}.  Please check that the chromosome names in the manifest match those in the reference FASTA file", intervalSetsPerManifest[manifestIndex].ManifestName));
                 }
             }
+        }
+
+        private string GetIntervalPathForManifest(int manifestIndex)
+        {
+            string intervalPath = Path.Combine(_outputFolder, string.Format("intervals_M{0}.picard", manifestIndex + 1));
+            return _intervalPathsPerManifest.Contains(intervalPath) ? intervalPath : null;
         }
 
         private void OnError(string message)
