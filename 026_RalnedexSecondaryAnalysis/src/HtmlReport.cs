@@ -205,7 +205,7 @@ namespace Ralnedex.SecondaryAnalysis
 
                 foreach (var value in rowdata)
                 {
-                    tr.Cells.Add(new TableCell {Text = value.Replace("\n", "").Trim()});
+                    tr.Cells.Add(new TableCell {Text = value == null ? "" : value.Replace("\n", "").Trim()});
                 }
 
                 table.Rows.Add(tr);
