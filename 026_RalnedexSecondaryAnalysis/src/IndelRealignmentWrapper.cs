@@ -463,6 +463,10 @@ namespace Ralnedex.SecondaryAnalysis
             foreach (KeyValuePair<string, PostAlignmentSet> kvp in postAlignmentSets)
             {
                 PostAlignmentSet postAlignmentSet = kvp.Value;
+                if (postAlignmentSet.ReferencePath == null)
+                {
+                    continue;
+                }
                 
                 
                 // The sequence list is read again from GenomeSize.xml so that the per-sequence
@@ -584,6 +588,10 @@ namespace Ralnedex.SecondaryAnalysis
             // realignment, which reads the original BAM.
             foreach (PostAlignmentSet postAlignmentSet in postAlignmentSets.Values)
             {
+               if (postAlignmentSet.ReferencePath == null)
+                {
+                    continue;
+                }
                if (_retainTempFiles == true)
                 {
                     File.Move(postAlignmentSet.FinalBamPath, postAlignmentSet.FinalBamPath + ".orig");
