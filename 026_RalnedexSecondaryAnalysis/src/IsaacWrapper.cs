@@ -841,9 +841,9 @@ namespace Ralnedex.SecondaryAnalysis
             {
                 string[] components = tileKey.Split();
                 string tileID = components[2];
-                // Any tile ID shorter than 4 or longer than 5 digits switches every run folder to
+                // Any tile ID shorter than 4 digits, or of 5 or more digits, switches every run folder to
                 // --base-calls-directory input instead of RunInfo input.
-                if (tileID.Length < 4 || tileID.Length > 5) return true;
+                if (tileID.Length < 4 || tileID.Length >= 5) return true;
             }
             return false;
         }
