@@ -219,8 +219,8 @@ namespace Ralnedex.SecondaryAnalysis
         }
 
         /// <summary>
-        /// Tests write access by creating and deleting T.dat in the target directory, creating the
-        /// directory if needed. The file is overwritten if it already exists.
+        /// Tests write access by creating and deleting a uniquely named .dat file in the target
+        /// directory, creating the directory if needed. An existing file is never opened.
         /// </summary>
         private bool CanWrite(string testPath)
         {
@@ -228,12 +228,12 @@ namespace Ralnedex.SecondaryAnalysis
             try
             {
                 string dirPath = Path.GetDirectoryName(testPath);
-                string filePath = Path.Combine(dirPath, "T.dat");
+                string filePath = Path.Combine(dirPath, "T" + Guid.NewGuid().ToString("N") + ".dat");
 
                 if (!Directory.Exists(dirPath))
                     Directory.CreateDirectory(dirPath);
 
-                FileStream fs = File.OpenWrite(filePath);
+                FileStream fs = new FileStream(filePath, FileMode.CreateNew, FileAccess.Write);
                 fs.Close();
                 File.Delete(filePath);
                 writePermission = true;
