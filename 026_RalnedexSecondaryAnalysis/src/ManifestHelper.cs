@@ -534,15 +534,14 @@ namespace Ralnedex.SecondaryAnalysis
                         // after the interval goes in as a new entry, and the target is cut back to
                         // the part before it. Example: interval 10-20 and target 5-30 give 5-9 and
                         // 21-30.
-                        if (target.Start <= interval.Start && target.End >= interval.End)
+                        if (target.Start < interval.Start && target.End > interval.End)
                         {
-                            // intercepts interval and extends at least on one
-                            // side.  Need to break in two. 
+                            // intercepts interval and extends on both
+                            // sides.  Need to break in two. 
                             GenomicInterval New = new GenomicInterval(interval.End + 1, target.End);
-                            Candidate.Insert(i + 1, New);
-                            // Skips the new right-hand piece as an outer candidate. It is later
-                            // handled only as an inner target of the intervals before it.
-                            i++;
+                            Candidate.Insert(j + 1, New);
+                            // The new right-hand piece sits just after the target, so it is later
+                            // taken as an outer candidate in its own turn.
                             Count++;
 
                             target.End = interval.Start - 1;
