@@ -193,10 +193,10 @@ namespace Ralnedex.SecondaryAnalysis
             contents.RestoreGraphicsState();
 
             // subtitle
+            _currentPosY = 4.25;
             if (!String.IsNullOrEmpty(Subtitle))
             {
                 contents.SetColorNonStroking(Color.Black);
-                _currentPosY = 4.25;
                 Int32 linesOffset = 0;
                 // 7.0 is the printable width (8.5 - 2 × 0.75). Longer subtitles are wrapped into
                 // centred lines spaced one LineSpacing(18) apart.
