@@ -48,6 +48,11 @@ namespace Ralnedex.SecondaryAnalysis
 
 		private void WriteUpdatedHeader(VcfReader reader, WritelineHandler writeline)
 		{
+			WriteUpdatedHeader(reader, writeline, true);
+		}
+
+		private void WriteUpdatedHeader(VcfReader reader, WritelineHandler writeline, bool passThroughVariants)
+		{
 			const string conflictFilterHeaderLine = "##FILTER=<ID=PLOIDY_CONFLICT,Description=\"Genotype call from variant caller not consistent with chromosome ploidy\">";
 			bool foundFilter = false;
 			bool addedLine = false;
@@ -83,7 +88,7 @@ namespace Ralnedex.SecondaryAnalysis
 			string rawVariantLine = null;
 			// The reader has already consumed the header, so this loop only copies variant lines
 			// through unchanged.
-			while (reader.GetNextVariant(variant, ref rawVariantLine))
+			while (passThroughVariants && reader.GetNextVariant(variant, ref rawVariantLine))
 			{
 				writeline(rawVariantLine);
 			}
@@ -346,10 +351,9 @@ namespace Ralnedex.SecondaryAnalysis
 				{
 					using (var writer = new StreamWriter(VCFPath))
 					{
-						WriteUpdatedHeader(reader, writer.WriteLine);
-						// WriteUpdatedHeader also drains every variant line from the reader, so
-						// this second pass sees no variants and the output holds the header
-						// followed by unchanged variant lines.
+						WriteUpdatedHeader(reader, writer.WriteLine, false);
+						// Only the header is written above, so every variant line is handled
+						// by the ploidy correction below.
 						ProcessVCFFile(reader, writer.WriteLine);
 					}
 				}
