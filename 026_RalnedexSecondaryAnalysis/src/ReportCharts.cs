@@ -949,6 +949,7 @@ namespace Ralnedex.SecondaryAnalysis
 
             // chart title
             Title chartTitle = new Title(title, Docking.Top, new Font(ChartFontType, ChartFontSizeTitle, FontStyle.Bold), Color.FromArgb(26, 59, 105));
+            chart.Titles.Add(chartTitle);
 
             // create chart area
             ChartArea chartArea = new ChartArea();
