@@ -508,7 +508,7 @@ namespace Ralnedex.SecondaryAnalysis
             {
                 if (header.Contains("contig"))
                 {
-                    Match m = Regex.Match(header, "ID=(chr\\S+),", RegexOptions.IgnoreCase);
+                    Match m = Regex.Match(header, "ID=(chr[^,\\s]+),", RegexOptions.IgnoreCase);
                     if (m.Success)
                     {
                         chromosomes.Add(m.Groups[1].Value);
