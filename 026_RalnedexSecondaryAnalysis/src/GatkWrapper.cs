@@ -1015,8 +1015,8 @@ namespace Ralnedex.SecondaryAnalysis
                         for (int i=0; i < var.BamPaths.Count; i++)
                         {
                             Console.WriteLine(">>> Ploidy time for {0}", var.BamPaths[i]);
-                            // Ploidy is estimated from the first BAM only when it is not already
-                            // known; once estimated, it is reused for later BAMs.
+                            // PloidyKnown is set only by a caller that gives the ploidy in advance;
+                            // otherwise the ploidy is estimated again from each BAM.
                             if (!PloidyFixer.PloidyKnown)
                             {
                                 PloidyFixer.EstimatePloidyFromBAM(var.BamPaths[i]);

@@ -297,9 +297,9 @@ namespace Ralnedex.SecondaryAnalysis
             // reached from here.
             if (_workflow.WorkflowSettings.VarCallerSettings.Annotation == SupportedVariantAnnotators.None) return;
 
-            string referenceFASTAFolder = null;
             for (int genome = 0; genome < _info.GenomeInfo.Count; genome++)
             {
+                string referenceFASTAFolder = null;
                 var rawVcfs = new List<string>();
                 var annotatedVcfs = new List<string>();
                 GenomeMetadata genomeInfo = _info.GenomeInfo[genome];
@@ -371,14 +371,14 @@ namespace Ralnedex.SecondaryAnalysis
             List<string> manifestNamesForNonmanifestSettingsSamples = new List<string>();
             if (_useEnrichmentSettings)
             {
-                // This list is indexed by position in perSampleCallSets and assumed to line up
-                // with _samples. The BAM order comes from the directory listing.
+                // This list follows the order of perSampleCallSets (from the directory listing),
+                // and each manifest is taken from the sample number in the BAM name.
                 if (!_starlingEnrichmentWithManifest || _optimizeIntervals)
                 {
                     //  This scenario happens for small variant check (which doesn't use manifests) or TruSeq Genome (which uses manifests but ignores the intervals).
                     //  In this scenario, intervals still need to be set somewhere so set them here after the merge step.
-                    for (int sample = 0; sample < perSampleCallSets.Count; sample++)
-                        manifestNamesForNonmanifestSettingsSamples.Add(Path.GetFileName(_samples[sample].ManifestFileName));
+                    foreach (var sampleCallSets in perSampleCallSets)
+                        manifestNamesForNonmanifestSettingsSamples.Add(Path.GetFileName(_samples[int.Parse(_bamRegex.Match(Path.GetFileName(sampleCallSets[0].BamPath)).Groups[2].Value) - 1].ManifestFileName));
                 }
             }
 
@@ -420,7 +420,7 @@ namespace Ralnedex.SecondaryAnalysis
                         // This is the small variant check workflow.
                         if (_workflow.ResequencingSettings.FilterOffTargetVariants)
                         {
-                            VCFPostProcessor.PostProcessVCFFiles(rawVcfs, finalVcfs, genomeInfo, postProcessingFilters, _targetIntervalsByManifestAndChromosome, manifestNamesForNonmanifestSettingsSamples);
+                            VCFPostProcessor.PostProcessVCFFiles(rawVcfs, finalVcfs, genomeInfo, postProcessingFilters, _targetIntervalsByManifestAndChromosome, manifestNamesForNonmanifestSettingsSamples.Where((name, index) => perSampleCallSets[index][0].GenomeIndex == genome).ToList());
                             // Filtering is done against the manifest targets, so the general
                             // post-processing below is skipped for this genome.
                             continue;
@@ -469,8 +469,8 @@ namespace Ralnedex.SecondaryAnalysis
                         parRegionsLoaded = true;
                     }
 
-                    // Once ploidy is known it is not estimated again, so it comes from the first
-                    // BAM that needs it and applies to later samples.
+                    // PloidyKnown is set only by a caller that gives the ploidy in advance; otherwise
+                    // the ploidy is estimated again from each sample's own BAM.
                     if (!PloidyFixer.PloidyKnown)
                         PloidyFixer.EstimatePloidyFromBAM(callset[0].BamPath);
 
