@@ -918,13 +918,19 @@ namespace Ralnedex.SecondaryAnalysis
 
             sampleStats.AverageErrorRate[0] = 100f * scs.TotalErrorsR1 / Math.Max(1, scs.TotalBasesAlignedR1);
             sampleStats.AverageNoCallRate[0] = 100f * scs.TotalNoCallsR1 / Math.Max(1, scs.TotalBasesR1);
-            overallStats.TotalAverageError[1].Add(sampleStats.AverageErrorRate[0]);
+            lock (overallStats.TotalAverageError[1])
+            {
+                overallStats.TotalAverageError[1].Add(sampleStats.AverageErrorRate[0]);
+            }
 
             if (TheAnalysisInfo.ReportAlignReadNumbers.Count > 1)
             {
                 sampleStats.AverageErrorRate[1] = 100f * scs.TotalErrorsR2 / Math.Max(1, scs.TotalBasesAlignedR2);
                 sampleStats.AverageNoCallRate[1] = 100f * scs.TotalNoCallsR2 / Math.Max(1, scs.TotalBasesR2);
-                overallStats.TotalAverageError[2].Add(sampleStats.AverageErrorRate[1]);
+                lock (overallStats.TotalAverageError[2])
+                {
+                    overallStats.TotalAverageError[2].Add(sampleStats.AverageErrorRate[1]);
+                }
             }
 
             for (int k = 0; k < TheAnalysisInfo.ReportAlignReadNumbers.Count; k++)
@@ -2287,7 +2293,7 @@ namespace Ralnedex.SecondaryAnalysis
                 {
                     byte[] buffer = reader.ReadBytes(1 << 20);
 
-                    if (buffer == null)
+                    if (buffer == null || buffer.Length == 0)
                     {
                         throw new Exception(String.Format("End of file encountered in {0}", sequence.FastaPath));
                     }
