@@ -100,10 +100,17 @@ namespace Ralnedex.SecondaryAnalysis
                     for (int iFile = 0; iFile < inputPaths.Count; iFile++)
                     {
                         VCFPostProcessor processor = processors[iFile];
+                        // Variants on contigs not in the genome are filtered without reference
+                        // bases (and flagged OffTarget when manifests are given) and written.
+                        while (processor.Variant != null && !genome.Sequences.Any(s => s.Name == processor.Variant.ReferenceName))
+                        {
+                            processor.CurrentChromosomeReferenceBases = null;
+                            processor.ProcessVariant(manifestsPerSample != null ? new List<TargetInterval>() : null);
+                            processor.GetNextVariant();
+                        }
                         // Of all files whose pending variant is on another chromosome, the one
                         // earliest in the genome's order comes next. A chromosome name missing
-                        // from the genome is never chosen, so that file's remaining variants are
-                        // never written.
+                        // from the genome is never chosen; its variants were written above.
                         if (processor.Variant != null && (processor.Variant.ReferenceName != currentChromosome))
                         {
                             for (int iChr = 0; iChr < genome.Sequences.Count; iChr++)
@@ -133,6 +140,9 @@ namespace Ralnedex.SecondaryAnalysis
                     currentChromosomeReferenceBases = genome.Sequences[nextChromosomeIndex].GetBases();
                     System.Console.WriteLine("Start processing variants for {0}", currentChromosome);
                 }
+                // Disposing flushes each output; a failure there is passed on to the caller.
+                foreach (var processor in processors)
+                    processor.Dispose();
             }
             finally
             {
@@ -335,7 +345,7 @@ namespace Ralnedex.SecondaryAnalysis
                 _filterSb.Append("LowQual");
                 addingFilters = true;
             }
-            if (_variantFilterSettings.MinimumGQCutoff > 0 && Variant.Genotypes[0].ContainsKey("GQ"))
+            if (_variantFilterSettings.MinimumGQCutoff > 0 && Variant.Genotypes[0].ContainsKey("GQ") && Variant.Genotypes[0]["GQ"] != ".")
             {
                 float gq = float.Parse(Variant.Genotypes[0]["GQ"]);
                 if (gq < _variantFilterSettings.MinimumGQCutoff)
@@ -439,10 +449,11 @@ namespace Ralnedex.SecondaryAnalysis
 
             //get the alleles--if the missing anything, the computation can't be done
             string genotype = Variant.Genotypes[0]["GT"];
-            // GT is read as single-digit alleles at indexes 0 and 2, so "0/1" gives 0 and 1. A
-            // haploid "1" uses the same allele twice, and allele 0 (the reference) is skipped.
-            int allele1 = int.Parse(genotype.Substring(0, 1));
-            int allele2 = genotype.Length<3 ? allele1: int.Parse(genotype.Substring(2, 1));
+            // GT is split on "/" or "|", so "0/1" gives 0 and 1. A haploid "1" uses the same
+            // allele twice, and allele 0 (the reference) or a missing "." allele is skipped.
+            string[] alleleIndexes = genotype.Split('/', '|');
+            int allele1 = alleleIndexes[0] == "." ? 0 : int.Parse(alleleIndexes[0]);
+            int allele2 = alleleIndexes.Length < 2 ? allele1 : (alleleIndexes[1] == "." ? 0 : int.Parse(alleleIndexes[1]));
             //determine the repeat lengths and units for each allele
             int longestRepeatLength = 0;
             string longestRepeatUnit = string.Empty;
@@ -651,7 +662,7 @@ namespace Ralnedex.SecondaryAnalysis
                 foreach (var genotypeAttributes in Variant.Genotypes)
                 {
                     double gqx = Variant.Quality;
-                    if (genotypeAttributes.ContainsKey("GQ"))
+                    if (genotypeAttributes.ContainsKey("GQ") && genotypeAttributes["GQ"] != ".")
                         gqx = Math.Min(gqx, float.Parse(genotypeAttributes["GQ"]));
 
                     genotypeAttributes["GQX"] =
