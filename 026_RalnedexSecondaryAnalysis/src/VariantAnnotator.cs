@@ -131,6 +131,12 @@ namespace Ralnedex.SecondaryAnalysis
           for (int i = 0; i < inputPaths.Count; i++)
           {
             VariantAnnotator annotator = annotators[i];
+            //variants on contigs not in the genome are written through unannotated
+            while (annotator.Variant != null && !genome.Sequences.Any(s => s.Name == annotator.Variant.ReferenceName))
+            {
+              annotator.OutputWriter.WriteLine(annotator.Variant.ToString());
+              annotator.GetNextVariant();
+            }
             //skip any annotators that have run out of variants
             if (annotator.Variant == null || annotator.Variant.ReferenceName == chrName) continue;
 
