@@ -106,9 +106,13 @@ namespace Ralnedex.SecondaryAnalysis.VariantCalling
                         if (bamPathStub != null)
                         {
                             // The S number in the file name is 1-based and indexes the sample
-                            // sheet directly, so a file whose number exceeds the sheet's sample
-                            // count throws when the sample is looked up.
+                            // sheet directly; a file whose number is 0 or exceeds the sheet's
+                            // sample count is skipped.
                             int sampleIndex        = GetSampleIndex(bamMatch);
+                            if (sampleIndex < 0 || sampleIndex >= _sampleSheet.Samples.Count)
+                            {
+                                continue;
+                            }
                             string referencePath   = _sampleSheet.Samples[sampleIndex].WholeGenomeFastaPath;
                             string diseaseSpecDir  = GetDiseaseSpecDir(referencePath);
                             // BAMs whose genome has no disease spec directory are skipped
