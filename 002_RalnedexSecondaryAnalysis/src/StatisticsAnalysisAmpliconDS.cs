@@ -44,18 +44,21 @@ namespace Ralnedex.SecondaryAnalysis
                     // quality entry, so the quality lists stay the same length as the position
                     // lists.
                     float variantQuality = 0;
-                    // GQ takes precedence. GQX is read only when GQ is absent.
+                    // GQ takes precedence. GQX is read only when GQ is absent. A GQ of "." gives 0.
                     if (variant.Genotypes[0].ContainsKey("GQ"))
-                        variantQuality = float.Parse(variant.Genotypes[0]["GQ"]);
+                        float.TryParse(variant.Genotypes[0]["GQ"], out variantQuality);
                     else if (variant.Genotypes[0].ContainsKey("GQX"))
                         variantQuality = float.Parse(variant.Genotypes[0]["GQX"]);
 
-                    // GT is read as single characters: "0/1" gives allele0 = 0 and allele1 = 1
-                    // from positions 0 and 2. A one-character GT such as "1" is treated as
-                    // homozygous 1/1. Allele indices above 9 or a missing "." would not parse this
-                    // way.
-                    int allele0 = int.Parse(genotypeString.Substring(0,1));
-                    int allele1 = (genotypeString.Length < 3) ? allele0 : int.Parse(genotypeString.Substring(2, 1));
+                    // GT is split on "/" or "|": "0/1" gives allele0 = 0 and allele1 = 1. A one-allele
+                    // GT such as "1" is treated as homozygous 1/1. A GT with a missing "." allele
+                    // is not counted.
+                    string[] alleleIndexes = genotypeString.Split('/', '|');
+                    int allele0;
+                    int allele1;
+                    if (!int.TryParse(alleleIndexes[0], out allele0) ||
+                        !int.TryParse(alleleIndexes[alleleIndexes.Length < 2 ? 0 : 1], out allele1))
+                        continue;
 
                     // Homozygosity only splits the SNV counts. Indels are counted without it.
                     bool homozygous = allele0 == allele1;

@@ -73,13 +73,17 @@ namespace Ralnedex.SecondaryAnalysis
                                     // them.
                                     lastStat[variant.ReferenceName] = ind;
                                 }
-                                // Takes single-digit allele indexes at positions 0 and 2, such as
-                                // "0/1" or "1|2". A one-character GT like "1" is treated as
-                                // homozygous. A missing call "." or an index of 10 or more makes
-                                // Int32.Parse throw, and nothing here catches it.
-                                string genotype = variant.Genotypes[0]["GT"];
-                                int allele1 = Int32.Parse(genotype.Substring(0, 1));
-                                int allele2 = genotype.Length < 3 ? allele1 : Int32.Parse(genotype.Substring(2, 1));
+                                // GT is split on "/" or "|", such as "0/1" or "1|2". A one-allele
+                                // GT like "1" is treated as homozygous. A GT with a missing "."
+                                // allele is not counted in this region.
+                                string[] alleleIndexes = variant.Genotypes[0]["GT"].Split('/', '|');
+                                int allele1;
+                                int allele2;
+                                if (!Int32.TryParse(alleleIndexes[0], out allele1) ||
+                                    !Int32.TryParse(alleleIndexes[alleleIndexes.Length < 2 ? 0 : 1], out allele2))
+                                {
+                                    continue;
+                                }
                                 bool homozygous = (allele1 == allele2);
                                 bool isReferenceCall = (allele1 == 0 && allele2 == 0);
 
@@ -87,10 +91,13 @@ namespace Ralnedex.SecondaryAnalysis
                                 {
                                     float qscore = 0.0f;
                                     // Genotype quality comes first. The site QUAL is used only
-                                    // when the sample has no GQ.
+                                    // when the sample has no usable GQ.
                                     if (variant.Genotypes[0].ContainsKey("GQ"))
                                     {
-                                        qscore = Single.Parse(variant.Genotypes[0]["GQ"]);
+                                        if (!Single.TryParse(variant.Genotypes[0]["GQ"], out qscore))
+                                        {
+                                            qscore = (float)variant.Quality;
+                                        }
                                     }
                                     else
                                     {
