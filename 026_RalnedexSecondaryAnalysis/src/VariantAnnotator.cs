@@ -174,6 +174,9 @@ namespace Ralnedex.SecondaryAnalysis
           
           Console.WriteLine("Start annotating variants for {0}", chrName);
         }
+        // Disposing flushes each output; a failure there is handled below like any other.
+        foreach (var annotator in annotators)
+          annotator.Dispose();
       }
       catch (Exception e)
       {

@@ -35,8 +35,8 @@ namespace Ralnedex.SecondaryAnalysis
         }
 
         /// <summary>
-        /// Failures while disposing are ignored, so a failing reader does not stop the writer being
-        /// disposed.
+        /// Failures while disposing the reader are ignored, so a failing reader does not stop the writer
+        /// being disposed. A failure while flushing the writer is passed on to the caller.
         /// </summary>
         protected void Close()
         {
@@ -50,8 +50,7 @@ namespace Ralnedex.SecondaryAnalysis
             if (OutputWriter != null)
             {
                 try { OutputWriter.Dispose(); }
-                catch { }
-                OutputWriter = null;
+                finally { OutputWriter = null; }
             }
         }
 
