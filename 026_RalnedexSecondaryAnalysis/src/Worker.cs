@@ -364,9 +364,13 @@ namespace Ralnedex.SecondaryAnalysis
                      {
                         string sampleSheetPath = Path.Combine(sourceRunFolder, "SampleSheet.csv");
                         SampleSheet reSheet = SampleSheet.LoadSampleSheetWithRename(sampleSheetPath, this.RequireSample);
-                        sourceFolders = reSheet.GetSourceRunFolders();
-                        // This assumes the sheet reloaded from the source folder lists at least
-                        // one folder, otherwise indexing [0] throws.
+                        sourceFolders = reSheet == null ? new List<string>() : reSheet.GetSourceRunFolders();
+                        // The sheet reloaded from the source folder must list at least one folder.
+                        if(sourceFolders.Count == 0)
+                        {
+                           HandleError(candidateInfo, String.Format("Detected error in sample sheet at '{0}'", sampleSheetPath), flagErrorsAndContinue);
+                           return false;
+                        }
                         sourceRunFolder = sourceFolders[0];
                      }
                   }
@@ -426,8 +430,9 @@ namespace Ralnedex.SecondaryAnalysis
 			   }
 
 			   // Without an index read, samples can only be told apart by run folder and lane, so
-			   // each key may appear at most once.
-			   if(isIndexedRun == false)
+			   // each key may appear at most once. A dummy run info (RequireRunInfo off) has no
+			   // reads, so it is not checked.
+			   if(isIndexedRun == false && this.RequireRunInfo)
 			   {
 				   // scan against dictionary of 'run folder'+'lane'
 				   HashSet<string> d = new HashSet<string>();
@@ -438,6 +443,8 @@ namespace Ralnedex.SecondaryAnalysis
 						   if(d.Contains(lk))
 						   {
 							   string errorMessage = String.Format("Invalid sample sheet in {0}: Multiple samples specified for same lane and run folder, but no index sequence available", candidateInfo.RunFolder);
+							   HandleError(candidateInfo, errorMessage, flagErrorsAndContinue);
+							   return false;
 						   }
 						   d.Add(lk);
 					   }
