@@ -136,6 +136,8 @@ iVBORw0KGgoAAAANSUhEUgAAAdQAAABqCAYAAAAFkKDdAAAACXBIWXMAABcSAAAXEgFnn9JSAAAAGXRF
             AnalysisName = null;
             _contentTypes = new List<string>();
             _sectionTitles = new List<string>();
+            _subsectionTitles = new List<string>();
+            _textEntries = new List<string>();
             _notes = new List<string>();
             _images = new List<ReportImage>();
             _tables = new List<ReportTable>();
