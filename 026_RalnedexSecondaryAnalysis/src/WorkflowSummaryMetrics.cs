@@ -574,7 +574,7 @@ namespace Ralnedex.SecondaryAnalysis
         }
         else
         {
-          SVStatisticsFlag = true;
+          SVStatisticsFlag = false;
         }
       }
       public void AssignValues(CNVStats stats)
@@ -589,7 +589,7 @@ namespace Ralnedex.SecondaryAnalysis
         }
         else
         {
-          CNVStatisticsFlag = true;
+          CNVStatisticsFlag = false;
         }
       }
 
