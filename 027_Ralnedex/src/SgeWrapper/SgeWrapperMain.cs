@@ -220,9 +220,9 @@ namespace SgeWrapper
             }
             catch (Exception ex)
             {
-                // A launch failure is only reported, and the process still goes on to print the
-                // elapsed time and exit with 0.
+                // A launch failure is reported and ends the process with a non-zero exit code.
                 Console.WriteLine("ERROR: Unable to run command: {0}", ex.Message);
+                Environment.Exit(-1);
             }
 
             //fin:
