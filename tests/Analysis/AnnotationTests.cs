@@ -77,6 +77,19 @@ namespace SecondaryAnalysis.Tests.Analysis
             Assert.Equal("DP=30", records[3][7]);
         }
 
+        [Fact]
+        public void VariantsOnAContigMissingFromTheGenomeAreWrittenThrough()
+        {
+            var genome = MakeGenomeAndAnnotations();
+            var input = Path.Combine(_folder, "S2.vcf");
+            File.WriteAllLines(input, new[] { "##fileformat=VCFv4.1", "#CHROM\tPOS\tID\tREF\tALT\tQUAL\tFILTER\tINFO\tFORMAT\tS1",
+                "chrUn\t5\t.\tA\tG\t50\tPASS\tDP=30\tGT\t0/1", "chr1\t34\t.\tC\tT\t50\tPASS\tDP=30\tGT\t0/1" });
+            var output = Path.Combine(_folder, "S2.annotated.vcf");
+            VariantAnnotator.AnnotateVCFFiles(new List<string> { input }, new List<string> { output }, null,
+                Path.Combine(_folder, "Annotation"), null, genome, message => { }, message => { });
+            Assert.Equal(new[] { "chrUn", "chr1" }, File.ReadLines(output).Where(l => !l.StartsWith("#")).Select(l => l.Split('\t')[0]));
+        }
+
         [Theory]
         [InlineData(34, "C", "T", "GENE1", "g.34C>T", "c.4C>T", "p.Arg2Trp")]
         [InlineData(176, "C", "T", "GENE2", "g.176C>T", "c.6C>T", "p.Trp2X")]

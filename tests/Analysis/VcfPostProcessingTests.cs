@@ -35,5 +35,26 @@ namespace SecondaryAnalysis.Tests.Analysis
             var records = File.ReadAllLines(output).Where(l => !l.StartsWith("#")).Select(l => l.Split('\t')).ToList();
             Assert.Equal(new[] { "R8", "PASS", "PASS" }, records.Select(r => r[6]));
         }
+
+        [Fact]
+        public void MissingGenotypeValuesAndContigsOutsideTheGenomeAreKept()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "postprocess-" + Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "genome.fa"), ">chr1\nACGTC" + new string('A', 12) + "GCTAGCATCGGATCCTGACTGCATG\n");
+            var genome = SequenceUtilities.GetGenomeMetadata(new[] { folder }, null, false, false, false)[0];
+            var input = Path.Combine(folder, "S1.raw.vcf");
+            File.WriteAllLines(input, new[] { "##fileformat=VCFv4.1", "#CHROM\tPOS\tID\tREF\tALT\tQUAL\tFILTER\tINFO\tFORMAT\tS1",
+                "chrUn\t5\t.\tA\tG\t60\tPASS\tDP=40\tGT:GQ\t0/1:60",
+                "chr1\t5\t.\tCA\tC\t60\tPASS\tDP=40\tGT:GQ\t./1:.",
+                "chr1\t22\t.\tG\tT\t60\tPASS\tDP=40\tGT:GQ\t0/1:10" });
+            var output = Path.Combine(folder, "S1.vcf");
+            var filters = new VariantCallingFilterSettings { IndelRepeatFilterCutoff = 8, MinimumGQCutoff = 20 };
+
+            VCFPostProcessor.PostProcessVCFFiles(new List<string> { input }, new List<string> { output }, genome, filters);
+
+            var records = File.ReadAllLines(output).Where(l => !l.StartsWith("#")).Select(l => l.Split('\t')).ToList();
+            Assert.Equal(new[] { "chrUn 5 PASS", "chr1 5 R8", "chr1 22 LowGQ" }, records.Select(r => r[0] + " " + r[1] + " " + r[6]));
+        }
     }
 }

@@ -66,9 +66,11 @@ namespace SecondaryAnalysis.Tests.Annotate
             };
             using (var process = Process.Start(start))
             {
-                process.StandardOutput.ReadToEnd();
-                process.StandardError.ReadToEnd();
-                process.WaitForExit();
+                process.StandardOutput.ReadToEndAsync();
+                process.StandardError.ReadToEndAsync();
+                var exited = process.WaitForExit(60000);
+                if (!exited) process.Kill();
+                Assert.True(exited, "Annotate did not finish");
                 return process.ExitCode;
             }
         }
@@ -158,6 +160,11 @@ namespace SecondaryAnalysis.Tests.Annotate
         {
             Assert.Equal(1, RunAnnotate("--input=" + _input, "--database=" + Path.Combine(_folder, "missing")));
             Assert.Equal(255, RunAnnotate("--database=" + _database));
+
+            // A cut-off record after the real one fails the run instead of hanging it.
+            using (var stream = new FileStream(Path.Combine(_database, "72.5", "refseq", "chr1.adb"), FileMode.Append))
+                stream.Write(new byte[] { 4, (byte)'c', (byte)'h' }, 0, 3);
+            Assert.Equal(1, RunAnnotate("--input=" + _input, "--output=" + Path.Combine(_folder, "damaged.vcf"), "--database=" + _database));
         }
     }
 }

@@ -129,6 +129,16 @@ namespace SecondaryAnalysis.Tests.AnnotateVCF
         }
 
         [Fact]
+        public void AConfigFileWithACommentIsRead()
+        {
+            var config = Path.Combine(_folder, "commented.config");
+            File.WriteAllText(config, "<configuration><!-- one pass --><appSettings><add key=\"passes\" value=\"1\" /></appSettings></configuration>");
+            var output = Path.Combine(_folder, "out", "S1.annotated.vcf");
+            Assert.Empty(AnnotateThroughWrapper(output, config, false));
+            Assert.Equal(AnnotatedRecords, Records(output));
+        }
+
+        [Fact]
         public void TwoPassesMergeKnownAndNovelVariantsInInputOrderIntoTheAntLayout()
         {
             var output = Path.Combine(_folder, "out", "S1.annotated.vcf");

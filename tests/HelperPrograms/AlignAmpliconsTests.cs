@@ -59,7 +59,7 @@ namespace SecondaryAnalysis.Tests.HelperPrograms
             mate2.Close();
         }
 
-        private static List<string> Align(string genome, string manifest, IList<string> fragments, out string console)
+        private static List<string> Align(string genome, string manifest, IList<string> fragments, out string console, bool stitchReads = false, bool mate2Missing = false)
         {
             var folder = Path.Combine(Path.GetTempPath(), "alignamplicons-" + Path.GetRandomFileName());
             Directory.CreateDirectory(folder);
@@ -81,15 +81,18 @@ namespace SecondaryAnalysis.Tests.HelperPrograms
                 Manifest = ManifestHelper.LoadTruSeqAmpliconManifest(Path.Combine(folder, "Manifest.txt")),
                 Sequences = sequences,
                 AmpliconAlignerMaxDistance = new IsisConfiguration().AmpliconAlignerMaxDistance,
-                AmpliconAlignerMaxShortReadDistance = new IsisConfiguration().AmpliconAlignerMaxShortReadDistance
+                AmpliconAlignerMaxShortReadDistance = new IsisConfiguration().AmpliconAlignerMaxShortReadDistance,
+                StitchReads = stitchReads
             };
+            if (mate2Missing) File.Delete(arguments.AlignmentSet.Mate2FastqPath);
             var input = Path.Combine(folder, "AlignAmpliconsArgs.0.dat");
             var output = Path.Combine(folder, "AlignAmpliconsOut.0.dat");
             using (var stream = File.Create(input)) Serializer.Serialize(stream, arguments);
 
-            Assert.Equal(0, HelperProgram.Run("AlignAmplicons.exe", string.Format("\"{0}\" \"{1}\" 2", input, output), out console));
+            Assert.Equal(mate2Missing ? 1 : 0, HelperProgram.Run("AlignAmplicons.exe", string.Format("\"{0}\" \"{1}\" 2", input, output), out console));
             // Target hits are stored only when asked, as the RNA workflows do.
             Assert.False(File.Exists(output));
+            if (mate2Missing) return null;
 
             var records = new List<string>();
             using (var reader = new BamReader(arguments.AlignmentSet.UncompressedBamPath))
@@ -138,6 +141,24 @@ namespace SecondaryAnalysis.Tests.HelperPrograms
             var records = Align(genome.ToString(), manifest.ToString() + targets, new[] { Amplicon(21) }, out console);
 
             Assert.Equal(new[] { "1000 1 1 49M Copy0.1 10", "1000 2 32 49M Copy0.1 10" }, records);
+        }
+
+        [Fact]
+        public void WithStitchingAPairWhoseMate2DoesNotAlignKeepsMate1sQuality()
+        {
+            // Mate 2 reads only A's, so the mates neither stitch nor align together.
+            string console;
+            var records = Align(Chr1, Manifest, new[] { Amplicon(21) + new string('T', 70) }, out console, true);
+            Assert.Equal(new[] { "1000 1 21 49M AmpA.1 40", "1000 2 0   0" }, records);
+        }
+
+        [Fact]
+        public void AnAlignmentThatFailsExitsWithAnError()
+        {
+            // Read 2's FASTQ is missing, so the aligning thread throws.
+            string console;
+            Assert.Null(Align(Chr1, Manifest, new[] { Amplicon(21) }, out console, mate2Missing: true));
+            Assert.Contains("ERROR: An error occurred while aligning the amplicon reads", console);
         }
     }
 }

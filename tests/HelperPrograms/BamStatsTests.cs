@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using Isis.Shared;
 using ProtoBuf;
 using Ralnedex.SecondaryAnalysis;
@@ -79,6 +80,17 @@ namespace SecondaryAnalysis.Tests.HelperPrograms
             Assert.Equal(1, stats.SCS.TotalErrorsR1);
             Assert.Equal(0, stats.SCS.TotalErrorsR2);
             Assert.Equal(2, stats.TileStats["0 1 1101"].ClustersObserved);
+        }
+
+        [Fact]
+        public void AReferenceShorterThanItsMetadataIsAnErrorNotAHang()
+        {
+            var fasta = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".fa");
+            File.WriteAllText(fasta, ">chr1\nACGT\n");
+            var chr1 = new GenomeMetadata.SequenceMetadata { Name = "chr1", FastaPath = fasta, Length = 100 };
+            var load = Task.Run(() => StatisticsAnalysis.LoadReferenceBytes(chr1));
+            Assert.True(load.ContinueWith(t => { }).Wait(10000), "LoadReferenceBytes never returns");
+            Assert.StartsWith("End of file", load.Exception.InnerException.Message);
         }
 
         [Fact]

@@ -43,6 +43,12 @@ namespace SecondaryAnalysis.Tests.HelperPrograms
 
             Assert.Equal(1, HelperProgram.Run("SgeWrapper.exe", "now", out console, Environment("2", "1")));
             Assert.Contains("USAGE: SgeWrapper.exe", console);
+
+            // A command that cannot be started fails the job instead of passing it.
+            environment = Environment("2", "1");
+            environment["ISIS_DRMAA_PATH"] = "/nonexistent/program";
+            Assert.Equal(255, HelperProgram.Run("SgeWrapper.exe", "", out console, environment));
+            Assert.Contains("ERROR: Unable to run command", console);
         }
     }
 }

@@ -57,6 +57,14 @@ namespace SecondaryAnalysis.Tests.IsisShared
         }
 
         [Fact]
+        public void IntervalsCoveringOrExtendingAnEarlierOneKeepTheirOuterParts()
+        {
+            string head = Probes + TargetHeader + "P1\tP1\t\tchr1\t100\t121\t+\tAAAAACCCCC\n[Intervals]\nChromosome\tTarget Start\tTarget Stop\n";
+            Assert.Equal(new[] { "100-150", "50-99", "151-200" }, Load(head + "chr1\t100\t150\nchr1\t50\t200\n").Intervals["chr1"].Select(i => i.Start + "-" + i.End));
+            Assert.Equal(new[] { "100-150", "151-200" }, Load(head + "chr1\t100\t150\nchr1\t100\t200\n").Intervals["chr1"].Select(i => i.Start + "-" + i.End));
+        }
+
+        [Fact]
         public void TruSeqManifestRejectsInconsistentTargets()
         {
             string Fails(string rows)
