@@ -499,7 +499,7 @@ namespace Ralnedex.SecondaryAnalysis
             string VcfPathB = Path.Combine(RunJob.AlignmentFolder, string.Format("{0}_S{1}.genome.vcf",
                         SequencingFiles.FileCommon.GetStrictFilenameFriendlyName(SampleName), (SampleIndexB + 1)));
 
-            // TST-203: Move the source files again if needs be
+            // Move the source files again if needs be
             string logsFolder = Path.Combine(RunJob.AlignmentFolder, "VariantCallingLogs");
             if (!Directory.Exists(logsFolder)) Directory.CreateDirectory(logsFolder);
             string VcfPathALogSrc = VcfPathA.Replace(RunJob.AlignmentFolder, logsFolder);
@@ -507,7 +507,6 @@ namespace Ralnedex.SecondaryAnalysis
 
             var settings = RunJob.Workflow.WorkflowSettings.VarCallerSettings;
 
-            // TST-851
             if (!File.Exists(VcfPathA) && UserSuppliedCheckPoint == (int)WorkerCheckpointing.AnalysisCheckpointEnum.VariantAnalysis)
                 File.Copy(VcfPathALogSrc, VcfPathA, overwrite: true);
             if (!File.Exists(VcfPathB) && UserSuppliedCheckPoint == (int)WorkerCheckpointing.AnalysisCheckpointEnum.VariantAnalysis)
@@ -521,13 +520,13 @@ namespace Ralnedex.SecondaryAnalysis
             // Writes the plain VCF from the combined genome VCF; the source must already exist.
             Starling2Wrapper.ExtractVcfFromGenomeVcf(CombinedVcfPath, NonGenomeCombinedVcfPath);
 
-            // TST-917: Now move the individual sample files into the logs folder and remove them from the alignment folder
+            // Now move the individual sample files into the logs folder and remove them from the alignment folder
             File.Copy(VcfPathA, VcfPathALogSrc, overwrite: true);
             File.Copy(VcfPathB, VcfPathBLogSrc, overwrite: true);
             Utilities.SafeDelete(VcfPathA);
             Utilities.SafeDelete(VcfPathB);
 
-            // TST-203: Re-write the log file locations to be well formed
+            // Re-write the log file locations to be well formed
             string VcfPathALogSrcNonGenomic = VcfPathA.Replace(".genome", "");
             string VcfPathBLogSrcNonGenomic = VcfPathB.Replace(".genome", "");
 

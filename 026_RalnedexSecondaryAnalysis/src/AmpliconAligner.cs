@@ -182,7 +182,7 @@ namespace Ralnedex.SecondaryAnalysis
                 TagUtils tagUtils = new TagUtils();
                 while (GetSingleEndRead(ref mate1Read))
                 {
-                    // Chop off the last base of the read for single end alignment, see 1704 and 1589
+                    // Chop off the last base of the read for single end alignment
                     int chopLength = mate1Read.Bases.Length - 1;
                     mate1Read.Bases = mate1Read.Bases.Substring(0, chopLength);
                     mate1Read.Qualities = mate1Read.Qualities.Substring(0, chopLength);
@@ -265,7 +265,6 @@ namespace Ralnedex.SecondaryAnalysis
             ExchangeMateInfo(ref bestMate1Alignment, ref bestMate2Alignment);
 
             // Special MAP Q code for paired reads (which are default aligned if aligned to the same reference at all, within the tolerances of the SW aligner)
-            // See 1198 for specifics on MapQ code
  	        if (mate1Aligned && mate2Aligned)
             {
                 if (properPair)
@@ -747,7 +746,7 @@ namespace Ralnedex.SecondaryAnalysis
 
                 while (GetPairedEndRead(ref mate1Read, ref mate2Read))
                 {
-                    // Chop off the last base of the read, see 1704 and 1589
+                    // Chop off the last base of the read
                     int chopLength = mate1Read.Bases.Length - 1;
                     int mate2ChopLength = mate2Read.Bases.Length - 1;
                     mate1Read.Bases = mate1Read.Bases.Substring(0, chopLength);
@@ -792,7 +791,6 @@ namespace Ralnedex.SecondaryAnalysis
                     ExchangeMateInfo(ref bestMate1Alignment, ref bestMate2Alignment);
 
                     // Special MAP Q code for paired reads (which are default aligned if aligned to the same reference at all, within the tolerances of the SW aligner)
-                    // See 1198 for specifics on MapQ code
                     if (mate1Aligned && mate2Aligned)
                     {
                         if (properPair)

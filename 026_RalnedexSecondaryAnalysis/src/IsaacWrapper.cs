@@ -921,7 +921,7 @@ namespace Ralnedex.SecondaryAnalysis
             int isaacMemoryLimit = (int)(Config.MaximumGigabytesPerProcess);
             // The fudge factor is subtracted from the per-process gigabyte limit. Example: 48 GB
             // with a factor of 4 passes --memory-limit 44.
-            isaacMemoryLimit -= Config.IsaacMemoryLimitFudgeFactor; // Roughly compensate for Isaac memory overruns RN-425
+            isaacMemoryLimit -= Config.IsaacMemoryLimitFudgeFactor; // Roughly compensate for Isaac memory overruns
             args.AppendFormat(" --memory-limit {0}", isaacMemoryLimit);
 
             string isaacOutputFolder = Path.Combine(_alignParameters.OutputFolder, "IsaacAlignment");

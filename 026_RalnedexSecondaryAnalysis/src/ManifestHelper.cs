@@ -255,7 +255,6 @@ namespace Ralnedex.SecondaryAnalysis
                                 if (bits.Length > 1)
                                 {
                                     // Unlikely case where VariantCaller doesn't add the name of the manifest to [Header]Manifest
-                                    // Part of Isis-2568
                                     manifest.HeaderSection.Manifest = bits[1];
                                 }
                             }
