@@ -236,7 +236,7 @@ namespace Ralnedex.SecondaryAnalysis
             Manifests = new List<AmpliconManifest>();
             for (int i = 0; i < Sheet.Samples.Count; i++)
             {
-                AmpliconSample s = (AmpliconSample)(object)Sheet.Samples[i];
+                AmpliconSample s = (AmpliconSample)Sheet.Samples[i];
                 if (s.Control)
                 {
                     // ManifestsBySample is indexed by the one-based sample index, hence i + 1.
@@ -271,7 +271,7 @@ namespace Ralnedex.SecondaryAnalysis
 
             for (int i = 0; i < Sheet.Samples.Count; i++)
             {
-                AmpliconSample s = (AmpliconSample)(object)Sheet.Samples[i];
+                AmpliconSample s = (AmpliconSample)Sheet.Samples[i];
                 if (!s.Control)
                 {
                     AmpliconManifest manifest = ManifestsBySample[i + 1];
@@ -452,7 +452,7 @@ namespace Ralnedex.SecondaryAnalysis
 
             for (int i = 0; i < Sheet.Samples.Count; i++)
             {
-                AmpliconSample s = (AmpliconSample)(object)Sheet.Samples[i];
+                AmpliconSample s = (AmpliconSample)Sheet.Samples[i];
                 if (s.Control)
                 {
                     AmpliconManifest manifest = ManifestsBySample[i + 1];
@@ -509,7 +509,7 @@ namespace Ralnedex.SecondaryAnalysis
 
             for (int i = 0; i < Sheet.Samples.Count; i++)
             {
-                AmpliconSample s = (AmpliconSample)(object)Sheet.Samples[i];
+                AmpliconSample s = (AmpliconSample)Sheet.Samples[i];
                 if (s.Control)
                     ControlNames[s.Name] = true;
                 else

@@ -453,8 +453,8 @@ namespace Ralnedex.SecondaryAnalysis
                                 {
                                     OnError(String.Format("Warning: 3+ samples seen with same name '{0}'; evaluating {1} vs {2}",
                                         new Object[] {   Sheet.Samples[i].Name,
-                                        ((int)(i + 1)).ToString(),   // sample indexing starts at 1
-                                        ((int)(ComplementIndex + 1)).ToString()}));
+                                        (i + 1).ToString(),   // sample indexing starts at 1
+                                        (ComplementIndex + 1).ToString()}));
                                     // Stops the search at the third match, keeping the first
                                     // partner found.
                                     break;

@@ -233,7 +233,7 @@ namespace EldeNo
                 DisposeClients();
             }
 
-            return (int)ExitCodes.Success;
+            return ExitCodes.Success;
         }
 
 

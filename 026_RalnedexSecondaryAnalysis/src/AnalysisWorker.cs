@@ -1277,8 +1277,7 @@ namespace Ralnedex.SecondaryAnalysis
 
         private void CopyFastqFiles()
         {
-            var baseCallFolder = BaseCallsFolder;
-            var filesToCopy = Directory.GetFiles(baseCallFolder, "*.fastq.gz", SearchOption.TopDirectoryOnly);
+            var filesToCopy = Directory.GetFiles(BaseCallsFolder, "*.fastq.gz", SearchOption.TopDirectoryOnly);
             foreach (string fileToCopy in filesToCopy)
             {
                 FileCopy.QueueFileForCopy(fileToCopy,RunJob.CopyQueueFolder);
@@ -1599,8 +1598,7 @@ namespace Ralnedex.SecondaryAnalysis
                             continue;
                         }
 
-                        string readNumberForQueueing = readNumberedForFileName;
-                        OnLog($"Queueing FASTQ file(s) for lane {lane}, read {readNumberForQueueing} of {SourceRunFolder}");
+                        OnLog($"Queueing FASTQ file(s) for lane {lane}, read {readNumberedForFileName} of {SourceRunFolder}");
                         bool first = true;
                         List<string> adapterSequences = 2 == readNumberedForFiles ? RunJob.Workflow.WorkflowSettings.AdapterSequences2 : RunJob.Workflow.WorkflowSettings.AdapterSequences;
                         int cycleOffsetWithinReadInFlowCell = NonIndexedReadNumber + (read.StartFromCycle - 1);

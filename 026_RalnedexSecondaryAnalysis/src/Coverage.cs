@@ -182,7 +182,7 @@ namespace Ralnedex.SecondaryAnalysis
                 return;
 
             // Plot should have ~<500 bins
-            int everyN = Convert.ToInt32(values.Length / 500);
+            int everyN = values.Length / 500;
             if (everyN < 1) everyN = 1;
 
             int length = (values.Length/everyN);
@@ -198,7 +198,7 @@ namespace Ralnedex.SecondaryAnalysis
                 xValues[index] = i * _binSize;
                 if (everyN == 1)
                 {
-                    yValues[index] = (float) values[i]/_binSize;
+                    yValues[index] = values[i]/_binSize;
                 }
                 else
                 {
@@ -212,7 +212,7 @@ namespace Ralnedex.SecondaryAnalysis
                     }
                     // The group total is divided by the number of bins summed and by bin size,
                     // so grouped points show averages.
-                    yValues[index] = (float) value/divider/_binSize;
+                    yValues[index] = value/divider/_binSize;
                 }
 
                 i += everyN;

@@ -365,14 +365,12 @@ namespace Ralnedex.SecondaryAnalysis
             // series to adds
             Series series1 = new Series();
             // Series names come from the axis labels, so y1Label and y2Label must differ.
-            string series1Name = y1Label;
-            series1.Name = series1Name;
+            series1.Name = y1Label;
             series1.ChartType = SeriesChartType.Column;
             series1.Color = Color.FromArgb(150, 0, 114, 178);
 
             Series series2 = new Series();
-            string series2Name = y2Label;
-            series2.Name = series2Name;
+            series2.Name = y2Label;
             series2.ChartType = SeriesChartType.Line;
             series2.BorderWidth = 3;
             series2.Color = Color.FromArgb(150, 230, 159, 0);

@@ -227,10 +227,9 @@ namespace Ralnedex.SecondaryAnalysis
                 if ((read1Length > 0) && (osstats.TotalNoCallsByReadAndCycle.ContainsKey(1)))
                 {
                     float TotalNoCalls = 0;
-                    foreach (var tmp1 in osstats.TotalNoCallsByReadAndCycle[1])
+                    foreach (var cycleNoCalls in osstats.TotalNoCallsByReadAndCycle[1])
                     {
-                        float tmp2 = (float)tmp1;
-                        TotalNoCalls += tmp2;
+                        TotalNoCalls += cycleNoCalls;
                     }
                     summarizedStats.NoCallRateR1 = (TotalNoCalls * 100) / Math.Max(1, osstats.TotalBasesR1);
                     summarizedStats.PercentQ30AlignedR1 = osstats.GetPercentQ30(1, true);
@@ -238,10 +237,9 @@ namespace Ralnedex.SecondaryAnalysis
                 if ((read2Length > 0) && (osstats.TotalNoCallsByReadAndCycle.ContainsKey(2)))
                 {
                     float TotalNoCalls = 0;
-                    foreach (var tmp1 in osstats.TotalNoCallsByReadAndCycle[2])
+                    foreach (var cycleNoCalls in osstats.TotalNoCallsByReadAndCycle[2])
                     {
-                        float tmp2 = (float)tmp1;
-                        TotalNoCalls += tmp2;
+                        TotalNoCalls += cycleNoCalls;
                     }
                     summarizedStats.NoCallRateR2 = (TotalNoCalls * 100) / Math.Max(1, osstats.TotalBasesR2);
                     summarizedStats.PercentQ30AlignedR2 = osstats.GetPercentQ30(2, true);
@@ -1181,10 +1179,9 @@ namespace Ralnedex.SecondaryAnalysis
                         if (overALLSample.TotalNoCallsByReadAndCycle.ContainsKey(readNumber))
                         {
                             float sum1 = 0;
-                            foreach (var x1 in overALLSample.TotalNoCallsByReadAndCycle[readNumber])
+                            foreach (var cycleNoCalls in overALLSample.TotalNoCallsByReadAndCycle[readNumber])
                             {
-                                float x2 = (float)x1;
-                                sum1 += x2;
+                                sum1 += cycleNoCalls;
                             }
                             noCallWithoutRead = 100.0f * sum1 / Math.Max(1, basesTotal);
                         }
@@ -1561,7 +1558,7 @@ namespace Ralnedex.SecondaryAnalysis
                 Summary.LaneParameterSummaryLane laneParameters = new Summary.LaneParameterSummaryLane();
                 tileSummary.LaneParameterSummary.Lanes[i] = laneParameters;
 
-                laneParameters.laneNumber =(int) lane.LaneNumber;
+                laneParameters.laneNumber = lane.LaneNumber;
                 if (Sheet.Samples.Count == 1)
                 {
                     laneParameters.sample = Sheet.Samples[0].Name;
@@ -1913,9 +1910,8 @@ namespace Ralnedex.SecondaryAnalysis
                 for (int i = 0; i < TheAnalysisInfo.ReportAlignReadNumbers.Count; i++)
                 {
                     float[] values = (i == 0 ? overallStats.TileStats[key].ErrorsR1 : overallStats.TileStats[key].ErrorsR2);
-                    foreach (var value0 in values)
+                    foreach (var value in values)
                     {
-                        float value = (float)value0;
                         j++;
                         cycles.Add(j);
                         mismatches.Add(value);
@@ -1930,9 +1926,8 @@ namespace Ralnedex.SecondaryAnalysis
                 for (int i = 0; i < TheAnalysisInfo.ReportAlignReadNumbers.Count; i++)
                 {
                     float[] values = (i == 0 ? overallStats.TileStats[key].NoCallsR1 : overallStats.TileStats[key].NoCallsR2);
-                    foreach (var value0 in values)
+                    foreach (var value in values)
                     {
-                        float value = (float)value0;
                         j++;
                         cycles1.Add(j);
                         noCalls.Add(value);

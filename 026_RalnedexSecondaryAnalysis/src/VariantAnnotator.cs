@@ -797,8 +797,7 @@ namespace Ralnedex.SecondaryAnalysis
         string headerTag = "##dbSNP_build=" + Sources.DbSnpAnnotationsVersion;
         headerLines.Add(headerTag);
       }
-      string headerTag2 = "##annotator=MARS";
-      headerLines.Add(headerTag2);
+      headerLines.Add("##annotator=MARS");
 
       foreach (string line in originalHeaderLines)
       {

@@ -79,8 +79,7 @@ namespace Ralnedex.SecondaryAnalysis
 
             OutPath = Path.Combine(Path.GetDirectoryName(vcfPath), VcfName + "_VariantStats");
             
-            var retainSetting = staticConfig.RetainTempFiles;
-            RetainTemps = retainSetting;
+            RetainTemps = staticConfig.RetainTempFiles;
 
             LogFolder = logFolder;
 

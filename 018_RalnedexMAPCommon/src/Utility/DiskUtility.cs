@@ -114,8 +114,7 @@ namespace Ralnedex.MAP.Common.Utility
         /// <returns> Bytes in the unit you indicated </returns>
         public static long ConvertBytesToDiskUnits(long numberOfBytes, DiskSizeUnits unit)
         {
-            var diskUnit = unit;
-            switch (diskUnit)
+            switch (unit)
             {
                 case DiskSizeUnits.Kb:
                     // Units are decimal (1000, not 1024), and every case truncates toward zero.

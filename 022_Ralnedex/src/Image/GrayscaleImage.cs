@@ -128,7 +128,7 @@ namespace Ralnedex.Image
                 tmp = (GrayscaleImage)MemberwiseClone();
                 tmp.AllocateData((uint)_width, (uint)_height);
                 tmp.SetData(_data, _width, _height);
-                result = (object)tmp;
+                result = tmp;
             }
             return result;
         }

@@ -171,8 +171,8 @@ namespace SgeWrapper
                     if (i > numCores) break;
 
                     //calc memory:
-                    float memGb = minGb + (i - minCores) * (float)extraGbPerCore;
-                    if ((float)memGb > totalMemory)
+                    float memGb = minGb + (i - minCores) * extraGbPerCore;
+                    if (memGb > totalMemory)
                         break;
                     selectedNumProcessors = i;
                 }
