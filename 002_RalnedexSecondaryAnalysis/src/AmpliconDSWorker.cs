@@ -255,7 +255,7 @@ namespace Ralnedex.SecondaryAnalysis
             }
             if (StartJobStep(JobStepNames.FASTQ))
             {
-                GenerateSampleFastqFiles(Config.FilterNonPFReads, 35);
+                GenerateSampleFastqFiles(Config.FilterNonPFReads, DefaultMinTrimmedReadLength);
 
                 if (SaveAnalysisCheckpoint()) return;
             }

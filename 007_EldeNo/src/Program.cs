@@ -17,7 +17,7 @@ namespace EldeNo
             // with -1.
             if (parameters == null)
             {
-                return -1;
+                return ExitCodes.Failure;
             }
 			// These modes return 0 without a status from the comparer, and they skip the
 			// annotation service entirely.
@@ -25,25 +25,25 @@ namespace EldeNo
 			{
 				// Special case for comparing binary files
 	            CompareBinaries(parameters);
-                return 0;
+                return ExitCodes.Success;
 			}
 			if (parameters.AnnotationDatabase == "binary3")
 			{
 				// Special case for testing load from protobuf format
 				LoadBinary(parameters);
-				return 0;
+				return ExitCodes.Success;
 			}
 			if (parameters.AnnotationDatabase == "binary2")
 			{
 				// Special case for comparing a binary file to a vcf file
 				CompareBinaryToVcf(parameters);
-				return 0;
+				return ExitCodes.Success;
 			}
 			if (parameters.AnnotationDatabase == "mergebinary")
 			{
 				// Special case for merging binary files
 				MergeBinary(parameters);
-				return 0;
+				return ExitCodes.Success;
 			}
             // Both annotator types take the validated parameters, and their result becomes the
             // process exit code.

@@ -179,7 +179,7 @@ namespace EldeNo
 
                 Log(">>> Total elapsed time: {0}", TotalTimer.Elapsed);
 
-                if (ExitCode != 0)
+                if (ExitCode != ExitCodes.Success)
                 {
                     Log("* Annotation failed!  See standard error output for error details");
                     if (!reportOutput)
@@ -189,7 +189,7 @@ namespace EldeNo
                         SafeDelete(Parameters.OutputVcfPath + ".ant.idx");
                     }
                         
-                    return -1;
+                    return ExitCodes.Failure;
                 }
             }
             catch (Exception e)

@@ -61,9 +61,9 @@ namespace SequencingFiles
             int blockSize = HeaderSize + (int)deflated.Length + FooterSize;
             var block = new byte[blockSize];
             Array.Copy(EndOfFile, block, HeaderSize - 2);
-            PutUInt16(block, 16, blockSize - 1);
+            PutUInt16(block, HeaderSize - 2, blockSize - 1);
             Array.Copy(deflated.GetBuffer(), 0, block, HeaderSize, (int)deflated.Length);
-            PutUInt32(block, blockSize - 8, Crc32(data, 0, count));
+            PutUInt32(block, blockSize - FooterSize, Crc32(data, 0, count));
             PutUInt32(block, blockSize - 4, (uint)count);
             output.Write(block, 0, blockSize);
         }

@@ -500,7 +500,7 @@ namespace Ralnedex.SecondaryAnalysis
             TextBox tbNote = new TextBox(7.0);
             // The trailing newline ends the paragraph, so the box includes the height of its last
             // line.
-            tbNote.AddText(_fontNormal, 9.0, note + "\n");
+            tbNote.AddText(_fontNormal, NoteFontSize, note + "\n");
 
             // DrawText moves _currentPosY down through the ref argument as the lines are laid out,
             // so the cursor ends below the note. Twice the box height is given as room for the
