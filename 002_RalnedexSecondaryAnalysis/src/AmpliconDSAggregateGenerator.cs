@@ -56,7 +56,7 @@ namespace Ralnedex.SecondaryAnalysis
       string projectFolder = Path.Combine(AnalysisInfo.AlignmentFolder, projectPrefix);
       List<AmpliconDSSummaryMetrics> summaryMetricsList = new List<AmpliconDSSummaryMetrics>();
 
-      var fileNameSafeSampleNameList = new List<string>();
+      var sampleNameList = new List<string>();
 
       // Samples come in tumor/normal pairs, so only half the sample count is walked, one per pair,
       // using the pool 1 index. With 5 samples, 2 pairs are reported and the odd sample is
@@ -76,7 +76,7 @@ namespace Ralnedex.SecondaryAnalysis
         summaryMetricsList.Add(summary);
 
         // The original sample name is kept for display, not the filename-safe form.
-        fileNameSafeSampleNameList.Add(sample);
+        sampleNameList.Add(sample);
       }
 
       List<string[]> tableData = new List<string[]>();
@@ -116,7 +116,7 @@ namespace Ralnedex.SecondaryAnalysis
           regionId++;
           tableData.Add(new string[] { uniqueRegions[pool2Name], SplitStringOnce(pool2Name, 35), summaryMetrics.AmpliconDSMetrics.NumberOfRegions2.ToFormattedValueString(), string.Format("{0} bp", summaryMetrics.AmpliconDSMetrics.RegionsTotalLength2.ToFormattedValueString()) });
         }
-        sampleInfoData.Add(new string[] { sampleNumberString, SplitStringByCharNumber(fileNameSafeSampleNameList[sampleIndex], 35) });
+        sampleInfoData.Add(new string[] { sampleNumberString, SplitStringByCharNumber(sampleNameList[sampleIndex], 35) });
         
         // The .Value casts throw if a metric was absent or unparsable in a summary file, so every
         // charted metric must be present for every sample.

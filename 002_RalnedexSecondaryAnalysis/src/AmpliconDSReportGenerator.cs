@@ -381,8 +381,8 @@ namespace Ralnedex.SecondaryAnalysis
 
                 // The report output path is built from the pool-1 root, so each pair yields one
                 // report named after its first-pool sample, e.g. "Tumor_S3.report".
-                string page_footer = String.Format("{0}report", seqRoot_pool1);
-                Generate(page_footer);
+                string reportFilenamePrefix = String.Format("{0}report", seqRoot_pool1);
+                Generate(reportFilenamePrefix);
             }
         }
 

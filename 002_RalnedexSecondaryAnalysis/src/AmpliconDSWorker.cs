@@ -359,9 +359,8 @@ namespace Ralnedex.SecondaryAnalysis
             if (StartJobStep("Report Generation"))
             {
                 var totalTime = new Benchmark();
-                var dryRun = true;
 
-                var generator = new AmpliconDSReportGenerator(AnalysisInfo, Sheet, this.OnLog, this.OnError, dryRun);
+                var generator = new AmpliconDSReportGenerator(AnalysisInfo, Sheet, this.OnLog, this.OnError, embedImages: true);
                 generator.WorkflowSettings = RunJob.Workflow;
                 generator.CreateReports();
 
@@ -374,8 +373,7 @@ namespace Ralnedex.SecondaryAnalysis
             if (RunJob.Workflow.AmpliconSettings.GenerateAggregates && StartJobStep("Aggregate Generation"))
             {
                 var totalTime = new Benchmark();
-                var dryRun = true;
-                var aggregateGenerator = new AmpliconDSAggregateGenerator(AnalysisInfo, Sheet, this.OnLog, this.OnError, dryRun);
+                var aggregateGenerator = new AmpliconDSAggregateGenerator(AnalysisInfo, Sheet, this.OnLog, this.OnError, embedImages: true);
                 aggregateGenerator.CreateAggregateFiles();
 
                 OnLog(string.Format(">>>Total aggregate generation time: {0}", totalTime.GetElapsedTime()));

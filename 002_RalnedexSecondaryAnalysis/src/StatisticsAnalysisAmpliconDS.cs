@@ -450,10 +450,10 @@ namespace Ralnedex.SecondaryAnalysis
 
                 // Assumes every sample has a manifest. From here on, coverage[i] and this lookup
                 // are dereferenced without a null check.
-                string currentManifestName5 = ManifestsBySample[currentSampleNumber].Name;
+                string currentManifestName = ManifestsBySample[currentSampleNumber].Name;
                 DafFolder = IsisFilePaths.DafFolder(TheAnalysisInfo.AlignmentFolder);
 
-                DataFile = Path.Combine(DafFolder, string.Format("s_G1.{0}.{1}.ByPosition.daf", i + 1, FileCommon.GetChromosomeFilenameFriendlyName(currentManifestName5)));
+                DataFile = Path.Combine(DafFolder, string.Format("s_G1.{0}.{1}.ByPosition.daf", i + 1, FileCommon.GetChromosomeFilenameFriendlyName(currentManifestName)));
                 if (SaveDataAccessFiles)
                 {
                     // Only the all-reads coverage (slot 0) is saved as a data access file.

@@ -841,7 +841,7 @@ namespace Annotate
             }
 
             Dictionary<string, Dictionary<string, string>> sortedGroup = null;
-            Dictionary<string, Dictionary<string, string>> positionalSortedGroup = null;
+            Dictionary<string, Dictionary<string, string>> regulatorySortedGroup = null;
             foreach (var group in annotation.Annotation)
             {
                 switch (group.Key)
@@ -855,7 +855,7 @@ namespace Annotate
                         break;
 
                     case "Regulatory":
-                        ProcessRegulatoryGroup(group.Value, tags, annotation, GeneIDs, ref annotationCounterR, out positionalSortedGroup);
+                        ProcessRegulatoryGroup(group.Value, tags, annotation, GeneIDs, ref annotationCounterR, out regulatorySortedGroup);
                         break;
 
                     case "Cosmic":

@@ -27,45 +27,45 @@ namespace BuildFASTQ
 
       try
       {
-        GenerateFastqFilesArguments T = null;
+        GenerateFastqFilesArguments fastqArguments = null;
 
         using (FileStream stream = new FileStream(startupFile, FileMode.Open, FileAccess.Read, FileShare.Read))
         {
-          T = Serializer.Deserialize<GenerateFastqFilesArguments>(stream);
+          fastqArguments = Serializer.Deserialize<GenerateFastqFilesArguments>(stream);
         }
 
         // Empty lists replace nulls here so the generator does not have to check for null.
-        if (T.Adapters == null)
-          T.Adapters = new List<string>();
+        if (fastqArguments.Adapters == null)
+          fastqArguments.Adapters = new List<string>();
 
-        if (T.LimitTileNumbers == null)
-          T.LimitTileNumbers = new List<int>();
+        if (fastqArguments.LimitTileNumbers == null)
+          fastqArguments.LimitTileNumbers = new List<int>();
 
-        Console.WriteLine("BuildFASTQ invoked for lane {0} read {1}", T.LaneNumber, T.ReadName);
+        Console.WriteLine("BuildFASTQ invoked for lane {0} read {1}", fastqArguments.LaneNumber, fastqArguments.ReadName);
 
         GenerateFastqFilesOutputs outputs = new GenerateFastqFilesOutputs();
 
-        string intensitiesPath = Path.Combine(T.SourceRunFolder, "Data", "Intensities");
+        string intensitiesPath = Path.Combine(fastqArguments.SourceRunFolder, "Data", "Intensities");
 
-        FastqGenerator dataExtractor = new FastqGenerator(OnLog, OnError, intensitiesPath, T.Config);
+        FastqGenerator dataExtractor = new FastqGenerator(OnLog, OnError, intensitiesPath, fastqArguments.Config);
 
         // The sample sheet in the working run folder is read only when the settings list no
         // samples.
-        if (T.Samples == null || T.Samples.Count == 0)
+        if (fastqArguments.Samples == null || fastqArguments.Samples.Count == 0)
         {
-          string sampleSheetPath = Path.Combine(T.WorkingRunFolder, "SampleSheet.csv");
+          string sampleSheetPath = Path.Combine(fastqArguments.WorkingRunFolder, "SampleSheet.csv");
           SampleSheet sheet = SampleSheet.LoadSampleSheetWithRename(sampleSheetPath, true);
 
           OnLog(string.Format("Loading the sample sheet from {0}", sampleSheetPath));
-          dataExtractor.GenerateSampleFastqFilesForLane(T, sheet);
+          dataExtractor.GenerateSampleFastqFilesForLane(fastqArguments, sheet);
         }
         else
         {
           OnLog("Loading samples from arguments samples");
-          dataExtractor.GenerateSampleFastqFilesForLane(T, T.Samples);
+          dataExtractor.GenerateSampleFastqFilesForLane(fastqArguments, fastqArguments.Samples);
         }
         
-        outputs.ReadName = T.ReadName;
+        outputs.ReadName = fastqArguments.ReadName;
         outputs.TotalBases = dataExtractor.TotalBases;
         outputs.TotalBasesQ30 = dataExtractor.TotalBasesQ30;
         outputs.TrimmedLengths = dataExtractor.TrimmedLengths;

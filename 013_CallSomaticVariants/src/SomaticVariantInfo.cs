@@ -154,10 +154,10 @@ namespace CallSomaticVariants
         {
             int forwardCoverage = 0;
             int reverseCoverage = 0;
-            for (int sampleIndex = 0; sampleIndex < 4; sampleIndex++)
+            for (int channel = 0; channel < 4; channel++)
             {
-                forwardCoverage += block.ForwardReadCounts[baseIndex*4+sampleIndex];
-                reverseCoverage += block.ReverseReadCounts[baseIndex*4+sampleIndex];
+                forwardCoverage += block.ForwardReadCounts[baseIndex*4+channel];
+                reverseCoverage += block.ReverseReadCounts[baseIndex*4+channel];
             }
             forwardCoverage += block.PhasedSnpForwardReadCounts[baseIndex];
             reverseCoverage += block.PhasedSnpReverseReadCounts[baseIndex];
@@ -176,21 +176,21 @@ namespace CallSomaticVariants
             int forwardCoverage = 0;
             int reverseCoverage = 0;
             int nextPosition = baseIndex + 1 + NumDeletedBases;
-            for (int sampleIndex = 0; sampleIndex < 4; sampleIndex++)
+            for (int channel = 0; channel < 4; channel++)
             {
-                forwardCoverage += block.ForwardReadCounts[baseIndex * 4 + sampleIndex];
-                reverseCoverage += block.ReverseReadCounts[baseIndex * 4 + sampleIndex];
+                forwardCoverage += block.ForwardReadCounts[baseIndex * 4 + channel];
+                reverseCoverage += block.ReverseReadCounts[baseIndex * 4 + channel];
                 if (nextPosition < block.PhasedSnpForwardReadCounts.Length)
                 {
-                    forwardCoverage += block.ForwardReadCounts[nextPosition * 4 + sampleIndex];
-                    reverseCoverage += block.ReverseReadCounts[nextPosition * 4 + sampleIndex];
+                    forwardCoverage += block.ForwardReadCounts[nextPosition * 4 + channel];
+                    reverseCoverage += block.ReverseReadCounts[nextPosition * 4 + channel];
                 }
                 else if (nextBlock != null)
                 {
                     // When the span runs past this block, the position is offset by this block's
                     // length to index into the next block.
-                    forwardCoverage += nextBlock.ForwardReadCounts[(nextPosition - block.PhasedSnpForwardReadCounts.Length)*4+sampleIndex];
-                    reverseCoverage += nextBlock.ReverseReadCounts[(nextPosition - block.PhasedSnpForwardReadCounts.Length)*4+sampleIndex];
+                    forwardCoverage += nextBlock.ForwardReadCounts[(nextPosition - block.PhasedSnpForwardReadCounts.Length)*4+channel];
+                    reverseCoverage += nextBlock.ReverseReadCounts[(nextPosition - block.PhasedSnpForwardReadCounts.Length)*4+channel];
                 }
             }
             forwardCoverage += block.PhasedSnpForwardReadCounts[baseIndex];

@@ -65,12 +65,12 @@ namespace EldeNo
 			}
 			// Only element nodes directly under the root are examined; comments and text nodes
 			// are skipped.
-			foreach (XmlElement XmlNode in OverrideConfigDoc.DocumentElement.OfType<XmlElement>())
+			foreach (XmlElement element in OverrideConfigDoc.DocumentElement.OfType<XmlElement>())
 			{
-				if (XmlNode.Name.Equals("appSettings") && XmlNode.ChildNodes != null)
+				if (element.Name.Equals("appSettings") && element.ChildNodes != null)
 				{
 					// Go through override configurations
-					foreach (XmlNode OverrideAppSetting in XmlNode.ChildNodes)
+					foreach (XmlNode OverrideAppSetting in element.ChildNodes)
 					{
 						string newAppKey = null;
 						string newAppValue = null;

@@ -983,17 +983,17 @@ namespace EldeNo
             if (!String.IsNullOrEmpty(csqFields.CDSPosition)) return true;
             var consequence = csqFields.Consequence.ToLower();
             if (consequence == "5_prime_utr_variant" || consequence == "3_prime_utr_variant") return true;
-            bool canon = false;
+            bool intronCheck = false;
             if (consequence == "intron_variant" || consequence == "splice_region_variant" || consequence == "splice_donor_variant" || consequence == "splice_acceptor_variant")
             {
-                canon = true;
+                intronCheck = true;
             }
-            bool transcriptID = false;
+            bool geneSetCheck = false;
             if (!String.IsNullOrEmpty(csqFields.Gene) || (csqFields.FeatureType.ToLower() == "transcript" && !String.IsNullOrEmpty(csqFields.Feature)))
             {
-                transcriptID = true;
+                geneSetCheck = true;
             }
-            if (canon && transcriptID) return true;
+            if (intronCheck && geneSetCheck) return true;
             return false;
         }
 
@@ -1017,7 +1017,7 @@ namespace EldeNo
         protected void InputThread(string InputPath, ref Dictionary<string, int> ChromosomeNumbers)
         {
             int chromCounter = 1;
-            int? minVariantID = null;
+            int? minChunkID = null;
             using (var vcfReader = new SequencingFiles.GzipReader(InputPath))
             {
                 while (true)
@@ -1048,7 +1048,7 @@ namespace EldeNo
                                     return;
                                 }
                                 var threshold = Parameters.ChunkRequestTimeout * (c.RetryCount + 1);
-                                if (minVariantID != null && (c.ID < minVariantID + Parameters.ConcurrentRequestCount))
+                                if (minChunkID != null && (c.ID < minChunkID + Parameters.ConcurrentRequestCount))
                                 {
                                     threshold = 2 * threshold;
                                 }
@@ -1075,7 +1075,7 @@ namespace EldeNo
                             int uploadTimeout = (int)(Parameters.UploadTimeout + Parameters.UploadTimeoutIncreaseFactor * retryChunk.RetryCount * (retryChunk.RetryCount + 1) / 2.0);
                             int id = Client.UploadJobChunk(retryChunk.Variants, (i, r, e) => AnnotationResultCallback(i, r, e), Parameters.SecondPass || !Parameters.TwoPasses, uploadTimeout);
                             retryChunk.ID = id;
-                            if (minVariantID == null) minVariantID = id;
+                            if (minChunkID == null) minChunkID = id;
                             if (oldChunkID != -1) Error(">>> Chunk {0} reborn with new ID {1}", oldChunkID, retryChunk.ID);
                             Log(">>> Chunk {0} with {1} records submitted to annotation client (skipped annotation for {2} records) ", retryChunk.ID, retryChunk.Variants.Count, retryChunk.VariantsFiltered.Count);
                             retryChunk.IsSubmitted = true;
@@ -1357,7 +1357,7 @@ namespace EldeNo
                                     ChunkAnnotationTimes.Add(chunk.RequestTimer.Elapsed.TotalSeconds);
                                 // Write rows to vcfWriter
                                 // Write annotations to antWriter
-                                int numAnnotatedRows = 0;
+                                int numUnannotatedRows = 0;
                                 int numSkippedAnnotatedRows = 0;
                                 for (int i = 0; i < chunk.Variants.Count; i++)
                                 {
@@ -1422,7 +1422,7 @@ namespace EldeNo
                                         }
                                         if (outputUnannotated)
                                         {
-                                            numAnnotatedRows++;
+                                            numUnannotatedRows++;
                                             if (unannotatedOutputWriter != null)
                                             {
                                                 unannotatedOutputWriter.WriteLine(string.Join("\t", fields));
@@ -1516,7 +1516,7 @@ namespace EldeNo
                                 }
                                 WriteBinaryChunk(currentAnnotations, antWriter, idxWriter, Parameters.TempAntSerializationFormat);
                                 currentAnnotations.Clear();
-                                Log(">>> Chunk {0} got {1} annotated and {2} unannotated ({3} skipped)", chunk.ID, chunk.Result.Count - numAnnotatedRows - numSkippedAnnotatedRows, numAnnotatedRows, numSkippedAnnotatedRows);
+                                Log(">>> Chunk {0} got {1} annotated and {2} unannotated ({3} skipped)", chunk.ID, chunk.Result.Count - numUnannotatedRows - numSkippedAnnotatedRows, numUnannotatedRows, numSkippedAnnotatedRows);
                             }
                             Log(">>> Output thread complete.");
                         }

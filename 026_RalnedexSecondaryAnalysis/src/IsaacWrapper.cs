@@ -407,17 +407,17 @@ namespace Ralnedex.SecondaryAnalysis
                     // Cycles trimmed off the end of an aligned read are masked with N. If nothing
                     // is trimmed but the read is longer than the seed length, one trailing cycle
                     // is still masked. Example: 151 cycles with EndWithCycle 151 and seed length
-                    // 32 gives numNIsh 1.
-                    int numNIsh = read.NumCycles - read.EndWithCycle;
-                    if (numNIsh == 0 && read.NumCycles > _alignParameters.SeedLength) numNIsh = 1;
+                    // 32 gives numNRight 1.
+                    int numNRight = read.NumCycles - read.EndWithCycle;
+                    if (numNRight == 0 && read.NumCycles > _alignParameters.SeedLength) numNRight = 1;
                     // StartFromCycle is 1-based, so a value of 1 masks no leading cycles.
                     int numNLeft = read.StartFromCycle - 1;
                     if (numNLeft > 0) useBasesMask.AppendFormat("N{0}", numNLeft);
                     // The Y count covers the cycles left after the leading and trailing N runs.
-                    // Example: 151 cycles, StartFromCycle 3 and numNIsh 1 give N2Y148N1.
-                    int numYire = read.NumCycles - numNLeft - numNIsh;
-                    if (numYire > 0) useBasesMask.AppendFormat("Y{0}", numYire);
-                    if (numNIsh > 0) useBasesMask.AppendFormat("N{0}", numNIsh);
+                    // Example: 151 cycles, StartFromCycle 3 and numNRight 1 give N2Y148N1.
+                    int numY = read.NumCycles - numNLeft - numNRight;
+                    if (numY > 0) useBasesMask.AppendFormat("Y{0}", numY);
+                    if (numNRight > 0) useBasesMask.AppendFormat("N{0}", numNRight);
                 }
                 else if (!_alignParameters.FastQInput)
                 {

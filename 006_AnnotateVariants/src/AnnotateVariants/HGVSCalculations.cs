@@ -342,10 +342,10 @@ namespace AnnotateVariants
                     {
                         //del+ins exception for concatentating HGVS recommended by HGVS nomenclature combining phased
                         // deletions and insertions.
-                        var indexOfDeletion = variant._hgvsNames.NomenclatureRelativeToChromosome.IndexOf("ins");
+                        var indexOfInsertion = variant._hgvsNames.NomenclatureRelativeToChromosome.IndexOf("ins");
                         var portionInsertion =
-                            variant._hgvsNames.NomenclatureRelativeToChromosome.Substring(indexOfDeletion,
-                                variant._hgvsNames.NomenclatureRelativeToChromosome.Length - indexOfDeletion);
+                            variant._hgvsNames.NomenclatureRelativeToChromosome.Substring(indexOfInsertion,
+                                variant._hgvsNames.NomenclatureRelativeToChromosome.Length - indexOfInsertion);
                         _hgvsNames.NomenclatureRelativeToChromosome += portionInsertion;
                         _hgvsNames.NomenclatureRelativeToGene += portionInsertion;
                         _hgvsNames.NomenclatureRelativeToCodingDNA += portionInsertion;
@@ -632,10 +632,10 @@ namespace AnnotateVariants
             for (var idx = 0; idx < rgAnnotation.NumberOfExons - 1; idx++)
                 if (rgAnnotation.ExonFrame[idx] != -1)
                 {
-                    int exonStart = rgAnnotation.ExonEnd[idx];
-                    int exonEnd = rgAnnotation.ExonStart[idx + 1];
-                    var distanceToExon1 = variantStartIndex - exonStart;
-                    var distanceToExon2 = exonEnd - variantStartIndex;
+                    int intronStart = rgAnnotation.ExonEnd[idx];
+                    int intronEnd = rgAnnotation.ExonStart[idx + 1];
+                    var distanceToExon1 = variantStartIndex - intronStart;
+                    var distanceToExon2 = intronEnd - variantStartIndex;
                     if (distanceToExon1 > 0 && distanceToExon2 > 0)
                     {
                         if (distanceToExon1 <= distanceToExon2)

@@ -151,19 +151,19 @@ namespace Ralnedex.Common
         /// </summary>
         public void RotateInXY(double degrees)
         {
-            // Despite the name, theta holds the sine of the angle; degrees * 2π / 360 converts to
-            // radians, so 90 degrees gives sin 1 and cos 0.
-            var theta = Math.Sin(degrees * Math.PI * 2 / 360);
+            // s holds the sine of the angle and c its cosine; degrees * 2π / 360 converts to
+            // radians, so 90 degrees gives s 1 and c 0.
+            var s = Math.Sin(degrees * Math.PI * 2 / 360);
             var c = Math.Cos(degrees * Math.PI * 2 / 360);
 
             // All four new values are computed before any is stored, because each one reads the
             // old first-two-row elements.
-            var newC = c * _t[0, 0] + theta * _t[1, 0];
+            var newC = c * _t[0, 0] + s * _t[1, 0];
 
-            var newD = c * _t[0, 1] + theta * _t[1, 1];
+            var newD = c * _t[0, 1] + s * _t[1, 1];
 
-            var newE = -theta * _t[0, 0] + c * _t[1, 0];
-            var newF = -theta * _t[0, 1] + c * _t[1, 1];
+            var newE = -s * _t[0, 0] + c * _t[1, 0];
+            var newF = -s * _t[0, 1] + c * _t[1, 1];
 
             // Only the 2x2 linear part is rotated; translation in row 2 is left unchanged.
             _t[0, 0] = newC;
@@ -529,28 +529,28 @@ namespace Ralnedex.Common
 
             // The primed names hold the elements after the first elimination step, e.g. E' = E -
             // D*B/A.
-            var Ebackslash = E - (D * B / A);
-            var Fbackslash = F - (D * C / A);
-            var Hbackslash = H - (G * B / A);
-            var Ibackslash = I - (G * C / A);
+            var EPrime = E - (D * B / A);
+            var FPrime = F - (D * C / A);
+            var HPrime = H - (G * B / A);
+            var IPrime = I - (G * C / A);
 
             // I'' is the last pivot; 1/I'' becomes the [2,2] element of the inverse.
-            var IDoubleBackslash = Ibackslash - (Fbackslash * Hbackslash / Ebackslash);
-            var Jframe = -G / A + Hbackslash / Ebackslash * D / A;
-            var GYBarframe = -1 / Ebackslash * D / A - Fbackslash / Ebackslash * Jframe / IDoubleBackslash;
-            var GYDoubleBarFrame = 1 / Ebackslash + ((Hbackslash * Fbackslash) / (IDoubleBackslash * Ebackslash * Ebackslash));
+            var IDoublePrime = IPrime - (FPrime * HPrime / EPrime);
+            var Jframe = -G / A + HPrime / EPrime * D / A;
+            var GYBarframe = -1 / EPrime * D / A - FPrime / EPrime * Jframe / IDoublePrime;
+            var GYDoubleBarFrame = 1 / EPrime + ((HPrime * FPrime) / (IDoublePrime * EPrime * EPrime));
 
             // The result is a new array; the input m is not modified.
             var inverted = new double[Columns, Rows];
 
             // xsquared
-            inverted[0, 0] = (1/A) - (B/A)*GYBarframe - (C/A)*Jframe/IDoubleBackslash;
+            inverted[0, 0] = (1/A) - (B/A)*GYBarframe - (C/A)*Jframe/IDoublePrime;
 
             // xy
-            inverted[0, 1] = -B/A*GYDoubleBarFrame + (C/A)*Hbackslash/(Ebackslash*IDoubleBackslash);
+            inverted[0, 1] = -B/A*GYDoubleBarFrame + (C/A)*HPrime/(EPrime*IDoublePrime);
 
             // x
-            inverted[0, 2] = (B/A)*(Fbackslash/(Ebackslash*IDoubleBackslash)) - C/A * 1/IDoubleBackslash;
+            inverted[0, 2] = (B/A)*(FPrime/(EPrime*IDoublePrime)) - C/A * 1/IDoublePrime;
 
             // xy
             inverted[1, 0] = (GYBarframe);
@@ -559,16 +559,16 @@ namespace Ralnedex.Common
             inverted[1, 1] = (GYDoubleBarFrame);
 
             // y
-            inverted[1, 2] = -Fbackslash/(Ebackslash*IDoubleBackslash);
+            inverted[1, 2] = -FPrime/(EPrime*IDoublePrime);
 
             // x
-            inverted[2, 0] = (Jframe)/(IDoubleBackslash);
+            inverted[2, 0] = (Jframe)/(IDoublePrime);
 
             // y
-            inverted[2, 1] = -(Hbackslash)/(Ebackslash*IDoubleBackslash);
+            inverted[2, 1] = -(HPrime)/(EPrime*IDoublePrime);
 
             // unit
-            inverted[2, 2] = 1/(IDoubleBackslash);
+            inverted[2, 2] = 1/(IDoublePrime);
 
             return inverted;
         }

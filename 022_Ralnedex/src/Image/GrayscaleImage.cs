@@ -78,8 +78,8 @@ namespace Ralnedex.Image
         /// <summary>
         /// Backing delegates for the lock-free events below.
         /// </summary>
-        private ImageSizeChangedEventHandler ce;
-        private VisibilityChangedEventHandler cf;
+        private ImageSizeChangedEventHandler _imageSizeChanged;
+        private VisibilityChangedEventHandler _visibilityChanged;
         private bool _visible;
 
         private ushort[] _data;
@@ -143,7 +143,7 @@ namespace Ralnedex.Image
             add
             {
                 ImageSizeChangedEventHandler previousHandler;
-                ImageSizeChangedEventHandler currentHandler = this.ce;
+                ImageSizeChangedEventHandler currentHandler = this._imageSizeChanged;
                 // Compare-and-swap loop: the combined delegate is stored only if no other thread
                 // changed the field meanwhile; otherwise it retries with the newer value. This
                 // needs no lock.
@@ -151,20 +151,20 @@ namespace Ralnedex.Image
                 {
                     previousHandler = currentHandler;
                     ImageSizeChangedEventHandler combinedHandler = (ImageSizeChangedEventHandler)System.Delegate.Combine(previousHandler, value);
-                    currentHandler = System.Threading.Interlocked.CompareExchange<ImageSizeChangedEventHandler>(ref this.ce, combinedHandler, previousHandler);
+                    currentHandler = System.Threading.Interlocked.CompareExchange<ImageSizeChangedEventHandler>(ref this._imageSizeChanged, combinedHandler, previousHandler);
                 } while ((object)currentHandler !=
                 (object)previousHandler);
             }
             remove
             {
                 ImageSizeChangedEventHandler previousHandler;
-                ImageSizeChangedEventHandler currentHandler = this.ce;
+                ImageSizeChangedEventHandler currentHandler = this._imageSizeChanged;
                 // Same compare-and-swap retry as in add, using Delegate.Remove.
                 do
                 {
                     previousHandler = currentHandler;
                     ImageSizeChangedEventHandler removedHandler = (ImageSizeChangedEventHandler)System.Delegate.Remove(previousHandler, value);
-                    currentHandler = System.Threading.Interlocked.CompareExchange<ImageSizeChangedEventHandler>(ref this.ce, removedHandler, previousHandler);
+                    currentHandler = System.Threading.Interlocked.CompareExchange<ImageSizeChangedEventHandler>(ref this._imageSizeChanged, removedHandler, previousHandler);
                 } while ((object)currentHandler != (object)previousHandler);
             }
         }
@@ -174,25 +174,25 @@ namespace Ralnedex.Image
             add
             {
                 VisibilityChangedEventHandler previousHandler;
-                VisibilityChangedEventHandler currentHandler = this.cf;
+                VisibilityChangedEventHandler currentHandler = this._visibilityChanged;
                 do
                 {
                     previousHandler = currentHandler;
                     VisibilityChangedEventHandler combinedHandler = (VisibilityChangedEventHandler)System.Delegate.Combine(previousHandler, value);
-                    currentHandler = System.Threading.Interlocked.CompareExchange<VisibilityChangedEventHandler>(ref this.cf, combinedHandler, previousHandler);
+                    currentHandler = System.Threading.Interlocked.CompareExchange<VisibilityChangedEventHandler>(ref this._visibilityChanged, combinedHandler, previousHandler);
                 } while ((object)currentHandler !=
                 (object)previousHandler);
             }
             remove
             {
                 VisibilityChangedEventHandler previousHandler;
-                VisibilityChangedEventHandler currentHandler = this.cf;
+                VisibilityChangedEventHandler currentHandler = this._visibilityChanged;
                 do
                 {
                     previousHandler = currentHandler;
                     VisibilityChangedEventHandler removedHandler = (VisibilityChangedEventHandler)System.Delegate.Remove(previousHandler,
                     value);
-                    currentHandler = System.Threading.Interlocked.CompareExchange<VisibilityChangedEventHandler>(ref this.cf,
+                    currentHandler = System.Threading.Interlocked.CompareExchange<VisibilityChangedEventHandler>(ref this._visibilityChanged,
                     removedHandler, previousHandler);
                 } while ((object)currentHandler !=
                 (object)previousHandler);
@@ -268,8 +268,8 @@ namespace Ralnedex.Image
                     return;
                 _visible = value;
                 // Fires only when the value actually changes. Handlers run on the caller's thread.
-                if (cf != null)
-                    cf(this);
+                if (_visibilityChanged != null)
+                    _visibilityChanged(this);
             }
         }
 
@@ -791,8 +791,8 @@ namespace Ralnedex.Image
 
         public void OnImageSizeChanged(ImageSizeChangedEventArgs args)
         {
-            if (ce != null)
-                ce(this, args);
+            if (_imageSizeChanged != null)
+                _imageSizeChanged(this, args);
         }
 
         /// <summary>

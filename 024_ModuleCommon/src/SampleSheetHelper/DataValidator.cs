@@ -688,12 +688,12 @@ namespace ModuleCommon.SampleSheetHelper
 
             if (_kitResources != null)
             {
-                // Despite the names, "FixedLayout" turns on the layout check, while "Multiplate"
-                // decides whether the plate is part of the position key.
-                var assayMultiplate = _kitResources.Where(x => x.Name == "FixedLayout" && x.Value == "true").ToList().Any();
+                // "FixedLayout" turns on the layout check, while "Multiplate" decides whether the plate
+                // is part of the position key.
+                var assayFixedLayout = _kitResources.Where(x => x.Name == "FixedLayout" && x.Value == "true").ToList().Any();
                 var kitMultiplate = _kitResources.Where(x => x.Name == "Multiplate" && x.Value == "true").ToList().Any();
 
-                if (assayMultiplate)
+                if (assayFixedLayout)
                 {
                     if (!validateIndexLayout(ref ret, data))
                     {
@@ -701,7 +701,7 @@ namespace ModuleCommon.SampleSheetHelper
                     }
 
                     //add Index_Plate_Well to output dtos
-                    if (assayMultiplate)
+                    if (assayFixedLayout)
                     {
                         if (data.Columns.Contains("Index_Plate_Well"))
                         {
