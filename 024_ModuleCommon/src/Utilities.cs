@@ -15,8 +15,8 @@ namespace ModuleCommon
 
             int length = seqString.Length;
             // The output is filled from the end, which reverses the order. Characters other than
-            // A, C, G and T are skipped, leaving '\0' in the unfilled leading positions. Case is
-            // not kept: "acg" becomes "CGT".
+            // A, C, G and T, such as N, are kept as they are. Case is not kept for A, C, G and T:
+            // "acg" becomes "CGT".
             char[] chars = new char[seqString.Length];
 
             foreach (char c in seqString)
@@ -41,6 +41,10 @@ namespace ModuleCommon
                     case 'G':
                     case 'g':
                         chars[--length] = 'C';
+                        break;
+
+                    default:
+                        chars[--length] = c;
                         break;
                 }
             }

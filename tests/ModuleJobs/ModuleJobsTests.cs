@@ -224,6 +224,12 @@ namespace SecondaryAnalysis.Tests.ModuleJobs
         }
 
         [Fact]
+        public void ReverseComplementOfAnIndexKeepsItsN()
+        {
+            Assert.Equal("ANGT", ModuleCommon.Utilities.GetReverseComplimentSeqString("ACNT"));
+        }
+
+        [Fact]
         public void SampleSheetWhoseIndexIsNotTheKitsSequenceForItsNameIsRefused()
         {
             var result = _module.ValidateSampleSheetAndCreateRun("SampleSheet.csv", KitSheet(_connection, "CATGCATC"), ModuleName, Version);
