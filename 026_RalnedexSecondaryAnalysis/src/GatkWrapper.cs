@@ -946,7 +946,8 @@ namespace Ralnedex.SecondaryAnalysis
             string bamBaseName = Path.GetFileNameWithoutExtension(filePath);
             string[] bits = bamBaseName.Split('.');
             // Relies on segment names "tmp.segment.<stub>.<n>.vcf.gz". With the extension removed,
-            // field 3 is the part just after "tmp.segment." and before the first dot in the stub.
+            // field 3 is the part after the first dot in the stub: the set number, 2 for
+            // "tempvariants_G1.2".
             return Int32.Parse(bits[3]);
         }
 
@@ -1028,7 +1029,10 @@ namespace Ralnedex.SecondaryAnalysis
                                 for (int j=0; j< var.SegmentVcfPaths.Count; j++) 
                                 {
                                     string segment = var.SegmentVcfPaths[j];
-                                    if (GetSampleNumberForSegmentVCF(segment) != sampleNum)
+                                    // A segment name carries its set's number, not a sample
+                                    // number; the segments of a one-BAM set all hold that BAM's
+                                    // sample.
+                                    if (var.BamPaths.Count > 1 && GetSampleNumberForSegmentVCF(segment) != sampleNum)
                                         continue;
                                     // The filter header line is added only to the first segment
                                     // for this sample, which is the one whose header survives
