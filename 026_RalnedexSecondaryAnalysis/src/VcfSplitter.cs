@@ -371,9 +371,11 @@ namespace Ralnedex.SecondaryAnalysis
                             {
                                 vcfFields_8[9] = sampleGenoField;
                                 // When not preserving info (e.g. for multiple samples), we re-calculate quality and apply the
-                                // emit filter before writing out the line.
-                                calculator.RecalculateQual(variant);
-                                qual = variant.Quality;
+                                // emit filter before writing out the line, from this sample's genotype alone.
+                                var sampleVariant = new SequencingFiles.VcfVariant { Quality = variant.Quality };
+                                sampleVariant.Genotypes.Add(variant.Genotypes[sampleNum]);
+                                calculator.RecalculateQual(sampleVariant);
+                                qual = sampleVariant.Quality;
 
                                 // vcfFields is shared across the sample loop, so QUAL and FILTER
                                 // written here carry over to later samples unless overwritten.
