@@ -62,6 +62,7 @@ namespace Annotate
                 { "source=", string.Format("Annotation transcript source"), v => parameters.TranscriptSource = v },
                 { "version=", string.Format("Annotation database version"), v => parameters.AnnotationDatabaseVersion = v },
                 { "verbose", string.Format("Print verbose developer logging"), v => parameters.VerboseLogging = (v != null) },
+                { "structural", string.Format("Annotate a vcf of structural calls (gene ids only)"), v => parameters.Structural = (v != null) },
             };
 
             try

@@ -230,7 +230,7 @@ namespace Annotate
             // only for non-structural runs.
             if( Parameters.Structural )
             {
-                if( Parameters.AnnotationDatabase == "refseq" )
+                if( Parameters.TranscriptSource.Equals( "refseq", StringComparison.OrdinalIgnoreCase ) )
                 {
                     infoLines["refseq_gene_id"] = "##INFO=<ID=refseq_gene_id,Number=.,Type=String,Description=\"RefSeqGene IDs\">";
                 }
@@ -620,7 +620,7 @@ namespace Annotate
                 var infoFields = node.vcfVariant.InfoFields;
                 if( Parameters.Structural )
                 {
-                    if( Parameters.AnnotationDatabase == "refseq" )
+                    if( Parameters.TranscriptSource.Equals( "refseq", StringComparison.OrdinalIgnoreCase ) )
                     {
                         // Old gene ID tag is removed first so a record that now has no genes does
                         // not keep a stale value.
@@ -633,7 +633,7 @@ namespace Annotate
 
                     if( tags.Genes != null )
                     {
-                        if( Parameters.AnnotationDatabase == "refseq" )
+                        if( Parameters.TranscriptSource.Equals( "refseq", StringComparison.OrdinalIgnoreCase ) )
                         {
                             infoFields["refseq_gene_id"] = tags.Genes;
                         }
@@ -1109,6 +1109,18 @@ namespace Annotate
                             // Example:  "Transcript" -> { "IsCanonical" -> "true" }
                             csqFields.Canonical = field.Value;
                             break;
+
+                        case "geneid":
+                            csqFields.Gene = field.Value;
+                            break;
+
+                        case "featuretype":
+                            csqFields.FeatureType = field.Value;
+                            break;
+
+                        case "cdspos":
+                            csqFields.CDSPosition = field.Value;
+                            break;
                     }
                 }
 
@@ -1151,7 +1163,7 @@ namespace Annotate
             {
                  // for refseq we expect EntrezGeneID:Gene
                  // for ensembl we expect Gene
-                if( Parameters.AnnotationDatabase == "refseq" )
+                if( Parameters.TranscriptSource.Equals( "refseq", StringComparison.OrdinalIgnoreCase ) )
                 {
                     if( csqFields.Gene != null && csqFields.Gene.StartsWith( "ENSG" ) )
                     {

@@ -143,6 +143,14 @@ namespace SecondaryAnalysis.Tests.Annotate
             Assert.Equal(Md5(genomeVcf), ant.GvcfChecksum);
         }
 
+        [Fact]
+        public void StructuralRunTagsACallWithItsCanonicalTranscriptsGene()
+        {
+            var output = Path.Combine(_folder, "S1.structural.vcf");
+            Assert.Equal(0, RunAnnotate("--input=" + _input, "--output=" + output, "--database=" + _database, "--structural"));
+            Assert.Equal("chr1\t100\t.\tC\tT\t50\tPASS\tDP=30;refseq_gene_id=101\tGT\t0/1", Records(File.ReadAllLines(output))[0]);
+        }
+
         private static IEnumerable<string> VcfLines(string bgzipPath)
         {
             using (var reader = new GzipReader(bgzipPath))
