@@ -259,8 +259,12 @@ namespace EldeNo
                         if (EOF1 || EOF2)
                             break;
 
-                        // The first pair whose variants differ by Variant.Equals ends the walk.
-                        if (!resList1Enumerator.Current.Variant.Equals(resList2Enumerator.Current.Variant))
+                        // The first pair whose variants differ in chromosome, position or
+                        // alleles ends the walk.
+                        var variant1 = resList1Enumerator.Current.Variant;
+                        var variant2 = resList2Enumerator.Current.Variant;
+                        if (variant1.Chromosome != variant2.Chromosome || variant1.Position != variant2.Position ||
+                            variant1.ReferenceAllele != variant2.ReferenceAllele || variant1.VariantAlleles != variant2.VariantAlleles)
                         {
                             AnnotatorBase.Log("different variants!");
                             same = false;
@@ -354,10 +358,11 @@ namespace EldeNo
                     {
                         AnnotatorBase.Log("Chunks {0} contain different byte data!", chunkNumber);
                         sw1.Start();
-                        // The first file is decoded as protobuf only when AnnotationDatabase is
-                        // "binary3", otherwise as JSON. The second is always decoded as "binary".
-                        // The stopwatches add up decode time over differing chunks only.
-                        if (parameters.AnnotationDatabase == "binary3")
+                        // The first file is decoded as protobuf, as LoadBinary loaded it above,
+                        // in the "binary" mode that Main calls this in; otherwise as JSON. The
+                        // second is always decoded as "binary". The stopwatches add up decode time
+                        // over differing chunks only.
+                        if (parameters.AnnotationDatabase == "binary")
                         {
                             results1 = file1Bytes.DeserializeFromProtoBuf();
                         }

@@ -172,6 +172,32 @@ namespace SecondaryAnalysis.Tests.AnnotateVCF
                 Records(output).Select(r => r.Split('\t')[7]));
         }
 
+        /// <summary>A chunked results file: a 40-byte header, then the chunk after its length.</summary>
+        private string ChunkedFile(string name, byte[] chunk)
+        {
+            var path = Path.Combine(_folder, name);
+            using (var writer = new BinaryWriter(File.Create(path)))
+            {
+                writer.Write(new byte[40]);
+                writer.Write(chunk.Length);
+                writer.Write(chunk);
+            }
+            return path;
+        }
+
+        [Fact]
+        public void BinaryModeComparesAProtobufFileWithABinaryFileOfTheSameResults()
+        {
+            var results = new List<AnnotationResult> { new AnnotationResult { Variant = new Variant { Chromosome = "chr1", Position = 100, ReferenceAllele = "C", VariantAlleles = "T" } } };
+            results[0].Annotation[AnnotationGroupName.Positional] = new Dictionary<string, Dictionary<string, string>> { { "Site", new Dictionary<string, string> { { "dbSNPID", "rs123" } } } };
+            string log;
+
+            Assert.Equal(0, HelperProgram.Run("AnnotateVCF.exe", string.Format("--source=binary --input={0} --output={1}",
+                ChunkedFile("results.protobuf", results.SerializeToProtoBuf()), ChunkedFile("results.binary", results.SerializeToBinary())), out log));
+            Assert.Contains("chunks 0 contain the same information", log);
+            Assert.DoesNotContain("different variants", log);
+        }
+
         [Fact]
         public void NoMatchingCollectionAndTooLargeChunksGiveTheirExitCodesAndNoOutput()
         {

@@ -16,6 +16,7 @@ namespace SecondaryAnalysis.Tests.Helpers
             var start = new ProcessStartInfo("mono", string.Format("\"{0}\" {1}", exe, arguments))
             {
                 UseShellExecute = false,
+                RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
@@ -23,6 +24,8 @@ namespace SecondaryAnalysis.Tests.Helpers
                 foreach (var variable in environment) start.EnvironmentVariables[variable.Key] = variable.Value;
             using (var process = Process.Start(start))
             {
+                // Nothing is typed at a program's prompt: it reads the end of input.
+                process.StandardInput.Close();
                 var error = process.StandardError.ReadToEndAsync();
                 output = process.StandardOutput.ReadToEnd() + error.Result;
                 process.WaitForExit();
