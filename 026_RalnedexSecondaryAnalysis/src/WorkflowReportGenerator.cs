@@ -1133,7 +1133,7 @@ iVBORw0KGgoAAAANSUhEUgAAAdQAAABqCAYAAAAFkKDdAAAACXBIWXMAABcSAAAXEgFnn9JSAAAAGXRF
             SecondaryAnalysisWorkflow workflow,
             int sampleIndex, List<string[]> additionalSettings = null)
         {
-            SoftwareVersion softwareVer = new SoftwareVersion(workflow.WorkflowSettings.CustomExecutablePaths);
+            SoftwareVersion softwareVer = new SoftwareVersion(workflow == null ? null : workflow.WorkflowSettings.CustomExecutablePaths);
 
             string sampleName = metrics.SampleMetrics.SampleName.ToFormattedValueString();
             sampleName = FileCommon.GetStrictFilenameFriendlyName(sampleName);

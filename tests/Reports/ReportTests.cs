@@ -70,6 +70,24 @@ namespace SecondaryAnalysis.Tests.Reports
         }
 
         [Fact]
+        public void AnalysisDetailsWithoutAWorkflowStillListTheSoftware()
+        {
+            string folder = NewFolder();
+            File.WriteAllText(Path.Combine(folder, "SampleSheet.csv"), "[Header]\nWorkflow,Amplicon - DS\n[Data]\nSample_ID,Sample_Name\nS1,Tumour\n");
+            var errors = new List<string>();
+            var report = new WorkflowReportGenerator(new AnalysisInfo(folder, folder), SampleSheet.LoadSampleSheetWithRename(Path.Combine(folder, "SampleSheet.csv"), true), Console.WriteLine, errors.Add, true);
+            report.AddAnalysisDetailsSection(new WorkflowSummaryMetrics(), null, 0);
+            lock (SimplePlot.PlotLock)
+            {
+                report.Generate(Path.Combine(folder, "report"));
+            }
+
+            Assert.Matches(@"Software\s+Version", Run("pdftotext", "-layout \"" + Path.Combine(folder, "report.pdf") + "\" -"));
+            Assert.Empty(errors);
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
         public void TableLongerThanAPageGoesOnUnderItsHeaderOnTheNextPages()
         {
             string folder = NewFolder();
